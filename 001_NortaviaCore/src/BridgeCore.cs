@@ -267,7 +267,7 @@ public sealed partial class DesktopProxySession : IAsyncDisposable
     {
         // Start always begins on the on-demand physical path.
         var path = PhysicalPath.OnDemand;
-        var rules = mode == RoutingMode.geo
+        var rules = mode == RoutingMode.Rule
             ? (await TunnelRules.Load(geo ?? throw new InvalidDataException("GEO_DIRECTORY"), ct)).Parse(ct)
             : null;
         // With no recovery source, reconnection is off and the only candidate is the starting

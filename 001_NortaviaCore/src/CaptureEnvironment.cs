@@ -89,7 +89,7 @@ public sealed record CaptureEnvironment(ProxyUse Proxy, RouteUse Route, LineChec
     }
     public static async Task<CaptureEnvironment> Inspect(CaptureOwner owner, string? selectedHost, CancellationToken ct)
     {
-        var targets = ProtectedRequestCheck.Targets.Select(t => t.Uri).ToArray();
+        var targets = ProtectedRequestCheck.Targets.Select(t => t.Url).ToArray();
         var proxyTask = TargetSystemProxy.Observe(targets, owner, ct);
         var routeTask = Task.Run(async () =>
         {

@@ -38,6 +38,26 @@ public sealed partial class ConnectionTrace
     /// </summary>
     public Action<string, string, Exception?, int> Probe(string target) => (stage, outcome, error, ms) =>
         Record(target + "_" + stage, outcome, error, ms);
+    /// <summary>
+    /// A stage records at most 20 rows a second, so a failing loop cannot flood the journal; the
+    /// error is kept only as its DiagnosticErrors description.
+    /// </summary>
+    public void Record(string stage, string outcome, Exception? error = null, int elapsedMs = 0, long rx = 0,
+        long tx = 0, NetshEvidence? command = null, ProxyTransferSample? usage = null, TunLoadSample? load = null)
+    {
+        long window = Environment.TickCount64 / 1000;
+        lock (rateGate)
+        {
+            rate.TryGetValue(stage, out var seen);
+            seen = seen.Window == window ? (window, seen.Count + 1) : (window, 1);
+            rate[stage] = seen;
+            if (seen.Count > 20) return;
+        }
+        var row = new ConnectionEvent(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), session, endpoint, stage, outcome,
+            elapsedMs, error is null ? "" : DiagnosticErrors.Describe(error), rx, tx)
+        { Command = command, Transfer = usage, TunLoad = load };
+        if (row.Valid()) sink?.Invoke(row);
+    }
     public void Captured(string stage, string outcome, string? error)
     {
         var row = new ConnectionEvent(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), session,

@@ -62,6 +62,15 @@ public sealed partial class LocalStorage
     {
         lock (gate) Atomic(Path.Combine(directory, "preferences.json"), JsonSerializer.SerializeToUtf8Bytes(p));
     }
+    /// <summary>Null when the secret was never stored.</summary>
+    public string? Secret(string name)
+    {
+        lock (gate)
+        {
+            string path = SecretPath(name);
+            return File.Exists(path) ? Encoding.UTF8.GetString(Protect(File.ReadAllBytes(path), false)) : null;
+        }
+    }
     public void Secret(string name, string? value)
     {
         lock (gate)

@@ -14,6 +14,10 @@ public sealed partial class LoginFailureException : IOException
 {
     public LoginFailure Reason { get; }
 
+    public LoginFailureException(LoginFailure reason) : this(reason, null) { }
+
+    public LoginFailureException(LoginFailure reason, Exception? inner) : base(reason.ToString(), inner) => Reason = reason;
+
     /// <summary>
     /// Any reason without its own arm, ServiceError included, gets the generic "service could not
     /// complete the request" text.

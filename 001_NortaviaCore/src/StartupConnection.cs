@@ -48,7 +48,7 @@ public sealed class StartupProxyFailure(Exception cause, ReconnectMode mode)
         FailureKind.PhysicalNetwork => "当前网络不可用，请检查网络连接。",
         _ => mode switch {
             ReconnectMode.SameGroup => "原线路连接失败，同组没有通过验证的其他入口。",
-            ReconnectMode.None => "当前线路连接失败，已按设置停止自动换线。",
+            ReconnectMode.Off => "当前线路连接失败，已按设置停止自动换线。",
             _ => "当前线路连接失败，没有通过验证的其他入口。"
         }
     };

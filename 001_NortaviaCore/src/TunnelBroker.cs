@@ -185,8 +185,8 @@ public sealed class TunnelBroker : IAsyncDisposable {
             var stageStarted = Environment.TickCount64;
             try {
                 var caller = TunnelPipe.CurrentIdentity();
-                // Rules are loaded only in Custom mode, and that mode requires a geo directory.
-                var rules = mode == RoutingMode.Custom
+                // Rules are loaded only in Rule mode, and that mode requires a geo directory.
+                var rules = mode == RoutingMode.Rule
                     ? await TunnelRules.Load(geo ?? throw new InvalidDataException("GEO_DIRECTORY"), stop)
                     : null;
                 instance.Pipe = TunnelPipe.Create(pipeName);
