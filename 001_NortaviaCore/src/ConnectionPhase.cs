@@ -1,9 +1,13 @@
 /*
  * The phases a connection passes through, as the broker's statuses and the window report them.
+ * Paused is the idle phase under the name StartupConnection gives it, so it is Disconnected.
+ * TemporaryIp is the window's phase while a temporary exit is in use; mode switches and new
+ * connections wait it out.
  */
 namespace Nortavia.Core;
 
 public enum ConnectionPhase
 {
-    Disconnected, Preparing, Connecting, Connected, Reconnecting, Disconnecting, Failed, Paused,
+    Disconnected, Preparing, Connecting, Connected, Reconnecting, Disconnecting, Failed, Paused = Disconnected,
+    TemporaryIp = 7,
 }

@@ -2,7 +2,7 @@
  * Records connection events and keeps a bounded seven-day history of them for each owner, from
  * which a size-limited text report is built. ConnectionTrace stamps each captured stage with the
  * session and a shortened endpoint digest and hands valid rows to a sink. ConnectionJournal loads
- * snapshot and rotated line files when constructed. It holds recent events in a queue plus pinned
+ * snapshot and rotated line files when constructed, and Add, the usual sink, appends to them. It holds recent events in a queue plus pinned
  * incident, environment and video-transfer sets, and under one lock ranks them so failures,
  * environment checks and video transfers claim report space before plain history.
  */
@@ -147,6 +147,40 @@ public sealed class ConnectionJournal
     {
         events.Enqueue(e);
         while (events.Count > MemoryLimit) events.Dequeue();
+    }
+    /// <summary>
+    /// The sink that traces write to: a valid event joins the queue, is pinned when it explains a
+    /// failure, is an environment check (the newest per stage) or a video transfer (the newest six),
+    /// and is appended to the line file, which moves to .1 once the next line would pass FileLimit.
+    /// A failed write only marks StorageFailed; the event stays in memory.
+    /// </summary>
+    public void Add(ConnectionEvent e)
+    {
+        if (!e.Valid()) return;
+        lock (gate)
+        {
+            Remember(e);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                if (UpdateIncident(e)) SaveSnapshot(".incident", incident);
+                if (IsEnvironment(e))
+                {
+                    environment = environment.Where(x => x.Stage != e.Stage).Append(e).ToArray();
+                    SaveSnapshot(".environment", environment);
+                }
+                if (e.Transfer?.HasVideo == true)
+                {
+                    mediaHistory = mediaHistory.Append(e).TakeLast(6).ToArray();
+                    SaveSnapshot(".transfer", mediaHistory);
+                }
+                var line = System.Text.Json.JsonSerializer.Serialize(e);
+                if (File.Exists(path) && new FileInfo(path).Length + line.Length + 1 > FileLimit) File.Move(path, path + ".1", true);
+                File.AppendAllText(path, line + "\n");
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+            { StorageFailed = true; }
+        }
     }
     private static bool CommandFailure(ConnectionEvent e)
         => e.Stage.StartsWith("NETSH_", StringComparison.Ordinal) &&

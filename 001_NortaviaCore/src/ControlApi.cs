@@ -532,6 +532,34 @@ public sealed class ControlApi : IDisposable
         return document.RootElement.Clone();
     }
     /// <summary>
+    /// Signs in once under one login-attempt id, which every retry of a transient failure repeats,
+    /// so the server can tell a retry from a second sign-in; the cookie is never sent and
+    /// RequestScoped stores the session the reply sets. A rejection arrives as the
+    /// LoginFailureException RequestScoped builds; an unreachable entrance, a timeout or a broken
+    /// connection get their own reasons, and a reply that set no session is SessionNotSaved.
+    /// </summary>
+    public async Task Login(string email, string password, CancellationToken ct)
+    {
+        var attempt = Guid.NewGuid().ToString("N");
+        try
+        {
+            await RetryTransient(token => RequestScoped("/api/auth/login", "POST", new { email, password }, token,
+                loginAttempt: attempt), ct);
+        }
+        catch (HttpRequestException error) when (error.Message == "ENTRANCE_UNAVAILABLE")
+        { throw new LoginFailureException(LoginFailure.EntranceUnavailable, error); }
+        catch (Exception error) when (!ct.IsCancellationRequested && (error is OperationCanceledException or TimeoutException
+            || error is HttpRequestException { StatusCode: HttpStatusCode.RequestTimeout }))
+        { throw new LoginFailureException(LoginFailure.RequestTimedOut, error); }
+        catch (HttpRequestException error) when (error.StatusCode is null)
+        { throw new LoginFailureException(LoginFailure.ConnectionFailed, error); }
+        catch (HttpRequestException error)
+        { throw new LoginFailureException(LoginFailure.ServiceError, error); }
+        catch (HttpIOException error)
+        { throw new LoginFailureException(LoginFailure.ConnectionFailed, error); }
+        if (!HasSession) throw new LoginFailureException(LoginFailure.SessionNotSaved);
+    }
+    /// <summary>
     /// Local session, snapshot, temporary catalogue and origin are cleared even if the server call
     /// fails; with origin null, the next Entrance probes again.
     /// </summary>

@@ -61,17 +61,14 @@ return group;
 /// missing here.
 /// </summary>
 private static readonly Dictionary<ConnectionPhase, DrawingGroup> Drawings = new() {
-[ConnectionPhase.Idle] = Build(Geometry.Empty,
+[ConnectionPhase.Disconnected] = Build(Geometry.Empty,
 Parse("M35 49 H47 M61 49 H73"), Geometry.Empty, Geometry.Empty, Parse("M47 70 H61")),
-[ConnectionPhase.Starting] = Build(Parse(
+[ConnectionPhase.Connecting] = Build(Parse(
 "M45.5 49 C45.5 51.485 43.485 53.5 41 53.5 C38.515 53.5 36.5 51.485 36.5 49 C36.5 46.515 38.515 44.5 41 44.5 C43.485 44.5 45.5 46.515 45.5 49 Z " +
 "M71.5 49 C71.5 51.485 69.485 53.5 67 53.5 C64.515 53.5 62.5 51.485 62.5 49 C62.5 46.515 64.515 44.5 67 44.5 C69.485 44.5 71.5 46.515 71.5 49 Z"),
 Geometry.Empty,
 Parse("M35 39 Q41 34 47 39 M61 39 Q67 34 73 39"),
 Geometry.Empty, Parse("M50 70 H58")),
-[ConnectionPhase.Testing] = Build(Parse(
-"M71.5 49 C71.5 51.485 69.485 53.5 67 53.5 C64.515 53.5 62.5 51.485 62.5 49 C62.5 46.515 64.515 44.5 67 44.5 C69.485 44.5 71.5 46.515 71.5 49 Z"),
-Parse("M35 48 Q41 56 47 48"), Geometry.Empty, Geometry.Empty, Parse("M45 69 Q54 79 64 67")),
 [ConnectionPhase.Connected] = Build(Geometry.Empty,
 Parse("M35 50 Q41 40 47 50 M61 50 Q67 40 73 50"),
 Geometry.Empty, Geometry.Empty, Parse("M42 66 Q54 85 66 66")),
@@ -83,14 +80,12 @@ Geometry.Empty, Parse("M43 73 Q48 65 54 73 Q60 81 65 73")),
 [ConnectionPhase.Failed] = Build(Geometry.Empty,
 Parse("M35 47 Q41 56 47 47 M61 47 Q67 56 73 47"), Geometry.Empty,
 Parse("M58.5 72 C58.5 74.485 56.485 76.5 54 76.5 C51.515 76.5 49.5 74.485 49.5 72 C49.5 69.515 51.515 67.5 54 67.5 C56.485 67.5 58.5 69.515 58.5 72 Z"),
-Geometry.Empty),
-[ConnectionPhase.Faulted] = Build(Geometry.Empty,
-Parse("M35 44 L47 54 M47 44 L35 54 M61 44 L73 54 M73 44 L61 54"), Geometry.Empty, Geometry.Empty, Parse("M43 76 Q54 61 65 76"))
+Geometry.Empty)
 };
 
 internal static BitmapSource Render(ConnectionPhase phase, int pixels) {
 if (pixels is < 12 or > 128) throw new ArgumentOutOfRangeException(nameof(pixels));
-var drawing = Drawings.GetValueOrDefault(phase, Drawings[ConnectionPhase.Idle]);
+var drawing = Drawings.GetValueOrDefault(phase, Drawings[ConnectionPhase.Disconnected]);
 var visual = new DrawingVisual();
 using (var context = visual.RenderOpen()) {
 // The artwork box is 98 units wide from x=5 and 72 tall from y=20; scaling 98 units to pixels-1

@@ -95,15 +95,17 @@ public partial class MainWindow : Window
 
         Page = new StackPanel();
         PageScroll = new ScrollViewer { Content = Page };
-        var tabs = new StackPanel();
+        var tabs = new System.Windows.Controls.Primitives.UniformGrid { Rows = 1 };
         for (int i = 0; i < 4; i++)
         {
-            var tab = new Button();
+            // The tab's index is its Tag, which TabClick and UpdateNavigation read.
+            var tab = new Button { Tag = i.ToString() };
             tab.Click += TabClick;
             tabs.Children.Add(tab);
         }
         Navigation = new Border { Child = tabs };
-        MainView = new Grid();
+        // The account view shows once a session's catalogue is loaded (ShowAccount).
+        MainView = new Grid { Visibility = Visibility.Collapsed };
         MainView.Children.Add(PageScroll);
         MainView.Children.Add(Navigation);
         Notice = new TextBlock();
@@ -123,9 +125,9 @@ public partial class MainWindow : Window
         Content = WindowFrame;
     }
 
-    internal static string gt(string label, CaptureEnvironment data) => label + " · " + data.Conclusion + "。" + data.Detail();
+    internal static string EnvironmentSummary(string label, CaptureEnvironment data) => label + " · " + data.Conclusion + "。" + data.Detail();
 
-    internal static bool gv(TunnelStatus state) => state.Phase == ConnectionPhase.Connected;
+    internal static bool IsUsable(TunnelStatus state) => state.Phase == ConnectionPhase.Connected;
 
     internal static Button gz(string label, int delta)
     {
@@ -136,13 +138,4 @@ public partial class MainWindow : Window
         button.Tag = delta;
         return button;
     }
-
-    private bool hu(Nortavia.Core.Node n) => n.SameTunnel(temporaryParent);
-
-    /// <summary>
-    /// Differs from hu only in returning false, without calling SameTunnel, when temporaryParent is
-    /// null.
-    /// </summary>
-    private bool hv(Nortavia.Core.Node n) => temporaryParent is not null && n.SameTunnel(temporaryParent);
-    private sealed partial record RouteAction(string Route, string Mode);
 }

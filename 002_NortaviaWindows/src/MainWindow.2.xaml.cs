@@ -123,38 +123,16 @@ public partial class MainWindow : Window
         card.Children.Add(Caption("本设备进程归因估算。账户总量以用量页为准。"));
         var periods = new ComboBox { ItemsSource = new[] { "今日", "昨日", "近7天", "近30天" }, SelectedIndex = processUsagePeriod, MinHeight = 36 };
         card.Children.Add(periods); var results = new StackPanel(); card.Children.Add(results);
-        bool loading = false;
-        periods.SelectionChanged += async (_, _) => { if (!loading) { processUsagePeriod = periods.SelectedIndex; await Load(); } };
-        async Task Load()
-        {
-            if (epoch != pageEpoch) return;
-            // Flushing first lets the totals include deltas that are still queued.
-            await FlushProcessTraffic();
-            if (epoch != pageEpoch) return;
-            (DateTimeOffset From, DateTimeOffset To, string Name)[] values = [Today(), Yesterday(), LastDays(7), LastDays(30)];
-            // All four periods are summed on a worker thread each time; the combo box only picks
-            // which row is marked and drawn bold.
-            decimal[] totals = await Task.Run(() =>
-            {
-                using var usage = ProcessDatabase();
-                return values.Select(v => usage.Total(v.From, v.To)).ToArray();
-            });
-            if (epoch != pageEpoch) return;
-            results.Children.Clear();
-            for (var i = 0; i < values.Length; i++)
-            {
-                var (_, _, name) = values[i];
-                var value = totals[i]; var isSelected = i == periods.SelectedIndex;
-                results.Children.Add(Row(Text(isSelected ? $"● {name}" : name), Text(value > 0 ? Bytes(value) : "暂无统计", weight: isSelected ? FontWeights.SemiBold : FontWeights.Normal), 0));
-            }
-            if (processUsageError.Length > 0) results.Children.Add(Caption(processUsageError));
-        }
-        await Load();
+        // The view reads the chosen period and page from the window fields and drops results the
+        // user has moved past.
+        var view = new ProcessUsageView { window = this, epoch = epoch, results = results };
+        periods.SelectionChanged += async (_, _) => { processUsagePeriod = periods.SelectedIndex; processUsageOffset = 0; await view.Load(); };
+        await view.Load();
         if (epoch != pageEpoch) return;
         // The three-second refresh starts only after the first load finishes and the page is still
         // current; each tick goes through the same epoch checks in Load.
         pageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-        pageTimer.Tick += async (_, _) => await Load();
+        pageTimer.Tick += async (_, _) => await view.Load();
         pageTimer.Start();
     }
 
@@ -206,16 +184,11 @@ public partial class MainWindow : Window
         var toggle = new System.Windows.Controls.Primitives.ToggleButton { Tag = tag, IsChecked = value, IsEnabled = !updateBusy && !closing, VerticalAlignment = VerticalAlignment.Center };
         toggle.SetResourceReference(FrameworkElement.StyleProperty, "TunSwitch");
         System.Windows.Automation.AutomationProperties.SetName(toggle, title);
-        // saved keeps the last value that was stored. When a save fails, IsChecked is set back,
-        // which raises Changed again; next then equals saved, so that second event does nothing.
-        var saved = value;
-        void Changed(object sender, RoutedEventArgs _)
-        {
-            if (updateBusy || closing || sender is not System.Windows.Controls.Primitives.ToggleButton { Tag: string option } current || current.IsChecked is not bool next || next == saved) return;
-            try { save(next); saved = next; Notice.Text = next ? $"已开启{title}" : $"已关闭{title}"; }
-            catch (Exception exception) { current.IsChecked = saved; Warning(exception, $"{title}保存失败，请检查当前用户目录权限"); }
-        }
-        toggle.Checked += Changed; toggle.Unchecked += Changed;
+        // The switch's helper keeps the last value that was stored. When a save fails, IsChecked is
+        // set back, which raises Changed again; the value then equals saved, so that second event
+        // does nothing.
+        var startup = new StartupToggle { toggle = toggle, saved = value, save = save, window = this };
+        toggle.Checked += startup.Changed; toggle.Unchecked += startup.Changed;
         card.Children.Add(Row(text, toggle, 12));
     }
 
@@ -258,7 +231,7 @@ public partial class MainWindow : Window
             // TryBegin decides from the session, the line and the phase whether this first
             // connection may start; when it returns false, nothing connects.
             if (!startupConnection.TryBegin(api.HasSession, supported, phase)) return;
-            try { await ConnectClick(); }
+            try { await ConnectAsync(); }
             catch (Exception exception) { if (!closing) Error(exception); }
         }, DispatcherPriority.ContextIdle);
     }
@@ -329,41 +302,14 @@ public partial class MainWindow : Window
         panel.Children.Add(label);
         panel.ToolTip = end.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        void Render()
-        {
-            var total = (end - start).TotalSeconds;
-            // Remaining time is clamped at zero, so an expired lease reads 00:00 instead of a
-            // negative time.
-            var remaining = Math.Max(0, (end - DateTimeOffset.Now).TotalSeconds);
-            if (double.IsFinite(total) && total > 0)
-                arc.Data = System.Windows.Media.Geometry.Parse($"M 8,8 L 8,0 A 8,8 0 {(remaining <= total / 2 ? '0' : '1')},1 3.05,14.12 Z");
-            var span = TimeSpan.FromSeconds(Math.Max(0, Math.Floor(remaining)));
-            // Hours are not limited to 24; 3725 seconds shows as 1:02:05, and 125 seconds as
-            // 02:05.
-            var text = span.TotalHours >= 1 ? ((int)span.TotalHours).ToString() + span.ToString(@"\:mm\:ss") : span.ToString(@"mm\:ss");
-            string prefix;
-            // The shared state.Tag follows a fixed order: Error is never replaced, Expired gives
-            // way only to Error, and Warning or Live are written only over other states.
-            if ((state.Tag as string ?? "") == "Error") { prefix = "租约异常"; label.SetResourceReference(TextBlock.ForegroundProperty, "Sand"); }
-            else if (remaining <= 0)
-            {
-                prefix = "已过期";
-                if (state.Tag is not string old || old != "Error") state.Tag = "Expired";
-            }
-            else if (remaining <= 300)
-            {
-                prefix = "即将到期"; label.Foreground = new SolidColorBrush(Color.FromRgb(0xff, 0xd6, 0x4d));
-                if (state.Tag is not string old || old is not ("Error" or "Expired")) state.Tag = "Warning";
-            }
-            else { prefix = "剩余"; label.SetResourceReference(TextBlock.ForegroundProperty, "Muted"); if (state.Tag is not string old || old is not ("Error" or "Expired")) state.Tag = "Live"; }
-            label.Text = $"{prefix} {text}";
-        }
-        timer.Tick += (_, _) => Render();
-        // The timer ticks only while the panel is loaded, and Render also runs at once so the
-        // label has text before the first tick.
-        panel.Loaded += (_, _) => { Render(); timer.Start(); };
-        panel.Unloaded += (_, _) => timer.Stop();
-        Render();
+        // The ring redraws the arc and the countdown every second while the panel is loaded, and
+        // once at once so the label has text before the first tick; at expiry it marks the
+        // lease's state and stops.
+        var ring = new ExpiryRing { end = end, start = start, label = label, arc = arc, state = state, timer = timer };
+        timer.Tick += ring.Tick;
+        panel.Loaded += ring.Loaded;
+        panel.Unloaded += ring.Unloaded;
+        ring.Update();
         return panel;
     }
 
@@ -428,8 +374,8 @@ public partial class MainWindow : Window
             ConnectionPhase.Connected => "已连接",
             ConnectionPhase.Preparing => "准备中",
             ConnectionPhase.Connecting => "连接中",
-            ConnectionPhase.Restoring => "正在重连",
-            ConnectionPhase.Releasing => "正在断开",
+            ConnectionPhase.Reconnecting => "正在重连",
+            ConnectionPhase.Disconnecting => "正在断开",
             ConnectionPhase.Failed => "连接异常",
             _ => "未连接"
         };
@@ -495,24 +441,24 @@ public partial class MainWindow : Window
         RequestExit();
     }
 
-    async Task<string> DownloadForInstall(ClientUpdate release)
+    async Task<string?> DownloadForInstall(ClientUpdate release)
     {
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         // The dialog already owns session and network-failure copy; this window
         // deliberately contains no detail list or extra failure decision paths.
         var panel = new UpdateProgressDialog(release.Version,
             release.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { Owner = this };
-        // The linked token is cancelled when the window lifetime ends or the dialog asks to
+        // The install helper downloads and checks the package, stops the connection and closes
+        // the dialog; its token is cancelled when the window lifetime ends or the dialog asks to
         // cancel.
-        panel.CancelRequested += cancellation.Cancel;
+        var install = new UpdateInstall { cancellation = cancellation, panel = panel, release = release, window = this };
+        panel.CancelRequested += install.Cancel;
         // The download starts before the modal dialog opens, so it runs while ShowDialog pumps
-        // messages; progress is sent back through Dispatcher.Invoke.
-        var transfer = UpdateApi.DownloadAndVerifyAsync(release,
-            progress: progress => Dispatcher.Invoke(() => panel.Update(progress)),
-            cancellation: cancellation.Token);
+        // messages; progress reaches the dialog on this thread.
+        var transfer = install.Install();
         panel.ShowDialog();
-        // The file path comes only after the dialog has closed; a cancelled or failed download
-        // comes out here as an exception.
+        // The installer path comes only after the dialog has closed; a cancelled or failed
+        // download has already been shown in the dialog and gives null.
         return await transfer;
     }
 }

@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             mode.BorderBrush = active ? mode.Foreground : Brushes.Transparent;
             mode.BorderThickness = new Thickness(1);
             // Mode buttons accept clicks only when phase is Idle or Failed.
-            mode.IsEnabled = phase is ConnectionPhase.Idle or ConnectionPhase.Failed;
+            mode.IsEnabled = phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed;
             AutomationProperties.SetItemStatus(mode, active ? "已选中" : "未选中");
             Grid.SetColumn(mode, index);
             modes.Children.Add(mode);
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
                 Render();
                 return Task.CompletedTask;
             }
-            return ConnectClick();
+            return ConnectAsync();
         }, new Thickness(20, 0, 20, 0));
         button.Tag = "connection-action";
         button.SetResourceReference(FrameworkElement.StyleProperty, "GuardConnection");

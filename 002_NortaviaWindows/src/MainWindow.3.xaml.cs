@@ -24,8 +24,20 @@ namespace Nortavia.Windows;
 
 public partial class MainWindow : Window
 {
-    sealed partial class ProcessUsagePage
+    sealed partial class ProcessUsageView
     {
+        public MainWindow window = null!;
+        public long epoch;
+        public StackPanel results = null!;
+        private bool loading;
+
+        /// <summary>
+        /// The read returns at most 129 rows from the offset, of which 128 are shown, so the pages
+        /// move by 128.
+        /// </summary>
+        internal Task PreviousPage() { window.processUsageOffset = Math.Max(0, window.processUsageOffset - 128); return Load(); }
+        internal Task NextPage() { window.processUsageOffset += 128; return Load(); }
+
         internal async Task Load()
         {
             // Returns without work while a load is running or once this page's epoch no longer
@@ -81,7 +93,7 @@ public partial class MainWindow : Window
                     (decimal upload, decimal download) = ProcessTrafficCharge.Directions(row.Upload, row.Download);
                     results.Children.Add(Divider(12));
                     results.Children.Add(window.Text(row.Name, 15, true));
-                    results.Children.Add(window.Text("上传 " + ProcessBytes(upload.ToString(CultureInfo.InvariantCulture)) + " · 下载 " + ProcessBytes(download.ToString(CultureInfo.InvariantCulture)), 15, false));
+                    results.Children.Add(window.Text("上传 " + Bytes(upload.ToString(CultureInfo.InvariantCulture)) + " · 下载 " + Bytes(download.ToString(CultureInfo.InvariantCulture)), 15, false));
                 }
                 // A previous-page button appears past the first page; a next-page button appears
                 // only when the read returned more than the 128 rows shown.
@@ -120,6 +132,8 @@ public partial class MainWindow : Window
 
         internal void Changed(object sender, RoutedEventArgs args)
         {
+            // The switch does nothing while an update runs or the window closes.
+            if (window.updateBusy || window.closing) return;
             bool enabled = toggle.IsChecked == true;
             // Skipping when the toggle already matches the saved state means that resetting
             // IsChecked after a failed save, which can raise this handler again, doesn't save
@@ -157,7 +171,8 @@ public partial class MainWindow : Window
             double remaining = Math.Max(0, (end - DateTimeOffset.UtcNow).TotalSeconds);
             long seconds = (long)Math.Ceiling(remaining);
             // Hours are not wrapped into days: 90061 seconds shows 25:01:01.
-            label.Text = seconds == 0 ? "已到期" : $"剩余 {seconds / 3600:D2}:{seconds / 60 % 60:D2}:{seconds % 60:D2}";
+            // The last five minutes read as about to expire.
+            label.Text = seconds == 0 ? "已到期" : $"{(seconds <= 300 ? "即将到期" : "剩余")} {seconds / 3600:D2}:{seconds / 60 % 60:D2}:{seconds % 60:D2}";
             if (seconds == 0)
             {
                 arc.Data = null;
@@ -328,7 +343,7 @@ public partial class MainWindow : Window
                 // Awaiting an empty Render-priority dispatch lets the dialog draw its preparing
                 // state before the connection is stopped.
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
-                await window.StopConnection();
+                await window.StopAsync();
                 panel.CloseForInstall();
                 return installer;
             }
@@ -353,7 +368,7 @@ public partial class MainWindow : Window
         }
     }
 
-    sealed class ProxyConnection
+    sealed partial class ProxyConnection
     {
         public MainWindow window = null!;
         public DesktopProxySession proxy = null!;
@@ -405,14 +420,14 @@ public partial class MainWindow : Window
     sealed partial class ProxyConnectionRun
     {
         public RoutingMode mode;
-        public TunnelStatus lastStatus = null!;
+        public TunnelStatus? lastStatus;
         public CancellationTokenSource both = null!;
         public object stock = null!;
-        public (Node, PhysicalPath, IProxyTransport)? pending;
-        public TaskCompletionSource<bool> manualResult = null!;
+        public (Node Node, PhysicalPath Path, IProxyTransport? Transport)? pending;
+        public TaskCompletionSource<bool>? manualResult;
         public Channel<TunnelStatus> faultReports = null!;
         public Node active = null!;
-        public CancellationTokenSource selecting = null!;
+        public CancellationTokenSource? selecting;
         public ProxyConnection connection = null!;
 
         internal Task<Node> Start() =>

@@ -26,12 +26,40 @@ public partial class MainWindow
 {
     private sealed partial class Verification
     {
+        public MainWindow window = null!;
+        public bool email, active;
+        /// <summary>
+        /// step is 1 or 2. expires ends the window that follows confirming the current email;
+        /// nextSend sets the resend gap, and MinValue allows an immediate send.
+        /// </summary>
+        public int step = 1;
+        public string code = "", target = "", sentEmail = "";
+        public DateTimeOffset expires = DateTimeOffset.MinValue, nextSend = DateTimeOffset.MinValue;
+        public PasswordBox? password, again;
+        /// <summary>
+        /// The page's redraw and its code field, set by SecurityForm.
+        /// </summary>
+        public Action? render;
+        public CodeInput? input;
+
+        /// <summary>
+        /// Exactly six ASCII digits: "012345" passes, "12345" fails.
+        /// </summary>
+        internal bool CodeComplete() => System.Text.RegularExpressions.Regex.IsMatch(code, "^[0-9]{6}$");
+        internal bool TargetValid() => System.Text.RegularExpressions.Regex.IsMatch(target.Trim(), @"^[^\s@]+@[^\s@]+\.[^\s@]+$");
+        internal void Changed() => render?.Invoke();
+        /// <summary>
+        /// A new address voids the typed code, so the code field is emptied and its buttons
+        /// rechecked.
+        /// </summary>
+        internal void AddressChanged() => input?.Clear();
+
         /// <summary>
         /// Asks the server whether the account is already confirmed. When it is, with minutesLeft
         /// above zero, the flow jumps to step 2 with an expiry that far ahead; minutesLeft 5 gives
         /// an expiry five minutes from now, after which Tick drops email flows back to step 1.
         /// </summary>
-        async Task CheckAuthentication()
+        internal async Task CheckAuthentication()
         {
             try
             {
@@ -166,7 +194,7 @@ public partial class MainWindow
         internal void AgainChanged(object sender, RoutedEventArgs e) => Validate();
     }
 
-    private sealed class ConnectionProgress
+    private sealed class ConnectionProgressView
     {
         public MainWindow window;
         public ProgressBar bar;
@@ -179,7 +207,7 @@ public partial class MainWindow
             var progress = window.ruleProgress;
             // With no start time the difference is zero, and a negative span is clamped to zero.
             var elapsed = (int)Math.Max(0d, (now - window.connectionStarted.GetValueOrDefault(now)).TotalSeconds);
-            var downloading = window.phase == ConnectionPhase.Rules && progress?.Stage == "下载规则";
+            var downloading = window.phase == ConnectionPhase.Preparing && progress?.Stage == "下载规则";
             // The bar is determinate only while rules are downloading and the total size is known.
             var sized = downloading && progress?.Total > 0;
             bar.IsIndeterminate = !sized;
@@ -187,8 +215,8 @@ public partial class MainWindow
             bar.Value = sized ? Math.Clamp(100d * progress.Received / progress.Total.Value, 0d, 100d) : 0d;
             // Starting shows a TUN or system-proxy message; otherwise the rule stage is shown,
             // with the file number out of 2 when positive and the percentage when sized.
-            stage.Text = window.phase == ConnectionPhase.Starting
-                ? (window.guardCapture.Tun ? "正在准备 TUN 连接…" : "正在验证线路并启动系统代理…")
+            stage.Text = window.phase == ConnectionPhase.Connecting
+                ? StageLabel(window.runtime?.Stage) ?? (window.guardCapture.Tun ? "正在准备 TUN 连接…" : "正在验证线路并启动系统代理…")
                 : progress == null
                     ? "正在准备分流规则…"
                     : progress.Stage + (progress.FileNumber > 0 ? $"（{progress.FileNumber}/2）" : "") + (sized ? $" · {bar.Value:F0}%" : "…");
@@ -196,7 +224,7 @@ public partial class MainWindow
                 ? progress.File + " · " + Bytes(progress.Received.ToString()) + (progress.Total > 0 ? " / " + Bytes(progress.Total.Value.ToString()) : " 已下载") + " · "
                 : "";
             // Adds a hint once rule progress has not been updated for 10 seconds.
-            var waiting = window.phase == ConnectionPhase.Rules && (now - window.ruleProgressAt).TotalSeconds >= 10d ? " · 等待响应，可随时取消" : "";
+            var waiting = window.phase == ConnectionPhase.Preparing && (now - window.ruleProgressAt).TotalSeconds >= 10d ? " · 等待响应，可随时取消" : "";
             detail.Text = file + $"已用时 {elapsed} 秒" + waiting + "\n点击“取消连接”即可停止。";
         }
 
@@ -212,7 +240,7 @@ public partial class MainWindow
     /// Holds the receipt, owner and draft captured when the page was built; epoch is the page epoch
     /// at that time, used to skip re-rendering if the user navigated away meanwhile.
     /// </summary>
-    private sealed class DiagnosticPage
+    private sealed partial class DiagnosticPage
     {
         public MainWindow window;
         public DiagnosticReceipt receipt;
@@ -259,7 +287,7 @@ public partial class MainWindow
             }
             // Sends only outside preview, only a receipt still in Draft state, and only after the
             // user confirms.
-            if (window.preview || window.diagnosticReceipt?.State != DiagnosticState.Draft || !window.Confirm("连接诊断", "发送当前预览的诊断结果？")) return;
+            if (window.preview || window.diagnosticReceipt?.State != DiagnosticState.Local || !window.Confirm("连接诊断", "发送当前预览的诊断结果？")) return;
             // Send gets the POST, the history saver, the lifetime token, a callback that shows
             // each intermediate receipt, and a trace keyed by characters 4 to 15 of the receipt
             // Id.
@@ -379,8 +407,10 @@ public partial class MainWindow
             // Matches the term inside the region name, case-sensitive, or inside the code,
             // ignoring case; an empty term matches all. The "ANY" entry shows its name without the
             // code.
+            // Names sort the list, and at most 80 regions are shown.
             var matches = regions
                 .Where(r => r.Value.Contains(term) || r.Key.Contains(term, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(r => r.Value).Take(80)
                 .Select(r => KeyValuePair.Create(r.Key, r.Key == "ANY" ? r.Value : r.Value + "   " + r.Key))
                 .ToList();
             options.ItemsSource = matches;

@@ -35,7 +35,7 @@ namespace Nortavia.Windows;
 
 public partial class MainWindow : Window
 {
-    private sealed partial class TemporaryPageView
+    private sealed partial class TemporaryView
     {
         /// <summary>
         /// Rebuilds the page content for one snapshot. The reading flag keeps the pay button
@@ -50,7 +50,7 @@ public partial class MainWindow : Window
             // The previous render's grid is removed before the new one is added; without this each
             // refresh would stack another copy of the columns under the old one.
             if (visibleColumns != null)
-                te.Page.Children.Remove(visibleColumns);
+                window.Page.Children.Remove(visibleColumns);
             // Anything other than a JSON object, such as an undefined element from a failed read,
             // counts as offline.
             render.online = render.data.ValueKind == JsonValueKind.Object;
@@ -82,9 +82,9 @@ public partial class MainWindow : Window
             // When the active lease is the one the window is routing through, a renewal visible in
             // the snapshot moves the local expiry forward and re-arms the expiry for the temporary
             // node.
-            if (active != null && active == te.temporaryLease)
+            if (active != null && active == window.temporaryLease)
             {
-                Node node = te.temporaryNode;
+                Node node = window.temporaryNode;
                 if (node != null)
                 {
                     // FirstOrDefault yields an undefined element when no lease matches, which the
@@ -95,10 +95,10 @@ public partial class MainWindow : Window
                         DateTimeOffset expires = lease.GetProperty("expiresAt").GetDateTimeOffset();
                         // Only a later expiry is accepted, so an older snapshot can never shorten
                         // the local deadline.
-                        if (expires > te.temporaryEnd)
+                        if (expires > window.temporaryEnd)
                         {
-                            te.temporaryEnd = expires;
-                            te.ExpireTemporary(node, expires, te.TemporaryOwner());
+                            window.temporaryEnd = expires;
+                            _ = window.GuardTemporary(node, expires, window.lifetime.Token, window.TemporaryOwner());
                         }
                     }
                 }
@@ -116,18 +116,18 @@ public partial class MainWindow : Window
             render.columns.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             render.columns.Children.Add(render.buyColumn);
             render.columns.Children.Add(render.ipColumn);
-            te.Page.Children.Add(render.columns);
+            window.Page.Children.Add(render.columns);
             render.columns.SizeChanged += render.Columns_SizeChanged;
             // Arrange runs once with the page's current width because SizeChanged only reports
             // later size changes.
-            render.Arrange(te.Page.ActualWidth);
+            render.Arrange(window.Page.ActualWidth);
             render.BuildBuyCard();
 
-            render.ipColumn.Children.Add(Row(te.Text($"我的临时 IP   {leases.Length}", 17, true), te.Button("刷新", te.TemporaryProxyPage, false), 12));
+            render.ipColumn.Children.Add(Row(window.Text($"我的临时 IP   {leases.Length}", 17, true), window.Button("刷新", window.TemporaryProxyPage, false), 12));
             // The empty message distinguishes "no leases yet" from a snapshot that could not be
             // read.
             if (leases.Length == 0)
-                render.ipColumn.Children.Add(te.Caption(render.online ? "还没有临时 IP。购买成功后会显示在这里。" : "暂时无法读取临时 IP，可点刷新重试。"));
+                render.ipColumn.Children.Add(window.Caption(render.online ? "还没有临时 IP。购买成功后会显示在这里。" : "暂时无法读取临时 IP，可点刷新重试。"));
 
             foreach (JsonElement lease in leases)
             {
@@ -149,8 +149,8 @@ public partial class MainWindow : Window
                 StackPanel card = CardIn(entry.render.ipColumn);
                 // For the current lease, the status shows in use or recovering depending on
                 // exitLive, instead of the server state.
-                TextBlock status = te.Caption(entry.current ? exitLive ? "使用中" : "恢复中" : state);
-                card.Children.Add(Row(te.Text(lease.GetProperty("region").GetString() ?? "临时出口", 14, true), LeaseBadge(status, entry.current && exitLive), 12));
+                TextBlock status = window.Caption(entry.current ? exitLive ? "使用中" : "恢复中" : state);
+                card.Children.Add(Row(window.Text(lease.GetProperty("region").GetString() ?? "临时出口", 14, true), LeaseBadge(status, entry.current && exitLive), 12));
                 if (entry.current && exitLive)
                     HighlightLease((Border)card.Parent);
 
@@ -159,22 +159,22 @@ public partial class MainWindow : Window
                 // is live.
                 if (entry.current && exitLive)
                     headline.Text = exit;
-                TextBlock address = te.Text(exit, 21, true);
+                TextBlock address = window.Text(exit, 21, true);
                 address.FontFamily = new FontFamily("Consolas");
                 card.Children.Add(address);
 
                 DateTimeOffset expiresAt = lease.GetProperty("expiresAt").GetDateTimeOffset();
                 // The clock counts toward expiresAt, measured from the issued time when the lease
                 // has one and otherwise from its purchase date.
-                card.Children.Add(te.LeaseClock(expiresAt, TemporaryCatalog.IssuedAt(lease) ?? TemporaryCatalog.PurchaseDate(lease, entry.render.data), status));
+                card.Children.Add(window.LeaseClock(expiresAt, TemporaryCatalog.IssuedAt(lease) ?? TemporaryCatalog.PurchaseDate(lease, entry.render.data), status));
 
                 entry.menu = new ContextMenu();
                 // Renewal is offered only with a guard connection, no lease in use and an
                 // available lease; deletion is always offered.
                 if (front != null && active == null && state == "可用")
-                    entry.AddMenuItem($"续用原 IP · ¥{entry.render.unit:F2}", entry.tz);
-                entry.AddMenuItem("删除此 IP", entry.ua);
-                Button more = te.Button("⋯", entry.ub, false);
+                    entry.AddMenuItem($"续用原 IP · ¥{entry.render.unit:F2}", () => window.RenewExit(entry.id, render.unit, epoch));
+                entry.AddMenuItem("删除此 IP", () => window.DeleteExit(entry.id, epoch));
+                Button more = window.Button("⋯", () => OpenExitMenu(entry.menu), false);
                 AutomationProperties.SetName(more, "管理 " + exit);
                 // The menu is anchored to the ⋯ button so it opens directly below it.
                 entry.menu.PlacementTarget = more;
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
                 // the action slot in the row.
                 if (entry.current || state == "可用" && front != null)
                 {
-                    Button toggle = te.Button(entry.current ? "停止使用此 IP" : active == null ? "使用此 IP" : "切换到此 IP", entry.uc, false);
+                    Button toggle = window.Button(entry.current ? "停止使用此 IP" : active == null ? "使用此 IP" : "切换到此 IP", () => window.SwitchExit(entry.id, entry.current, epoch), false);
                     toggle.SetResourceReference(FrameworkElement.StyleProperty, "Segment");
                     toggle.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
                     toggle.Padding = new Thickness(14, 6, 14, 6);
@@ -246,14 +246,14 @@ public partial class MainWindow : Window
         internal bool IsActive(JsonElement lease) => lease.GetProperty("id").GetString() == active;
 
         /// <summary>
-        /// The frame that te.Card produces is taken off te.Page and put into target, so the card
+        /// The frame that window.Card produces is taken off window.Page and put into target, so the card
         /// sits inside the given column; the inner panel is returned for content.
         /// </summary>
         internal StackPanel CardIn(StackPanel target)
         {
-            StackPanel card = te.Card(null);
+            StackPanel card = window.Card(null);
             var frame = (Border)card.Parent;
-            te.Page.Children.Remove(frame);
+            window.Page.Children.Remove(frame);
             target.Children.Add(frame);
             return card;
         }
@@ -274,7 +274,7 @@ public partial class MainWindow : Window
         public decimal unit;
         public int hours;
         public bool reading;
-        public TemporaryPageView view;
+        public TemporaryView view;
 
         internal DateTimeOffset PurchaseDate(JsonElement lease) => TemporaryCatalog.PurchaseDate(lease, data);
 
@@ -306,9 +306,9 @@ public partial class MainWindow : Window
             var buy = new BuyCard();
             buy.render = this;
             StackPanel card = view.CardIn(buyColumn);
-            card.Children.Add(Row(view.te.Text("购买临时 IP", 17, true), view.te.Caption(online ? $"余额 ¥{balance:F2}" : "余额待查询"), 12));
-            card.Children.Add(view.te.Text($"¥{unit:F2} / 个", 24, true));
-            card.Children.Add(view.te.Caption($"每个最长 {hours} 小时，可能提前离线。"));
+            card.Children.Add(Row(view.window.Text("购买临时 IP", 17, true), view.window.Caption(online ? $"余额 ¥{balance:F2}" : "余额待查询"), 12));
+            card.Children.Add(view.window.Text($"¥{unit:F2} / 个", 24, true));
+            card.Children.Add(view.window.Caption($"每个最长 {hours} 小时，可能提前离线。"));
 
             buy.regions = new Dictionary<string, string>();
             // Online, regions come from the snapshot; offline, a bundled JSON list is used. A
@@ -334,22 +334,22 @@ public partial class MainWindow : Window
                 buy.regions["ANY"] = "套餐预设地区";
             // A saved region that is no longer offered is replaced by the first listed one, so the
             // regions lookups below cannot miss.
-            if (!buy.regions.ContainsKey(view.te.temporaryRegion))
-                view.te.temporaryRegion = buy.regions.Keys.First();
+            if (!buy.regions.ContainsKey(view.window.temporaryRegion))
+                view.window.temporaryRegion = buy.regions.Keys.First();
 
             // The picker is disabled when only one region is offered.
             buy.picker = new Button
             {
-                Content = buy.regions[view.te.temporaryRegion] + "   ▾",
+                Content = buy.regions[view.window.temporaryRegion] + "   ▾",
                 MinWidth = 110,
                 IsEnabled = buy.regions.Count > 1
             };
             AutomationProperties.SetName(buy.picker, "出口国家或地区");
             buy.picker.Click += buy.Picker_Click;
-            card.Children.Add(Row(view.te.Text("出口国家或地区", 14, false), buy.picker, 12));
+            card.Children.Add(Row(view.window.Text("出口国家或地区", 14, false), buy.picker, 12));
 
             var stepper = new StackPanel { Orientation = Orientation.Horizontal };
-            buy.count = view.te.Text($"{view.te.temporaryQuantity} 个", 14, true);
+            buy.count = view.window.Text($"{view.window.temporaryQuantity} 个", 14, true);
             buy.count.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             buy.count.Margin = new Thickness(8, 0, 8, 0);
             buy.minus = gz("−", -1);
@@ -357,11 +357,11 @@ public partial class MainWindow : Window
             stepper.Children.Add(buy.minus);
             stepper.Children.Add(buy.count);
             stepper.Children.Add(buy.plus);
-            card.Children.Add(Row(view.te.Text("数量", 14, false), stepper, 12));
+            card.Children.Add(Row(view.window.Text("数量", 14, false), stepper, 12));
 
-            buy.guidance = view.te.Caption("");
+            buy.guidance = view.window.Caption("");
             buy.checking = false;
-            buy.pay = view.te.Button("", buy.BuyAsync, true);
+            buy.pay = view.window.Button("", buy.BuyAsync, true);
             buy.pay.Background = view.pine;
             buy.pay.Foreground = Brushes.White;
             buy.pay.MinHeight = 46;
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
             {
                 step.Click += (_, _) =>
                 {
-                    view.te.temporaryQuantity = Math.Clamp(view.te.temporaryQuantity + (int)step.Tag, 1, 10);
+                    view.window.temporaryQuantity = Math.Clamp(view.window.temporaryQuantity + (int)step.Tag, 1, 10);
                     buy.Update();
                 };
             }
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
             render.view.regionDialog = dialog;
             try
             {
-                MainWindow window = render.view.te;
+                MainWindow window = render.view.window;
                 string region = window.ChooseTemporaryRegion(regions);
                 // A null choice leaves everything unchanged. Otherwise the region goes into
                 // preferences, which are written to storage unless the window is in preview.
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal async Task BuyAsync()
         {
-            MainWindow window = render.view.te;
+            MainWindow window = render.view.window;
             if (checking || window.temporaryWorking)
                 return;
             if (window.temporaryLease != null)
@@ -514,7 +514,7 @@ public partial class MainWindow : Window
         /// </summary>
         internal void Update()
         {
-            MainWindow window = render.view.te;
+            MainWindow window = render.view.window;
             count.Text = $"{window.temporaryQuantity} 个";
             // Both steppers stay disabled while a temporary action is running.
             minus.IsEnabled = window.temporaryQuantity > 1 && !window.temporaryWorking;
@@ -541,16 +541,13 @@ public partial class MainWindow : Window
         public TemporaryRender render;
 
         /// <summary>
-        /// Each item gets its own co instance carrying this entry and the given action, and its
-        /// Click is wired to that instance's ue.
+        /// Each item's Click runs the given action through the window's Switch, so its exceptions
+        /// reach Error.
         /// </summary>
         internal void AddMenuItem(string title, Func<Task> action)
         {
-            var handler = new co();
-            handler.ud = this;
-            handler.action = action;
             var item = new MenuItem { Header = title };
-            item.Click += handler.ue;
+            item.Click += render.view.window.Switch(action);
             menu.Items.Add(item);
         }
     }

@@ -1,11 +1,12 @@
 /*
- * Runs the proxy's background reporting and node selection, and builds the account-security page.
+ * Runs the proxy's background reporting and node selection, and builds the account-security form.
  * PublishOutcomes loops, sending connection outcomes to the broker only when proxy activity or the
  * outcome revision has changed. ActivateVerified gives proxy.Run a selector that swaps one
  * verified choice for another, and StillIdle checks whether an earlier status report still
- * describes the tunnel. SecurityPage keeps all its state in captured locals and a nested Render
+ * describes the tunnel. SecurityForm keeps its state in a Verification and a nested Render
  * closure, which redraws the page for step 1 (code entry), step 2 (new password or new email) and
- * the completion card; leavePage wipes that state on navigation.
+ * the completion card; the input helpers handle the fields' events, and leavePage wipes that state
+ * on navigation.
  */
 using System.Buffers;
 using System.Buffers.Binary;
@@ -32,9 +33,14 @@ namespace Nortavia.Windows;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// The connection's background reporting and selection, on the fields of the run they serve.
+    /// </summary>
+    sealed partial class ProxyConnection
+    {
+    /// <summary>
     /// The loop has no break or return, so it ends only if an awaited call throws.
     /// </summary>
-    private async Task PublishOutcomes(CancellationToken token)
+    internal async Task PublishOutcomes(CancellationToken token)
     {
         // Both markers start at zero, so the first pass publishes unless activity and revision are
         // both still zero.
@@ -50,7 +56,7 @@ public partial class MainWindow : Window
             if (publishedActivity == activity && revision == publishedRevision) continue;
             // A rejected report leaves the markers unchanged, so the same change is retried on the
             // next pass.
-            if (!await pd.broker.ReportOutcomes(outcomes, token)) continue;
+            if (!await window.broker.ReportOutcomes(outcomes, token)) continue;
             // The markers advance only after the broker accepts the report.
             publishedActivity = activity;
             publishedRevision = revision;
@@ -61,7 +67,7 @@ public partial class MainWindow : Window
     /// The selector captures ready and reassigns it, so the handover lambda passed last always sees
     /// the most recent choice. It yields null when nothing was selected.
     /// </summary>
-    private Task ActivateVerified(VerifiedChoice ready)
+    internal Task ActivateVerified(VerifiedChoice? ready)
     {
         return proxy.Run(
             status,
@@ -72,7 +78,7 @@ public partial class MainWindow : Window
                 if (ready is not null) await ready.DisposeAsync();
                 // The predicate stays true only while ProxyActivity still equals the activity
                 // value this call was given.
-                var selected = await pd.SelectVerified(
+                var selected = await window.SelectVerified(
                     current,
                     () => proxy.ProxyActivity == activity,
                     token);
@@ -87,8 +93,11 @@ public partial class MainWindow : Window
     /// Passes the report's FaultEpoch so the verification belongs to that epoch.
     /// </summary>
     private Task<VerifiedChoice> VerifyCandidate(TunnelStatus report, Node candidate, CancellationToken token)
-        => pd.broker.VerifyCandidate(candidate, report.FaultEpoch, token);
+        => window.broker.VerifyCandidate(candidate, report.FaultEpoch, token);
+    }
 
+    sealed partial class ProxyConnectionRun
+    {
     /// <summary>
     /// Returns true only if the token is not cancelled, the latest status is usable and in the same
     /// FaultEpoch, and proxy activity still equals sequence. A non-zero IdleSince also requires the
@@ -101,70 +110,69 @@ public partial class MainWindow : Window
         var current = Volatile.Read(ref lastStatus);
         if (!token.IsCancellationRequested && current is not null && IsUsable(current) && current.FaultEpoch == report.FaultEpoch)
         {
-            if ((proxy?.ProxyActivity ?? 0L) == sequence)
+            if ((connection.proxy?.ProxyActivity ?? 0L) == sequence)
             {
                 if (report.IdleSince != 0L)
-                    return (proxy?.Outcomes().Outcomes.Success ?? 0L) <= report.IdleSince;
+                    return (connection.proxy?.Outcomes().Outcomes.Success ?? 0L) <= report.IdleSince;
                 return true;
             }
         }
         return false;
     }
+    }
 
-    void SecurityPage()
+    /// <summary>
+    /// The password form when email is false, the login e-mail form when it is true; the account
+    /// security menu (SecurityPage) opens one or the other.
+    /// </summary>
+    void SecurityForm(bool email)
     {
         editingAccountSecurity = false;
 
-        // Re-entering this page always begins with no sensitive material.
-        string code = "", target = "", sentEmail = "";
-        PasswordBox? password = null, again = null;
-        bool active = false, email = false, complete = false;
-        // step is 1 or 2. expires ends the window that follows confirming the current email.
-        // nextSend sets the 60-second resend gap, and MinValue allows an immediate send.
-        int step = 1;
+        // Re-entering this page always begins with no sensitive material. The verification holds
+        // the page's code, address, step, expiry and cooldown; the input helpers below change it
+        // from their events and redraw the page through its Changed.
+        var v = new Verification { window = this, email = email };
+        bool complete = false;
         Action? resetCode = null;
-        DateTimeOffset expires = DateTimeOffset.MinValue, nextSend = DateTimeOffset.MinValue;
         // Empties both password boxes and the captured code, address and sent address. leavePage
         // runs this.
         void clear()
         {
-            password?.Clear();
-            again?.Clear();
-            code = ""; target = ""; sentEmail = "";
+            v.password?.Clear();
+            v.again?.Clear();
+            v.code = ""; v.target = ""; v.sentEmail = "";
         }
         // Returns silently in preview or during the cooldown. If the request throws, nextSend and
         // sentEmail stay unchanged.
         async Task sendCode(string action)
         {
-            if (preview || DateTimeOffset.UtcNow < nextSend) return;
-            if (action == "SEND_NEW_EMAIL_CODE" && !validAddress()) return;
+            if (preview || DateTimeOffset.UtcNow < v.nextSend) return;
+            if (action == "SEND_NEW_EMAIL_CODE" && !v.TargetValid()) return;
             await api.Request("/api/user/account-security", "POST",
-                new { action, email = action == "SEND_NEW_EMAIL_CODE" ? target.Trim() : null },
+                new { action, email = action == "SEND_NEW_EMAIL_CODE" ? v.target.Trim() : null },
                 lifetime.Token);
-            nextSend = DateTimeOffset.UtcNow.AddSeconds(60);
+            v.nextSend = DateTimeOffset.UtcNow.AddSeconds(60);
             // Records the exact trimmed address the code went to, so the final submit can compare
             // against it.
-            if (action == "SEND_NEW_EMAIL_CODE") sentEmail = target.Trim();
+            if (action == "SEND_NEW_EMAIL_CODE") v.sentEmail = v.target.Trim();
             Notice.Text = "验证码已发送。";
         }
-        // Exactly six ASCII digits: "012345" passes, "12345" fails.
-        bool validCode() => Regex.IsMatch(code, "^[0-9]{6}$");
-        bool validAddress() => Regex.IsMatch(target.Trim(), @"^[^\s@]+@[^\s@]+\.[^\s@]+$");
 
         void Render()
         {
             // Does nothing until SecurityPage sets active, and again after leavePage clears it.
-            if (!active) return;
+            if (!v.active) return;
             leavePage = null;
             Back(email ? "更换登录邮箱" : "修改密码", SecurityPage);
             editingAccountSecurity = true;
-            leavePage = () => { editingAccountSecurity = false; active = false; clear(); };
+            leavePage = () => { editingAccountSecurity = false; v.active = false; clear(); };
 
             if (complete)
             {
                 var done = Card(email ? "登录邮箱已更换" : "密码已更新");
                 // For email changes the card shows sentEmail, which is restored after Sync.
-                done.Children.Add(Caption(email ? sentEmail : "下次登录请使用新密码。"));
+                done.Children.Add(Caption(email ? v.sentEmail : "下次登录请使用新密码。"));
                 done.Children.Add(Button("完成", () => { SecurityPage(); return Task.CompletedTask; }, true));
                 return;
             }
@@ -180,47 +188,51 @@ public partial class MainWindow : Window
                     CornerRadius = new CornerRadius(2),
                     Margin = new Thickness(i == 0 ? 0 : 3, 0, i == 0 ? 3 : 0, 0),
                     Background = Brush("Ink"),
-                    Opacity = i < step ? 1 : .12
+                    Opacity = i < v.step ? 1 : .12
                 };
                 Grid.SetColumn(bar, i);
                 progress.Children.Add(bar);
             }
             Page.Children.Add(progress);
-            Page.Children.Add(Caption($"第 {step} 步，共 2 步"));
+            Page.Children.Add(Caption($"第 {v.step} 步，共 2 步"));
             Page.Children.Add(Text(
-                email ? (step == 1 ? "验证当前邮箱" : "绑定新邮箱")
-                      : (step == 1 ? "接收邮箱验证码" : "设置新密码"),
+                email ? (v.step == 1 ? "验证当前邮箱" : "绑定新邮箱")
+                      : (v.step == 1 ? "接收邮箱验证码" : "设置新密码"),
                 22, true));
             Page.Children.Add(Caption(email
-                ? (step == 1 ? $"先确认 {Bootstrap("account", "email")} 由你使用。"
+                ? (v.step == 1 ? $"先确认 {Bootstrap("account", "email")} 由你使用。"
                              : "当前邮箱已验证，请接收新邮箱验证码。")
-                : (step == 1 ? $"验证码将发送至 {Bootstrap("account", "email")}"
+                : (v.step == 1 ? $"验证码将发送至 {Bootstrap("account", "email")}"
                              : "验证码与新密码将在提交时一起验证。")));
 
             var card = Card();
             TextBox? address = null;
             TextBox? codeInput = null;
-            UIElement? submitButton = null;
+            Button? submitButton = null;
 
             // Both email steps and password step 1 show code entry. Password step 2 falls through
             // to the password form.
-            if (email || step == 1)
+            if (email || v.step == 1)
             {
-                if (email && step == 2)
+                // The code field's helper filters the typed code and enables the send and submit
+                // buttons; its parts are filled in below, before any typing can happen.
+                var form = new VerificationForm { verification = v };
+                var codeField = new CodeInput { form = form };
+                v.input = codeField;
+                if (email && v.step == 2)
                 {
                     card.Children.Add(Text("新登录邮箱", 15, true));
-                    address = new TextBox { Tag = "输入新邮箱地址", Text = target, FontSize = 17 };
+                    address = new TextBox { Tag = "输入新邮箱地址", Text = v.target, FontSize = 17 };
                     card.Children.Add(address);
                     // Editing the address discards any typed code, because that code was requested
-                    // for the earlier address. codeInput and submitButton are assigned later in
-                    // this same Render, before any typing can happen.
-                    address.TextChanged += (_, _) => { target = address.Text; if (codeInput!.Text.Length != 0) { codeInput.Text = ""; code = ""; } submitButton!.IsEnabled = email ? validCode() && validAddress() : validCode(); };
+                    // for the earlier address.
+                    address.TextChanged += new AddressInput { address = address, codeInput = codeField }.AddressTextChanged;
                 }
-                card.Children.Add(Text(email ? (step == 1 ? "当前邮箱验证码" : "新邮箱验证码") : "邮箱验证码", 15, true));
+                card.Children.Add(Text(email ? (v.step == 1 ? "当前邮箱验证码" : "新邮箱验证码") : "邮箱验证码", 15, true));
                 codeInput = new TextBox
                 {
                     Tag = "6 位验证码",
-                    Text = code,
+                    Text = v.code,
                     MaxLength = 6,
                     FontSize = 20,
                     MinWidth = 90,
@@ -231,7 +243,7 @@ public partial class MainWindow : Window
                 };
                 System.Windows.Documents.Typography.SetNumeralAlignment(codeInput, System.Windows.FontNumeralAlignment.Tabular);
                 var send = Plain(new TextBlock { Text = "获取验证码", FontSize = 15, FontWeight = FontWeights.SemiBold }, () => sendCode(email
-                    ? (step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
+                    ? (v.step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
                     : "SEND_PASSWORD_CODE"));
                 send.MinHeight = 24;
                 send.HorizontalAlignment = HorizontalAlignment.Right;
@@ -241,9 +253,11 @@ public partial class MainWindow : Window
                     Background = Brush("Paper"), CornerRadius = new CornerRadius(14),
                     Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 20)
                 });
-                codeInput.TextChanged += (_, _) => { code = codeInput.Text; submitButton!.IsEnabled = email ? validCode() && validAddress() : validCode(); };
+                codeField.input = codeInput;
+                codeField.send = send;
+                codeInput.TextChanged += codeField.InputChanged;
                 // Stores a way to empty the code box from outside this Render.
-                resetCode = () => { codeInput.Text = ""; code = ""; };
+                resetCode = codeField.Clear;
                 if (!email)
                 {
                     card.Children.Add(Caption("收到邮件后填写 6 位数字验证码。"));
@@ -251,21 +265,21 @@ public partial class MainWindow : Window
                     // together with the new password at submit.
                     submitButton = Button("下一步", () =>
                     {
-                        if (!validCode()) return Task.CompletedTask;
-                        step = 2; Render();
+                        if (!v.CodeComplete()) return Task.CompletedTask;
+                        v.step = 2; Render();
                         return Task.CompletedTask;
                     }, true);
                     card.Children.Add(submitButton);
                 }
                 else
                 {
-                    submitButton = Button(step == 1 ? "验证并继续" : "确认更换邮箱", async () =>
+                    submitButton = Button(v.step == 1 ? "验证并继续" : "确认更换邮箱", async () =>
                     {
-                        if (preview || !validCode()) return;
-                        if (step == 1)
+                        if (preview || !v.CodeComplete()) return;
+                        if (v.step == 1)
                         {
                             await api.Request("/api/user/account-security", "POST",
-                                new { action = "CONFIRM_CURRENT_EMAIL", code }, lifetime.Token);
+                                new { action = "CONFIRM_CURRENT_EMAIL", v.code }, lifetime.Token);
                             // Re-reads state after confirming. The window is turned into a local
                             // expiry on the client clock.
                             var state = await api.Request("/api/user/account-security", "GET", null, lifetime.Token);
@@ -273,105 +287,110 @@ public partial class MainWindow : Window
                             if (!state.GetProperty("confirmed").GetBoolean() || left <= 0)
                             {
                                 Notice.Text = "请重新验证当前邮箱。"; return; }
-                            expires = DateTimeOffset.UtcNow.AddMinutes(left);
-                            step = 2;
-                            code = "";
+                            v.expires = DateTimeOffset.UtcNow.AddMinutes(left);
+                            v.step = 2;
+                            v.code = "";
                             // Resetting the cooldown lets the automatic send at the end of Render
                             // request the new-email code straight away.
-                            nextSend = DateTimeOffset.MinValue;
+                            v.nextSend = DateTimeOffset.MinValue;
                             Render();
                             return;
                         }
 
                         // Once the window has passed, the flow returns to step 1 to confirm the
                         // current email again.
-                        if (DateTimeOffset.UtcNow >= expires)
+                        if (DateTimeOffset.UtcNow >= v.expires)
                         {
-                            step = 1; code = ""; Render(); return;
+                            v.step = 1; v.code = ""; Render(); return;
                         }
                         // The code must have been sent to the address now in the field, and some
                         // code must have been sent.
-                        if (sentEmail != target.Trim() || sentEmail.Length == 0) return;
+                        if (v.sentEmail != v.target.Trim() || v.sentEmail.Length == 0) return;
                         await api.Request("/api/user/account-security", "POST",
-                            new { action = "CHANGE_EMAIL", code }, lifetime.Token);
-                        complete = true; code = "";
+                            new { action = "CHANGE_EMAIL", v.code }, lifetime.Token);
+                        complete = true; v.code = "";
                         // sentEmail is saved before Sync and restored after it, so the completion
                         // card shows the new address.
-                        var completedAddress = sentEmail;
+                        var completedAddress = v.sentEmail;
                         await Sync(false);
-                        sentEmail = completedAddress;
+                        v.sentEmail = completedAddress;
                         Render();
                     }, true);
                     card.Children.Add(submitButton);
-                    if (step == 2)
+                    if (v.step == 2)
                         card.Children.Add(Button("重新验证原邮箱", () =>
                         {
                             // Clearing sentEmail forces a new code to the new address after
                             // re-confirming.
-                            step = 1; code = ""; sentEmail = ""; Render();
+                            v.step = 1; v.code = ""; v.sentEmail = ""; Render();
                             return Task.CompletedTask;
                         }, false));
                 }
+                form.submit = submitButton;
+                codeField.Update();
                 // Every second the send button is re-enabled only after the cooldown, and in email
-                // step 2 only for a well-formed address.
+                // step 2 only for a well-formed address; a lapsed e-mail confirmation returns to
+                // step 1.
                 pageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-                pageTimer.Tick += (_, _) =>
-                    send.IsEnabled = DateTimeOffset.UtcNow >= nextSend &&
-                        (!email || step != 2 || validAddress());
+                pageTimer.Tick += codeField.Tick;
                 pageTimer.Start();
                 // Each render of a code step requests a code automatically. The cooldown makes
                 // re-renders within 60 seconds send nothing.
                 sendCode(email
-                    ? (step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
+                    ? (v.step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
                     : "SEND_PASSWORD_CODE");
                 return;
             }
 
-            password = new PasswordBox { Tag = "输入新密码", FontSize = 17 };
+            v.password = new PasswordBox { Tag = "输入新密码", FontSize = 17 };
             card.Children.Add(Text("新密码", 15, true));
-            card.Children.Add(password);
+            card.Children.Add(v.password);
             card.Children.Add(Caption("8–128 位，至少包含一个字母和一个数字。"));
-            again = new PasswordBox { Tag = "再次输入新密码", FontSize = 17 };
+            v.again = new PasswordBox { Tag = "再次输入新密码", FontSize = 17 };
             card.Children.Add(Text("确认新密码", 15, true));
-            card.Children.Add(again);
+            card.Children.Add(v.again);
             var mismatch = Caption("");
             card.Children.Add(mismatch);
             submitButton = Button("确认修改密码", async () =>
             {
                 if (preview) return;
                 // The password is read before the request and sent together with the step-1 code.
-                var candidate = password.Password;
+                var candidate = v.password.Password;
                 try
                 {
                     await api.Request("/api/user/account-security", "POST",
-                        new { action = "CHANGE_PASSWORD", code, password = candidate },
+                        new { action = "CHANGE_PASSWORD", v.code, password = candidate },
                         lifetime.Token);
-                    complete = true; code = ""; Render();
+                    complete = true; v.code = ""; Render();
                 }
-                finally { password.Clear(); again.Clear(); }
+                finally { v.password.Clear(); v.again.Clear(); }
             }, true);
             // Stays disabled until both boxes are non-empty and equal.
             submitButton.IsEnabled = false;
             card.Children.Add(submitButton);
 
-            password.PasswordChanged += (_, _) =>
-                submitButton.IsEnabled = password.Password.Length > 0 && password.Password == again.Password;
-            again.PasswordChanged += (_, _) =>
-                submitButton.IsEnabled = password.Password.Length > 0 && password.Password == again.Password;
+            // The password helper checks the rules shown above and that both boxes agree, and
+            // shows the mismatch.
+            var passwordField = new PasswordInput { mismatch = mismatch, form = new VerificationForm { verification = v, submit = submitButton } };
+            v.password.PasswordChanged += passwordField.PasswordChanged;
+            v.again.PasswordChanged += passwordField.AgainChanged;
 
             card.Children.Add(Button("返回填写验证码", () =>
             {
                 // Only the passwords are cleared; code keeps its value, so step 1 shows the code
                 // again.
-                password.Clear(); again.Clear();
-                step = 1; Render();
+                v.password.Clear(); v.again.Clear();
+                v.step = 1; Render();
                 return Task.CompletedTask;
             }, false));
         }
 
         // Must be set before the first Render, which returns immediately while inactive.
-        active = true;
+        v.active = true;
+        v.render = Render;
         Render();
+        // The e-mail flow skips to step 2 when the current address was confirmed shortly before.
+        if (email && !preview) _ = v.CheckAuthentication();
     }
 
 }

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
         /// Drives the whole round; the page's rows, start and cancel controls, and the window's
         /// connection state are read and written here, so it is meant to run on the UI thread.
         /// </summary>
-        private async Task RunDiagnosticChecksAsync()
+        internal async Task RunDiagnosticChecksAsync()
         {
             // Only one round at a time: running stays non-null until the finally block clears it.
             if (running != null) return;
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
             CancellationTokenSource? connection = null;
             // Clears the stale flag and the previous predicate; validate is later set to
             // SameRuntime, GuardStillExact or a failure snapshot.
-            invalidated = false; validate = null;
+            invalidated = false; validate = null; round = null; pathCheck = null;
             start.IsEnabled = false; cancel.Visibility = Visibility.Visible;
             foreach (var r in rows) r.Set(CheckState.Waiting);
             // Without a real session and catalogue, journal and check stay null, so every
@@ -108,12 +108,12 @@ public partial class MainWindow : Window
                     // change counter, not a state.
                     var capture = window.guardCapture; var routing = window.preferences.Mode; var network = NetworkGeneration.Changed;
                     var parent = window.temporaryParent;
-                    var fresh = await window.api.CatalogueAsync(ct);
+                    var fresh = await window.api.LoadCatalogue(ct);
                     // Any change to catalogue, node identity, owner, session, capture or routing
                     // ends the round through Stale instead of as a failure.
-                    bool SameRound() => window.api.CatalogueMatches(fresh) && sampledNode.SameIdentity(window.selected) && owner == window.DiagnosticOwner() && sessionIdentity == window.api.SessionIdentity && capture == window.guardCapture && routing == window.preferences.Mode;
+                    bool SameRound() => window.api.OwnsCatalogue(fresh) && window.selected is { } now && sampledNode?.SameTunnel(now) == true && owner == window.DiagnosticOwner() && sessionIdentity == window.api.SessionIdentity && capture == window.guardCapture && routing == window.preferences.Mode;
                     if (!SameRound() || NetworkGeneration.Changed != network)
-                    { Stale(); return; }
+                    { Invalidate(); return; }
                     // A null result means the node's transport is supported; otherwise it is the
                     // problem text.
                     var routeProblem = TransportFactory.Unsupported(node);
@@ -137,15 +137,15 @@ public partial class MainWindow : Window
                     // Checked again before any connection state is touched, because the earlier
                     // steps awaited.
                     if (!SameRound() || NetworkGeneration.Changed != network)
-                    { Stale(); return; }
-                    if (window.phase == ConnectionPhase.Stopping || window.changingMode || window.stoppingConnection || window.updateBusy || window.temporaryWorking) throw new PathCheckException("客户端正在切换状态。请等待停止、切换或更新完成后复查。");
+                    { Invalidate(); return; }
+                    if (window.phase == ConnectionPhase.Disconnecting || window.changingMode || window.stoppingConnection || window.updateBusy || window.temporaryWorking) throw new PathCheckException("客户端正在切换状态。请等待停止、切换或更新完成后复查。");
                     // hadGuard lets the failure message include a runtime only if one appeared
                     // during the wait; reused means an existing tunnel request is verified instead
                     // of a new one started.
                     var hadGuard = window.runtime; traced = true; var reused = window.TunnelRequested;
                     // Only a connection started here is remembered, so cleanup never stops a
                     // connection the user started.
-                    if (!reused) { window.ConnectClick(traceId); connection = window.connection; }
+                    if (!reused) { window.ConnectAsync(traceId); connection = window.connection; }
                     if (reused) check?.Record($"CHECK_REUSE_{window.connectionTraceId}", "OK");
                     using (var limit = CancellationTokenSource.CreateLinkedTokenSource(ct))
                     {
@@ -156,7 +156,7 @@ public partial class MainWindow : Window
                         // changed round ends it as stale.
                         while (window.phase != ConnectionPhase.Connected)
                         {
-                            if (!SameRound()) { Stale(); return; }
+                            if (!SameRound()) { Invalidate(); return; }
                             if (!window.TunnelRequested) throw new PathCheckException(GuardCheckProblem(hadGuard == window.runtime ? null : window.runtime, window.guardNotice));
                             await Task.Delay(150, limit.Token);
                         }
@@ -169,13 +169,14 @@ public partial class MainWindow : Window
                         // step 1.
                         if (!SameRuntime() || !path.IsSameRoute(await Task.Run(PhysicalPath.OnDemand.ForNewFlow, ct)))
                             throw new PathCheckException("当前守护与本轮账户、网络、模式或线路不一致。请确认连接页所选线路后复查。");
+                        pathCheck!.path = path;
                         validate = SameRuntime;
                         // If the network changed while connecting, the catalogue is fetched again
                         // and the runtime checked again before going on.
                         if (runtimeNetwork != network)
                         {
-                            fresh = await window.api.CatalogueAsync(ct);
-                            if (!SameRuntime()) { Stale(); return; }
+                            fresh = await window.api.LoadCatalogue(ct);
+                            if (!SameRuntime()) { Invalidate(); return; }
                         }
                         // TUN needs an authenticated receipt from the elevated process; without an
                         // adapter the guard step fails.
@@ -214,7 +215,7 @@ public partial class MainWindow : Window
                         BeginStep(5);
                         // The helpers fill the target lists; an entry that failed step 4 is noted
                         // as not run.
-                        var detail = new CheckNotes(); var proxyTargets = new List<Uri>(); var httpTargets = new List<IPAddress>();
+                        var detail = pathCheck!.detail = new CheckNotes(); var proxyTargets = new List<Uri>(); var httpTargets = new List<IPAddress>();
                         var success = true;
                         if (capture.SystemProxy)
                         {
@@ -237,26 +238,26 @@ public partial class MainWindow : Window
                         else rows[i].ShowNotes(success ? CheckState.Passed : detail.Failure, detail);
                         // A failed step 5 does not stop the round: IPv6 still runs and i is
                         // re-attributed afterwards.
-                        if (!SameRuntime()) { Stale(); return; } BeginStep(6);
-                        var v6 = new List<IPAddress>(); var ipv6Index = 0;
+                        if (!SameRuntime()) { Invalidate(); return; } BeginStep(6);
+                        var v6 = pathCheck!.verifiedV6 = new List<IPAddress>(); var ipv6Index = 0;
                         if (!capture.Tun)
                         { rows[i].Set(CheckState.NotApplicable, "仅系统代理模式未启用 TUN。"); }
                         else
                         {
-                            ipv6Index = PureIpv6Check.AdapterIndex(adapter);
+                            ipv6Index = pathCheck.v6Index = PureIpv6Check.AdapterIndex(adapter);
                             var pv6 = new CheckNotes();
                             // The when filters tell a probe's own 15-second timeout apart from
                             // round cancellation, which propagates to the outer catch.
                             foreach (var (id, label) in PureIpv6Check.Targets)
                             {
-                                if (!SameRuntime()) { Stale(); return; }
+                                if (!SameRuntime()) { Invalidate(); return; }
                                 using var probeLimit = CancellationTokenSource.CreateLinkedTokenSource(ct);
                                 probeLimit.CancelAfter(TimeSpan.FromSeconds(15));
                                 try
                                 {
-                                    requestedFlow = true;
+                                    requestedFlow = round!.requestedFlow = true;
                                     var address = await PureIpv6Check.Probe(id, node.Id, ipv6Index, window.broker.CheckFlow, probeLimit.Token);
-                                    v6.Add(address); receivedFlow = true;
+                                    v6.Add(address); receivedFlow = round.receivedFlow = true;
                                     pv6.Add($"{label} · 仅 AAAA；Wintun IPv6 套接字、TLS、HTTP 200 公网 IPv6 回显与所选线路逐连接回包均已核对");
                                 }
                                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -264,7 +265,7 @@ public partial class MainWindow : Window
                                 catch (Exception e) when (!ct.IsCancellationRequested) { check?.Record("CHECK_IPV6_HTTP", "FAIL", e); pv6.Problem(CheckProblem(e), label); }
                             }
                             ct.ThrowIfCancellationRequested();
-                            if (!SameRuntime()) { Stale(); return; }
+                            if (!SameRuntime()) { Invalidate(); return; }
                             // One answering target is enough for Passed.
                             rows[i].ShowNotes(v6.Count == 0 ? pv6.Failure : CheckState.Passed, pv6);
                             // Storing the notes lets the catch show them as they are instead of
@@ -276,11 +277,11 @@ public partial class MainWindow : Window
                         if (!success) { i = systemProblem is not null || tunProblem is not null ? 4 : 5; }
                         else
                         {
-                            if (!SameRuntime()) { Stale(); return; }
-                            if (!GuardStillExact()) { Stale(); return; }
+                            if (!SameRuntime()) { Invalidate(); return; }
+                            if (!GuardStillExact()) { Invalidate(); return; }
                             validate = GuardStillExact;
-                            ShowResult("检查通过", "每种已开启的入口均取得本次所选线路的真实应用响应。可在下方日志中查看本轮记录。", CheckState.Passed);
-                            passed = true;
+                            Outcome("检查通过", "每种已开启的入口均取得本次所选线路的真实应用响应。可在下方日志中查看本轮记录。", CheckState.Passed);
+                            passed = true; if (round != null) round.passed = true;
                         }
                     }
                 }
@@ -324,7 +325,7 @@ public partial class MainWindow : Window
                     for (var k = i + 1; k < rows.Length; k++) if (rows[k].State == CheckState.Waiting) rows[k].Set(CheckState.Skipped, "前项尚未通过。");
                     var row = rows[i];
                     var title = row.State == CheckState.Failed ? "检查未通过" : row.State == CheckState.Cancelled ? "检查已取消" : "本轮未完成验证";
-                    ShowResult(title, $"第 {i + 1} 项 · {row.Label} · {row.ShortStatus}。{(cancelRequested ? "可重新检查。" : "处理后可重新检查。")}", row.State);
+                    Outcome(title, $"第 {i + 1} 项 · {row.Label} · {row.ShortStatus}。{(cancelRequested ? "可重新检查。" : "处理后可重新检查。")}", row.State);
                 }
                 for (var k = 0; k < steps.Length; k++)
                 {
@@ -341,25 +342,24 @@ public partial class MainWindow : Window
                     try { await CaptureAsync(true); } catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
                 // Stops the connection only if this round started it and it is still the window's
                 // current connection.
-                if (!passed && connection != null && ReferenceEquals(window.connection, connection) && !window.closing) try { await window.StopConnection(); } catch (Exception e) { check?.Record("CHECK_GUARD_STOP", "FAIL", e); summary.Text += " 自动停止未能确认，请返回连接页检查守护状态。"; }
+                if (!passed && connection != null && ReferenceEquals(window.connection, connection) && !window.closing) try { await window.StopAsync(); } catch (Exception e) { check?.Record("CHECK_GUARD_STOP", "FAIL", e); summary.Text += " 自动停止未能确认，请返回连接页检查守护状态。"; }
                 // A failure result stays valid only while owner, network generation, node, capture
                 // and routing match their values at failure time.
                 if (!passed && !invalidated)
                 {
-                    var failedNetwork = NetworkGeneration.Changed;
-                    var failedOwner = window.DiagnosticOwner();
-                    var failedNode = window.selected;
-                    var failedCapture = window.guardCapture;
-                    var failedRouting = window.preferences.Mode;
-                    validate = () => window.DiagnosticOwner() == failedOwner
-                        && NetworkGeneration.Changed == failedNetwork
-                        && window.selected.SameIdentity(failedNode)
-                        && window.guardCapture == failedCapture
-                        && window.preferences.Mode == failedRouting;
+                    validate = new FailureSnapshot
+                    {
+                        failedNetwork = NetworkGeneration.Changed,
+                        failedOwner = window.DiagnosticOwner(),
+                        failedNode = window.selected,
+                        failedCapture = window.guardCapture,
+                        failedRouting = window.preferences.Mode,
+                        run = round ?? new DiagnosticRun { scope = this },
+                    }.Unchanged;
                 }
                 // The page is refreshed only if it is still visible, still uses the same journal,
                 // and its receipt and owner still match.
-                if (window.diagnosticVisible && ReferenceEquals(journal, window.connectionJournal) && window.diagnosticReceipt?.State == DiagnosticState.ReadyToCheck && window.diagnosticPageOwner == window.DiagnosticOwner())
+                if (window.diagnosticVisible && ReferenceEquals(journal, window.connectionJournal) && window.diagnosticReceipt?.State == DiagnosticState.Local && window.diagnosticPageOwner == window.DiagnosticOwner())
                 {
                     window.diagnosticDraft = null;
                     window.Diagnostics();

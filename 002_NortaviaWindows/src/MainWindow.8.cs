@@ -63,9 +63,9 @@ public partial class MainWindow : Window
     {
         try { await action(); } catch (Exception error) { Error(error, null); }
     };
-    sealed partial class TemporaryCardController
+    sealed partial class DiagnosticPage
     {
-        public Border frame = null!; public MainWindow self = null!;
+        public Border frame = null!;
         public TextBlock headline = null!; public CheckGlyph conclusionGlyph = null!; public TextBlock summary = null!;
         public StackPanel card = null!;
         public ChecklistRow environmentRow = null!;
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         /// The change is marshalled through the dispatcher before the frame's resources are
         /// touched.
         /// </summary>
-        public void Contrast(object? sender, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(SystemParameters.HighContrast)) self.Dispatcher.InvokeAsync(ApplyContrast); }
+        public void Contrast(object? sender, System.ComponentModel.PropertyChangedEventArgs e) { if (e.PropertyName == nameof(SystemParameters.HighContrast)) window.Dispatcher.InvokeAsync(ApplyContrast); }
         /// <summary>
         /// Attach must be paired with Detach, because the static event keeps this controller
         /// reachable while it is subscribed.
@@ -135,7 +135,7 @@ public partial class MainWindow : Window
         }
         public void Close()
         {
-            self.diagnosticVisible = false; validate = null;
+            window.diagnosticVisible = false; validate = null;
             running?.Cancel(); timer.Stop();
         }
         public Task Cancel()
@@ -147,10 +147,10 @@ public partial class MainWindow : Window
         }
         public CaptureOwner Owner()
         {
-            bool owned = self.TunnelRequested || self.stoppingConnection || self.phase == ConnectionPhase.DiagnosingConnection;
+            bool owned = window.TunnelRequested || window.stoppingConnection || window.phase == ConnectionPhase.Connecting;
             // With no diagnostic proxy the port is 0; both capture flags are forced true while the
             // mode is changing or the connection is stopping.
-            return new(self.diagnosticProxy?.DiagnosticBoundPort ?? 0, self.broker.DiagnosticAdapterLuid, self.changingMode || self.stoppingConnection || owned && self.guardCapture.SystemProxy, self.changingMode || self.stoppingConnection || owned && self.guardCapture.Tun);
+            return new(window.diagnosticProxy?.DiagnosticBoundPort ?? 0, window.broker.DiagnosticAdapterLuid, window.changingMode || window.stoppingConnection || owned && window.guardCapture.SystemProxy, window.changingMode || window.stoppingConnection || owned && window.guardCapture.Tun);
         }
     }
 }

@@ -1,11 +1,12 @@
 /*
  * Runs one connection attempt, refreshes the node catalogue and stops a connection, all on shared
  * window state: selected, catalogue, phase, broker and the selectActiveExit hook. RunSelectedAsync
- * uses guardCapture to choose between a proxy-only session and a tunnel run through broker.Run.
- * While either runs, it installs selectActiveExit, and it clears that hook before teardown.
- * LoadCatalogueAsync uses the catalogueSync epoch to drop stale results, then brings selected,
- * preferences and the live attempt's node in line with the new node list. StopAsync flushes usage
- * before cancelling, then drains traffic and resets any temporary launch.
+ * uses guardCapture to choose between a proxy-only session, run through DesktopProxySession, and a
+ * tunnel run through broker.Run, with ProxyConnection and ProxyConnectionRun holding the run's
+ * shared state. While either runs, it installs selectActiveExit, and it clears that hook before
+ * teardown. LoadCatalogueAsync uses the catalogueSync epoch to drop stale results, then brings
+ * selected, preferences and the live attempt's node in line with the new node list. StopAsync
+ * flushes usage before cancelling, then drains traffic and resets any temporary launch.
  */
 using System.Runtime.InteropServices;
 using System.IO;
@@ -49,32 +50,9 @@ public partial class MainWindow
         diagnosticProxy = proxy;
         try {
         var mode = preferences.Mode;
-        if (proxy is not null) {
-            // Resolution runs off the UI thread; when the resolved endpoint differs, n and the
-            // trace switch and NODE_SWITCHED reports the new node id as geo.
-            var node = await Task.Run(() => NodeBranch.Resolve(
-                n, catalogue?.Nodes ?? [], mode, preferences.SelectedBranch));
-            // Task.Run does not observe ct, so cancellation is checked once resolution returns.
-            ct.ThrowIfCancellationRequested();
-            if (node.EndpointKey != n.EndpointKey) {
-                n = node; trace = trace.ForNode(n);
-                status(new(ConnectionPhase.Connecting, "NODE_SWITCHED", geo: n.Id));
-            }
-        }
-        // Proxy-only path: the mode check above ensures proxy is non-null here.
-        if (!tun) {
-            IAsyncDisposable? ready = null;
-            // Desktop lookups must not block on or mutate WPF-owned main-window state.
-            selectActiveExit = node => proxy.Exit(node);
-            // ready is set inside the task, so the finally block disposes it only when Start
-            // returned one.
-            try { await Task.Run(async () => ready = await proxy.Start(n, geo)); }
-            finally {
-                selectActiveExit = null;
-                if (ready is not null) await ready.DisposeAsync();
-            }
-            return;
-        }
+        // The connection holds what the run's helpers share: the window, the proxy session, the
+        // node and the status callback.
+        var connection = new ProxyConnection { window = this, proxy = proxy!, node = n, geo = geo, ct = ct, trace = trace, tun = tun, status = status };
         // Linked source, so teardown can stop the selection and background tasks without
         // cancelling the caller's token.
         using var both = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -84,82 +62,58 @@ public partial class MainWindow
             new System.Threading.Channels.BoundedChannelOptions(1) {
                 SingleReader = true, SingleWriter = true,
                 FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest });
-        // lastStatus, selecting and pending are shared between the status callback and
-        // selectActiveExit, and only touched under the stock lock.
-        TunnelStatus? lastStatus = null;
-        var active = n;
-        object stock = new object();
-        (Node Node, PhysicalPath Path, IProxyTransport Transport)? selecting = null, pending = null;
-        TaskCompletionSource<bool>? manualResult = null;
-        // Without a proxy this only validates current's proxy key against n; with one it builds
-        // and proves a transport, restamps the policy row, then parks the transport in pending.
-        selectActiveExit = async current => {
-            if (proxy is null) { if (n.Proxy is not null) return; if (!n.EndpointKey.Equals(current.Proxy?.Key)) throw new InvalidOperationException("NORTAVIA_ACTIVE_EXIT_MISMATCH"); return; }
-            var transport = await current.CreateTransportAsync(
-                new Lease((int)current.NodeId, current.Proxy!.Uuid, current.Proxy!.Password), p => diagnostic?.Invoke(p));
-            var proven = await transport.ProveAsync(both.Token);
-            lock (stock) selecting = (current, proven.Path, transport);
-            await UpdatePolicy(both.Token, policy =>
-            {
-                // Single throws unless exactly one system-user row with this name on ConnectV4
-                // exists, which fails the whole selection.
-                var key = policy
-                    .ReadRows(FilterModelColumns.ActiveSelection, schema: StandardWfpSchemas.Core)
-                    .Single(current => current.UserId == SpecialTranslations.SystemUserId &&
-                        current.Name == SpecialTranslations.ActiveSelectionFilterName &&
-                        current.Layer == FilterModelLayers.ConnectV4)
-                    .Key;
-                var rule = policy
-                    .ReadRows(FilterModelColumns.ActiveSelection, schema: FilterModelFixtures.PolicySchema)
-                    .Single(row => row.Key == key);
-                // Writes the same row back with its Version restamped for the new transport.
-                policy.ReadRows(FilterModelColumns.ActiveSelection, schema: FilterModelFixtures.PolicySchema)
-                    .EncodeUpdate(key, Transaction.Granted, row => row with
-                    {
-                        Version = ActiveSelectionOwnership.StampActiveExitPolicy(((string?)rule.Version)!, transport)
-                    });
-            });
-            TunnelStatus? deferred;
-            lock (stock) {
-                selecting = null;
-                // The old attempt now sees a dead session, but manual selection
-                // still owns the launcher-plan delivery until the new session
-                // finishes its atomic policy/mux handover.
-                pending = (current, proven.Path, transport);
-                // While manualResult is set, no status is re-delivered here.
-                if (manualResult is not null) return;
-                deferred = lastStatus;
+        // lastStatus, selecting and pending are shared between the status callback, the manual
+        // switch and the fault loop, and only touched under the stock lock.
+        var run = new ProxyConnectionRun { mode = mode, both = both, stock = new object(), faultReports = faultReports, active = n, connection = connection };
+        if (proxy is not null) {
+            // The session may start on another verified node of the same recovery scope; when the
+            // started endpoint differs, n and the trace switch and NODE_SWITCHED reports the new
+            // node id. With TUN the system proxy waits until the tunnel is connected.
+            var node = await run.Start();
+            ct.ThrowIfCancellationRequested();
+            if (node.EndpointKey != n.EndpointKey) {
+                n = node; trace = trace.ForNode(n); connection.node = n; connection.trace = trace; run.active = n;
+                status(new(ConnectionPhase.Connecting, "NODE_SWITCHED", ActiveNodeId: n.Id));
             }
-            // A retired TUN/mux worker can report its death while proof/rule
-            // replacement is in flight. Re-deliver that bounded snapshot to
-            // close the short handoff window without double-counting byes.
-            if (deferred is not null) status(deferred.Value);
-        };
-        var orphans = proxy is null ? Task.CompletedTask : Task.Run(() => OrphanRules.Recover(storage, tun, proxy.Node.Id));
-        // The reconciler's cancellation callback consumes a waiting status report, returning true
-        // when one was present.
-        var intercept = Task.Run(() => FilterModelReconciler.Reconcile(
-            new FilterModelRequest(policy => ProcessFirewallPolicy.Translate(policy, []), null, tun, false,
-                ActiveSelectionOwnership.Stamp(active, broker.OwnerNonce)), new ProcessInterceptDriver(storage),
-            new AttemptCancellation(both.Token, () => faultReports.Reader.TryRead(out _), false)));
-        var traffic = proxy is null ? Task.CompletedTask : Task.Run(proxy.TrafficAsync);
+        }
+        // Proxy-only path: the mode check above ensures proxy is non-null here.
+        if (!tun) {
+            // A manual exit switch verifies the node and swaps it into the running session.
+            selectActiveExit = connection.SwitchTo;
+            status(new(ConnectionPhase.Connected, "CONNECTED", ActiveNodeId: n.Id));
+            // The session reports its health and recovers through verified replacements until
+            // the caller cancels.
+            try { await connection.ActivateVerified(null); }
+            finally { selectActiveExit = null; }
+            return;
+        }
+        // With TUN, a manual switch goes through the worker, and the fault loop picks verified
+        // replacements when the worker reports a node fault. A proxy beside the tunnel serves
+        // quietly and publishes its request outcomes to the worker.
+        selectActiveExit = run.SwitchManually;
+        var faults = run.FaultLoop();
+        var outcomes = proxy is null ? Task.CompletedTask : connection.PublishOutcomes(both.Token);
+        var quiet = proxy is null ? Task.CompletedTask : run.RunQuietly();
         try {
-            // Each status is stored under the lock, pushed to the channel and forwarded; reconnect
-            // stays off for the temporary-proxy group or when the policy is Off.
-            await broker.Run(n, mode, geo,
-                s => { lock (stock) lastStatus = s; faultReports.Writer.TryWrite(s); status(s); }, both.Token,
-                traceId, diagnostic, proxy is null ? null : p => proxy.Recover(p),
-                launchTun: true,
-                reconnect: n.GroupId != "temporary-proxy" && preferences.Reconnect != ReconnectPolicy.Off);
+            // Reconnect stays off for the temporary-proxy group or when the policy is Off. The
+            // system proxy is enabled only once the tunnel reports it is connected.
+            var reconnect = n.GroupId != "temporary-proxy" && preferences.Reconnect != ReconnectMode.Off;
+            await broker.Run(n, mode, geo, run.OnStatus, both.Token, traceId, diagnostic, async token =>
+            {
+                await broker.SetAutomatic(reconnect);
+                if (proxy is not null) await connection.EnableSystemSettings(token);
+            });
         } finally {
             // Order matters: clear the hook so no new selection starts, cancel the background
             // tasks, await them with faults suppressed so they cannot mask the broker's result,
             // then dispose the pending transport.
             selectActiveExit = null;
             both.Cancel();
-            await Task.WhenAll(intercept, traffic, orphans).ConfigureAwait(
+            await Task.WhenAll(faults, outcomes, quiet).ConfigureAwait(
                 ConfigureAwaitOptions.ContinueOnCapturedContext | ConfigureAwaitOptions.SuppressThrowing);
-            if (pending is { Transport: { } dc }) await ((IAsyncDisposable)dc).DisposeAsync();
+            IProxyTransport? parked;
+            lock (run.stock) { parked = run.pending?.Transport; run.pending = null; }
+            if (parked is not null) await parked.DisposeAsync();
         }
         } finally {
             // STOP is recorded before draining; an empty or null drain queues nothing.
@@ -214,7 +168,7 @@ public partial class MainWindow
             // temporary capture only while that parent is still in the current
             // catalogue; otherwise retain the ordinary remote refresh rule.
             var retained = attempt.Node.Gateway is not null && temporaryParent is not null &&
-                c.Nodes.Any(n => n.SameTunnel(temporaryParent))
+                c.Nodes.Any(new ParentMatch { parent = temporaryParent }.Matches)
                 ? attempt.Node : CatalogueContinuity.Retained(attempt.Node, c.Nodes);
             // If no node is retained, the attempt keeps its old node and the trace records that
             // the capture was kept.
@@ -227,7 +181,7 @@ public partial class MainWindow
         UpdateLoginAvailability();
         if (redraw) SetCatalogue();
         // While guarding, a pending guard notice takes priority over the default refresh text.
-        Notice.Text = phase == ConnectionPhase.Guarding && guardNotice is not null
+        Notice.Text = phase == ConnectionPhase.Connected && guardNotice is not null
             ? guardNotice : "线路与账户资料已更新。";
         CheckUpdate(false);
         // Runs only after catalogue and selection are updated.
@@ -245,7 +199,7 @@ public partial class MainWindow
         // Stays true until DrainProcessTraffic completes.
         stoppingConnection = true;
         ClearGuardNotice();
-        phase = ConnectionPhase.Stopping; Render();
+        phase = ConnectionPhase.Disconnecting; Render();
         // A live v2 mux pushes a final cumulative process sample whenever its
         // session ends. Await it before TERM; the store still replays it on demand.
         await broker.FlushProcessUsage();
@@ -264,14 +218,13 @@ public partial class MainWindow
             // Temporary launches persist the active board row, not a local
             // parent reference. Restore its retained parent or, failing that,
             // clear selection without turning temporary access into ownership.
-            selected = catalogue?.Nodes.FirstOrDefault(n =>
-                temporaryParent is not null && n.SameTunnel(temporaryParent));
+            selected = temporaryParent is null ? null : catalogue?.Nodes.FirstOrDefault(new ParentMatch { parent = temporaryParent }.Matches);
             temporaryNode = null; temporaryParent = null; temporaryLease = null;
             temporaryEnd = default;
         }
         trace.Record("BROKER_STOP", "COMPLETE");
         // Phase becomes Stopped only after every resource is released, and all runtime state is
         // cleared in the same render.
-        phase = ConnectionPhase.Stopped; runtime = null; ruleProgress = null; connectionStarted = null; Render();
+        phase = ConnectionPhase.Disconnected; runtime = null; ruleProgress = null; connectionStarted = null; Render();
     }
 }

@@ -27,54 +27,54 @@ public partial class MainWindow : Window
         public int[] elapsed = [];
         public string[] steps = [];
         public int index;
-        public DiagnosticScope scope = null!;
+        public DiagnosticPage scope = null!;
 
         internal bool StillSampled() =>
-            sampledNode is not null && !sampledNode.Notice && scope.host.api.HasSession && scope.host.catalogue != null
-            && scope.host.api.OwnsCatalogue(scope.host.catalogue) && scope.host.catalogue.Nodes.Any(n => SameCheckNode(n, sampledNode));
+            sampledNode is not null && !sampledNode.Notice && scope.window.api.HasSession && scope.window.catalogue != null
+            && scope.window.api.OwnsCatalogue(scope.window.catalogue) && scope.window.catalogue.Nodes.Any(n => SameCheckNode(n, sampledNode));
 
         internal async Task<LineCheck> ProbeLineAsync()
         {
             if (!StillSampled() || sampledNode is null || TransportFactory.Unsupported(sampledNode) != null)
-                return LineCheck.Unchecked;
+                return LineCheck.Unverified;
             using var budget = CancellationTokenSource.CreateLinkedTokenSource(ct);
             budget.CancelAfter(TimeSpan.FromSeconds(7));
             try
             {
                 await using var transport = await Task.Run(
                     () => TunnelWorker.VerifiedTransport(sampledNode, PhysicalPath.OnDemand, budget.Token, null), budget.Token);
-                return LineCheck.Reachable;
+                return LineCheck.TransportReply;
             }
             catch (Exception error) when (TunnelWorker.IsProbeFailure(error) && !ct.IsCancellationRequested)
             {
-                return LineCheck.Unreachable;
+                return LineCheck.NoReply;
             }
             catch (Exception) when (!ct.IsCancellationRequested)
             {
-                return LineCheck.Unchecked;
+                return LineCheck.Unverified;
             }
         }
 
         internal async Task RecordEnvironmentAsync(bool after)
         {
-            var ownership = scope.Ownership();
+            var ownership = scope.Owner();
             var generation = NetworkGeneration.Changed;
             var snapshot = Inspect();
             var line = after
-                ? receivedFlow ? passed ? LineCheck.Carried : LineCheck.Bypassed : requestedFlow ? LineCheck.Unreachable : LineCheck.Unchecked
+                ? receivedFlow ? passed ? LineCheck.ApplicationReply : LineCheck.Partial : requestedFlow ? LineCheck.NoReply : LineCheck.Unverified
                 : await ProbeLineAsync();
             var environment = (await snapshot) with { Line = line };
             ct.ThrowIfCancellationRequested();
-            var host = scope.host;
+            var host = scope.window;
             if (!host.diagnosticVisible || sampledSession != host.api.SessionIdentity) return;
             if (!ReferenceEquals(host.selected, sampledNode) && !SameCheckNode(host.selected, sampledNode)
-                || generation != NetworkGeneration.Changed || ownership != scope.Ownership())
-                environment = new CaptureEnvironment(ProxyUse.Unknown, RouteUse.Unknown, LineCheck.Unchecked);
+                || generation != NetworkGeneration.Changed || ownership != scope.Owner())
+                environment = new CaptureEnvironment(ProxyUse.Unknown, RouteUse.Unknown, LineCheck.Unverified);
             environment.Record(check, after);
             if (!after) before = environment;
             var text = before == null ? "" : EnvironmentSummary("", before);
             if (after) text = text + (text.Length == 0 ? "" : "\n") + EnvironmentSummary("", environment);
-            scope.environmentRow.Set(environment.Incomplete && !environment.External ? CheckState.Warning : CheckState.Informational,
+            scope.environmentRow.Set(environment.Incomplete && !environment.External ? CheckState.Unverified : CheckState.Observed,
                 text, environment.Advice);
 
             async Task<CaptureEnvironment> Inspect()
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
                 }
                 catch (Exception) when (!ct.IsCancellationRequested)
                 {
-                    return new CaptureEnvironment(ProxyUse.Unknown, RouteUse.Unknown, LineCheck.Unchecked);
+                    return new CaptureEnvironment(ProxyUse.Unknown, RouteUse.Unknown, LineCheck.Unverified);
                 }
             }
         }
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             check?.Record(steps[step], "START", null, 0, 0, 0, null, null, null);
             index = step;
             scope.rows[index].Set(CheckState.Running, "", "");
-            scope.ShowProgress($"检查中 · {index + 1}/{scope.rows.Length}", scope.names[index], CheckState.Running);
+            scope.Outcome($"检查中 · {index + 1}/{scope.rows.Length}", scope.names[index], CheckState.Running);
         }
 
         internal void Pass(string reason)
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         public List<IPAddress> verifiedV6 = [];
         public DiagnosticRun run = null!;
 
-        private MainWindow host => run.scope.host;
+        private MainWindow host => run.scope.window;
 
         internal bool ListsNode(ControlApi.Catalogue list) =>
             list.Nodes.Any(n => SameCheckNode(n, node))
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 run.ct.ThrowIfCancellationRequested();
                 if (!StillConnected())
                 {
-                    run.scope.Abandon();
+                    run.scope.Invalidate();
                     run.ct.ThrowIfCancellationRequested();
                 }
                 using var budget = CancellationTokenSource.CreateLinkedTokenSource(run.ct);
@@ -240,9 +240,9 @@ public partial class MainWindow : Window
         public DiagnosticRun run = null!;
 
         internal bool Unchanged() =>
-            NetworkGeneration.Changed == failedNetwork && run.scope.host.DiagnosticOwner() == failedOwner
-            && ReferenceEquals(run.scope.host.selected, failedNode) && run.scope.host.guardCapture == failedCapture
-            && run.scope.host.preferences.Mode == failedRouting;
+            NetworkGeneration.Changed == failedNetwork && run.scope.window.DiagnosticOwner() == failedOwner
+            && ReferenceEquals(run.scope.window.selected, failedNode) && run.scope.window.guardCapture == failedCapture
+            && run.scope.window.preferences.Mode == failedRouting;
     }
 
     private sealed class RouteSearch
@@ -261,6 +261,10 @@ public partial class MainWindow : Window
 
         internal Task ToggleFavorites()
         {
+            // The search is cleared first, so the filtered list is not narrowed further by an old
+            // query.
+            window.search = "";
+            query.Text = "";
             var focused = list.IsKeyboardFocusWithin ? FocusedRouteControl() : null;
             window.favoritesOnly = !window.favoritesOnly;
             favorites.Content = Label("star", "收藏", 15, window.favoritesOnly ? "Amber" : "Accent");
@@ -272,7 +276,7 @@ public partial class MainWindow : Window
 
         internal async Task RefreshLatenciesAsync()
         {
-            if (window.preview) return;
+            if (window.preview || window.catalogue is null) return;
             var measured = await ProbeBatch(window.catalogue.Nodes.Where(n => !n.Notice).ToArray(), window.lifetime.Token);
             foreach (var (id, latency) in measured)
                 window.latencies[id] = latency;
@@ -316,6 +320,80 @@ public partial class MainWindow : Window
             await ApplyTemporary(null, null, default, guard);
             throw new InvalidDataException("TEMPORARY_EXPIRED");
         }
-        ExpireTemporary(target, end, owner);
+        _ = GuardTemporary(target, end, lifetime.Token, owner);
+    }
+}
+
+public partial class MainWindow
+{
+    private sealed partial class DiagnosticPage
+    {
+        /// <summary>
+        /// The round's environment and line evidence, made by its first snapshot; the path check
+        /// holds the runtime sampled once the guard connected, for the later route and request
+        /// checks. A new round clears both.
+        /// </summary>
+        private DiagnosticRun? round;
+        private PathCheck? pathCheck;
+
+        /// <summary>
+        /// Records the capture environment before or after the round; only the before snapshot is
+        /// returned, and null when the page or session changed meanwhile.
+        /// </summary>
+        private async Task<CaptureEnvironment?> CaptureEnvironmentAsync(bool after, ConnectionTrace? check, CancellationToken ct)
+        {
+            round ??= new DiagnosticRun
+            {
+                scope = this, check = check, ct = ct, sampledNode = window.selected!,
+                sampledSession = window.api.SessionIdentity ?? "", current = -1,
+            };
+            await round.RecordEnvironmentAsync(after);
+            return after ? null : round.before;
+        }
+
+        /// <summary>
+        /// The first call keeps the runtime it is given in the round's path check; every call then
+        /// asks whether the connection still is that runtime.
+        /// </summary>
+        private bool ExactRuntime(string owner, Node node, GuardCapture capture, RoutingMode routing, string? session,
+            ActiveAttempt? attempt, DesktopProxySession? proxy, string? adapter, long revision, Node? parent)
+        {
+            pathCheck ??= new PathCheck
+            {
+                run = round ?? new DiagnosticRun { scope = this, sampledNode = node, current = -1 },
+                node = node, parent = parent, fresh = window.catalogue!, owner = owner, capture = capture,
+                routing = routing, network = NetworkGeneration.Changed, revision = revision, attempt = attempt,
+                sessionIdentity = session ?? "", proxy = proxy!, adapter = adapter ?? "", path = PhysicalPath.OnDemand,
+            };
+            return pathCheck.StillConnected();
+        }
+
+        /// <summary>
+        /// True while the connection, its exit path, its entries and every route proven by this
+        /// round are unchanged.
+        /// </summary>
+        private bool GuardStillExact() => pathCheck?.RoutesIntact() == true;
+
+        /// <summary>
+        /// Requests the check targets through the system proxy on port; the reached targets are
+        /// kept for the route checks that follow.
+        /// </summary>
+        private Task<bool> ProxyEntryAsync(int port, List<Uri> targets, long network, string? adapter, bool traced)
+        {
+            pathCheck!.port = port;
+            pathCheck.verifiedProxyTargets = targets;
+            return pathCheck.ProbeTargetsAsync(true);
+        }
+
+        /// <summary>
+        /// Requests the check targets with no explicit proxy, which the TUN adapter at adapterIndex
+        /// must carry; the reached addresses are kept for the route checks that follow.
+        /// </summary>
+        private Task<bool> DirectIpv4Async(int adapterIndex, List<IPAddress> targets, long network, string? adapter, bool traced)
+        {
+            pathCheck!.adapterIndex = adapterIndex;
+            pathCheck.verifiedTargets = targets;
+            return pathCheck.ProbeTargetsAsync(false);
+        }
     }
 }

@@ -104,7 +104,7 @@ public partial class MainWindow
         Card("本地规则状态").Children.Add(Caption("智能分流启动时自动检查：完整规则直接使用；缺失或损坏时自动下载。"));
         var button = Button("下载国内分流规则", () => preview ? Task.CompletedTask : Work(async () => { await GeoRules.Prepare(api, Path.Combine(storage.DirectoryPath, "geo"), lifetime.Token, true); Notice.Text = "国内分流规则已准备。"; }), true);
         // Enabled only while idle or failed, and read once when the page is built.
-        button.IsEnabled = phase is ConnectionPhase.Idle or ConnectionPhase.Failed;
+        button.IsEnabled = phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed;
         Page.Children.Add(button);
     }
 }

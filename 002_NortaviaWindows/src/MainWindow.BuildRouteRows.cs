@@ -62,7 +62,7 @@ public partial class MainWindow
                 var shortcut = Row(Icon(node.Id == selected?.Id ? "selected" : "circle", 20, "PrimaryText"), name, 10);
                 shortcut.ColumnDefinitions[0].Width = GridLength.Auto;
                 shortcut.ColumnDefinitions[1].Width = new GridLength(1, GridUnitType.Star);
-                var row = Plain(shortcut, async () => { await Select(node); }); Track(row, node.Id, "select");
+                var row = Plain(shortcut, async () => { await ChooseRoute(node); }); Track(row, node.Id, "select");
                 row.MinHeight = 48;
                 // Selecting needs a node without Notice and a null result from
                 // TransportFactory.Unsupported; measuring only checks Notice.

@@ -3,7 +3,7 @@
  * window. GuardCapture stops a running tunnel before flipping the system-proxy or TUN flag,
  * persists the choice and reconnects through ConnectClick if a capture mode remains on.
  * ConnectAsync checks the selected node and capture settings, creates a connection token linked to
- * the window lifetime, prepares rules in Rule mode and then hands off to ConnectLoop, recording
+ * the window lifetime, prepares rules in Rule mode and then hands off to RunSelectedAsync, recording
  * each outcome in a ConnectionTrace. GuardTemporary waits for a lease end time and, if nothing has
  * replaced that lease, restores the parent node. The preview flag replaces real work with phase
  * changes throughout.
@@ -26,15 +26,15 @@ public partial class MainWindow
         var tunnelRequested = TunnelRequested;
         try
         {
-            if (tunnelRequested) { if (preview) phase = ConnectionPhase.Idle; else await EndGuard(); }
+            if (tunnelRequested) { if (preview) phase = ConnectionPhase.Disconnected; else await EndGuard(); }
             // If stopping did not reach Idle, the flag is left unchanged and nothing is saved.
-            if (tunnelRequested && phase != ConnectionPhase.Idle) return;
+            if (tunnelRequested && phase != ConnectionPhase.Disconnected) return;
             guardCapture = tunnel ? guardCapture with { Tun = enabled } : guardCapture with { SystemProxy = enabled };
             preferences.Capture = guardCapture;
             if (!preview) storage.Save(preferences);
             // It reconnects only if a tunnel was running before and at least one capture mode is
             // still enabled.
-            if (tunnelRequested && guardCapture.Enabled) { if (preview) phase = ConnectionPhase.Connected; else ConnectClick(); }
+            if (tunnelRequested && guardCapture.Enabled) { if (preview) phase = ConnectionPhase.Connected; else modeConnection = ConnectAsync(); }
             ShowGuardNotice(!guardCapture.Enabled ? "系统代理和 TUN 均已关闭，连接已停止。" : guardCapture.SystemProxy ? "系统代理模式已开启。" : "使用 TUN 模式，系统代理已关闭。");
         }
         finally { changingMode = false; Render(); }
@@ -83,7 +83,7 @@ public partial class MainWindow
         var preparingRules = preferences.Mode == RoutingMode.Rule;
         try
         {
-            phase = ConnectionPhase.Choosing; Render();
+            phase = ConnectionPhase.Preparing; Render();
             string? geo = null;
             if (preparingRules)
             {
@@ -92,9 +92,11 @@ public partial class MainWindow
                 {
                     // Progress reports from an attempt that has since been replaced are ignored.
                     if (!ReferenceEquals(connection, owner)) return;
-                    var changed = ruleProgress != report.Phase || ruleProgressAt != report.LastSuccessfulAt;
-                    ruleProgress = report.Phase; ruleProgressAt = report.LastSuccessfulAt;
-                    if (changed) Render();
+                    // A new stage or file redraws the page; byte counts only refresh the progress
+                    // panel. Each report marks the time of the last progress.
+                    var changed = ruleProgress?.Stage != report.Stage || ruleProgress?.FileNumber != report.FileNumber;
+                    ruleProgress = report; ruleProgressAt = DateTimeOffset.UtcNow;
+                    if (changed) Render(); else refreshConnectionProgress?.Invoke();
                 });
                 await GeoRules.Prepare(api, geo, token, progress: progress, bundledDirectory: BundledRuleDirectory());
             }
@@ -103,8 +105,20 @@ public partial class MainWindow
             // CONNECT_END rather than RULE_PREPARATION.
             preparingRules = false;
             token.ThrowIfCancellationRequested();
-            await ConnectLoop(node, geo, token);
+            // The attempt records who started it and with which settings; statuses of a replaced
+            // attempt are ignored, and traffic is queued under the account it started for.
+            activeAttempt = new ActiveAttempt(node, owner) { Owner = DiagnosticOwner(), SessionIdentity = api.SessionIdentity, Capture = guardCapture, Routing = preferences.Mode };
+            recoveryOrigin = new RecoveryOrigin(node, token);
+            var account = ProcessAccountKey();
+            phase = ConnectionPhase.Connecting; Render();
+            await RunSelectedAsync(node, geo, token, status => ConnectionStatus(status, owner, account), connectionTraceId, ConnectionLog.Add);
             geo = null;
+            // A run that ends without a stop or a failure, such as a worker that finished, leaves
+            // the window disconnected.
+            if (ReferenceEquals(connection, owner) && !stoppingConnection && phase != ConnectionPhase.Failed)
+            {
+                phase = ConnectionPhase.Disconnected; Render();
+            }
         }
         catch (Exception exception)
         {
@@ -115,12 +129,16 @@ public partial class MainWindow
             // Only the current, uncancelled attempt moves the window to the Error phase.
             if (!token.IsCancellationRequested && ReferenceEquals(connection, owner))
             {
-                phase = ConnectionPhase.Error;
+                phase = ConnectionPhase.Failed;
                 if (preparingRules) Error(exception, exception is TimeoutException ? "分流规则准备超时，请重试。" : "分流规则加载失败，请在国内分流规则中检查状态。");
                 else Error(exception, GuardStartMessage(exception, guardCapture.Tun));
                 if (api.HasSession) guardNotice = Notice.Text;
                 Render();
             }
+        }
+        finally
+        {
+            if (activeAttempt is { } attempt && ReferenceEquals(attempt.Cancellation, owner)) attempt.Revoked = true;
         }
     }
     async Task GuardTemporary(Node node, DateTimeOffset end, CancellationToken ct, string? owner)
@@ -138,7 +156,7 @@ public partial class MainWindow
             if (!TunnelRequested)
             {
                 temporaryParent = null; temporaryNode = null; temporaryLease = null;
-                selected = catalogue?.Nodes.FirstOrDefault(candidate => candidate.IsParent && candidate.Name == parent.Name && candidate.Location == parent.Location && candidate.Country == parent.Country);
+                selected = catalogue?.Nodes.FirstOrDefault(new ParentMatch { parent = parent }.Matches);
                 return;
             }
             try

@@ -36,65 +36,10 @@ public partial class MainWindow
         panel.Children.Add(bar);
         panel.Children.Add(detail);
         card.Children.Add(panel);
-        refreshConnectionProgress = () =>
-        {
-            var status = runtime;
-            var ruleStep = ruleProgress != null;
-            // Rule preparation fills 6 to 51 percent (6 + fraction × 45): a fraction of 0.5 gives
-            // 28.5; other stages use fixed values, and unknown stages show 4.
-            var percent = ruleStep
-                ? 6 + ruleProgress!.FractionComplete * 45
-                : status.Stage switch { "VERIFY" => 90, "ATTACHED" => 90, "RCPT" => 96, "SAVED" => 100, "PHY" => 12, _ => 4 };
-            // While guarding or recovering, the late stages show a full bar.
-            if (phase is ConnectionPhase.Guarding or ConnectionPhase.Recovering
-                && runtime.Stage is "VERIFY" or "ATTACHED" or "RCPT" or "SAVED") percent = 100;
-            bar.Value = percent;
-            var label = ruleStep
-                ? ruleProgress!.Label
-                : status.Stage switch
-                {
-                    "PHY" => "正在确认电脑可以上网",
-                    "CORE" => "正在准备专属线路服务",
-                    "CORE_GATE" => "服务正在限制例外流量",
-                    "RULES" => "规则文司频校验完成，正在继续接管",
-                    "STARTING" => "正在启动代理服务",
-                    "PORT" => "专属端口已确认",
-                    "ATTACHED" => "正在确认服务归属",
-                    "VERIFY" => "应用连接已验证，正在完成守护",
-                    "VPN_UNSAFE" => "正在安全移除其他 VPN 驱动",
-                    "ADAPTER_PROBE" => "正在检查虚拟网卡可用性",
-                    "ADAPTER_ABSENT" => "Wintun 驱动可用",
-                    "ADAPTER_PRESENT" or "ADAPTER" => "Wintun 虚拟网卡已就绪",
-                    "TUN_PREP" => "正在保护连接服务所需的直连路径",
-                    "TUN_OWNER" => "正在确认独占虚拟网卡归属",
-                    "TUN_CAPTURE" => "正在接管系统流量",
-                    "PROXY" => "正在设置系统代理",
-                    "TUN_DNS" => "正在确认 DNS 和代理设置",
-                    "WHITELIST" => "正在建立应用身份的连接记录",
-                    "VERBOSE" => "正在确认登录状态",
-                    "TUN_VERBOSE" or "ACTIVE" => "正在确认接管入口是否可用。约20秒后可重试",
-                    "RCPT" => "接管入口已达标，正在保存守护记录",
-                    "SAVED" => "接管记录已保存，守护已开启",
-                    _ => null
-                };
-            // A stage with no label falls back to a generic starting message.
-            stage.Text = label ?? "正在启动连接守护";
-            // During rule preparation the detail shows time elapsed since connectionStarted;
-            // otherwise it shows time since runtime.StartedAt, with the Operation appended unless
-            // it is one of the listed routine values.
-            detail.Text = ruleStep
-                ? ruleProgress!.Detail + (connectionStarted is { } began ? $" · 已用 {Elapsed(DateTimeOffset.UtcNow - began)}" : "")
-                : label == null ? "请保持电脑开机并联网。客户端数据进程完成后，真系统启动会自动把端口切换到 4661。"
-                : (label.Contains("应用的分选后入口") ? "这一轮在等待应用入口；约 20 秒后切换 TUN 只读证明，不代表线路或订阅失效。" : label.Contains("TUN 接管入口已报告") ? "这一轮在等待 TUN 公网出口；它独立于代理入口，必要时应单独刷新此项。" :
-                (label.Contains("TUN 直接出口异常") ? "互联网暂不可达；本轮尚未安装线路快捷路径，线路并未失效。" : "守护进行中：" + Elapsed(DateTimeOffset.UtcNow - runtime.StartedAt) +
-                (!string.IsNullOrWhiteSpace(runtime.Operation) && runtime.Operation is not ("ipv4" or "tcp4-port" or "probe" or "proxy-only" or "tun_rules_v2" or "tun_direct_v2" or "tun_port_v2" or "tun_v2" or "privileged_v2") ? " · 技术状态 " + runtime.Operation : "")));
-            // The interval changes only while the page timer runs: 200 ms during rule preparation,
-            // 5 seconds for the two waiting labels, otherwise 1 second.
-            if (pageTimer is not { IsEnabled: true }) return;
-            pageTimer.Interval = ruleStep
-                ? TimeSpan.FromMilliseconds(200)
-                : TimeSpan.FromSeconds(label?.Contains("TUN 接管入口已报告") == true || label?.Contains("应用的分选后入口") == true ? 5 : 1);
-        };
+        // ConnectionProgressView maps the phase, rule progress and the tunnel's stage into the bar
+        // and texts on every refresh.
+        var view = new ConnectionProgressView { window = this, bar = bar, stage = stage, detail = detail };
+        refreshConnectionProgress = view.Refresh;
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) =>
         {
@@ -103,16 +48,41 @@ public partial class MainWindow
         };
         pageTimer = timer;
         timer.Start();
-        // Leaving the page atomically increments progressObservationRevision and clears
-        // progressObservationStarted.
-        leavePage = () =>
-        {
-            Interlocked.Increment(ref progressObservationRevision);
-            progressObservationStarted = false;
-        };
+        // Leaving the page detaches the view, so nothing updates its controls afterwards.
+        leavePage = view.Detach;
         // Paints the panel once right away instead of waiting for the first tick.
         refreshConnectionProgress();
     }
+
+    /// <summary>
+    /// The label shown for a tunnel stage while connecting; a stage with no label gives null.
+    /// </summary>
+    private static string? StageLabel(string? stage) => stage switch
+        {
+            "PHY" => "正在确认电脑可以上网",
+            "CORE" => "正在准备专属线路服务",
+            "CORE_GATE" => "服务正在限制例外流量",
+            "RULES" => "规则文司频校验完成，正在继续接管",
+            "STARTING" => "正在启动代理服务",
+            "PORT" => "专属端口已确认",
+            "ATTACHED" => "正在确认服务归属",
+            "VERIFY" => "应用连接已验证，正在完成守护",
+            "VPN_UNSAFE" => "正在安全移除其他 VPN 驱动",
+            "ADAPTER_PROBE" => "正在检查虚拟网卡可用性",
+            "ADAPTER_ABSENT" => "Wintun 驱动可用",
+            "ADAPTER_PRESENT" or "ADAPTER" => "Wintun 虚拟网卡已就绪",
+            "TUN_PREP" => "正在保护连接服务所需的直连路径",
+            "TUN_OWNER" => "正在确认独占虚拟网卡归属",
+            "TUN_CAPTURE" => "正在接管系统流量",
+            "PROXY" => "正在设置系统代理",
+            "TUN_DNS" => "正在确认 DNS 和代理设置",
+            "WHITELIST" => "正在建立应用身份的连接记录",
+            "VERBOSE" => "正在确认登录状态",
+            "TUN_VERBOSE" or "ACTIVE" => "正在确认接管入口是否可用。约20秒后可重试",
+            "RCPT" => "接管入口已达标，正在保存守护记录",
+            "SAVED" => "接管记录已保存，守护已开启",
+            _ => null
+        };
 
     /// <summary>
     /// The cached journal is reused until DiagnosticOwner returns a different digest, at which

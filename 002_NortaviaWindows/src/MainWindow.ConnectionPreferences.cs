@@ -15,9 +15,10 @@ namespace Nortavia.Windows;
 public partial class MainWindow
 {
     /// <summary>
-    /// True in the four phases in which a tunnel is starting, verifying, running or being restored.
+    /// True in the four phases in which a tunnel is being prepared, starting, running or being
+    /// restored.
     /// </summary>
-    private bool TunnelRequested => phase is ConnectionPhase.Connecting or ConnectionPhase.Verifying or ConnectionPhase.Guarding or ConnectionPhase.Recovering;
+    private bool TunnelRequested => phase is ConnectionPhase.Preparing or ConnectionPhase.Connecting or ConnectionPhase.Connected or ConnectionPhase.Reconnecting;
 
     private FrameworkElement TunnelPreference()
     {
@@ -32,8 +33,8 @@ public partial class MainWindow
                 Text = tun
                     ? phase switch
                     {
-                        ConnectionPhase.Guarding => enabled ? "已开启 · 接管系统流量" : "已关闭 · 系统代理继续工作",
-                        ConnectionPhase.Recovering => enabled ? "等待恢复 · TUN 仍在接管流量" : "等待恢复 · 暂未通过 TUN 接管流量",
+                        ConnectionPhase.Connected => enabled ? "已开启 · 接管系统流量" : "已关闭 · 系统代理继续工作",
+                        ConnectionPhase.Reconnecting => enabled ? "等待恢复 · TUN 仍在接管流量" : "等待恢复 · 暂未通过 TUN 接管流量",
                         _ => "独立开关；全部关闭时停止连接"
                     }
                     : "供浏览器等支持系统代理的应用使用。",
@@ -52,15 +53,15 @@ public partial class MainWindow
                 Tag = tun ? "tun-mode" : "system-proxy-mode",
                 VerticalAlignment = VerticalAlignment.Center,
                 IsEnabled = !changingMode && !updateBusy && !busy && !temporaryWorking
-                    && phase is not (ConnectionPhase.Connecting or ConnectionPhase.Verifying or ConnectionPhase.Disconnecting)
-                    && (tun || phase != ConnectionPhase.Recovering)
+                    && phase is not (ConnectionPhase.Connecting or ConnectionPhase.Disconnecting)
+                    && (tun || phase != ConnectionPhase.Reconnecting)
             };
             toggle.SetResourceReference(StyleProperty, "TunSwitch");
             AutomationProperties.SetName(toggle, title);
             // The returned tasks are discarded, so the toggle handlers return before the mode
             // change finishes.
-            toggle.Checked += (_, _) => _ = ChangeConnectionMode(tun, true);
-            toggle.Unchecked += (_, _) => _ = ChangeConnectionMode(tun, false);
+            toggle.Checked += (_, _) => _ = GuardCapture(tun, true);
+            toggle.Unchecked += (_, _) => _ = GuardCapture(tun, false);
             return Row(copy, toggle, 12);
         }
         var panel = new StackPanel();
@@ -101,7 +102,7 @@ public partial class MainWindow
         temporaryLease = null;
         temporaryNode = null;
         temporaryParent = null;
-        await StopConnection();
+        await StopAsync();
         Render();
     }
 

@@ -1,13 +1,10 @@
 /*
  * Turns connection failures into user-facing advice and builds the manual connection checklist
- * page. CheckProblem and GuardCheckProblem map exceptions and tunnel status to messages.
- * AddConnectionChecklist creates the result rows and starts DesktopChecker.Run, whose callbacks
- * update the rows as checks progress and record outcomes in the connection journal. A run is
- * tracked through a local CancellationTokenSource shared by the start and cancel buttons and
- * mirrored into the checkRunning and checkCancel fields. cancellationSettled releases that source
- * and restores the buttons, but only while the page is still current. After a run that yields a
- * route-validation receipt, the receipt starts an IP baseline, is disposed through the chained
- * accountCleanup task, and the catalogue and home route panel are refreshed.
+ * card. CheckProblem and GuardCheckProblem map exceptions and tunnel status to messages.
+ * AddConnectionChecklist creates the result rows through a DiagnosticPage, which keeps them and
+ * runs the check round (RunDiagnosticChecksAsync) from the start button; the cancel button, the
+ * page timer and the frame's Loaded and Unloaded events are handed to the same helper, so a
+ * stale result is marked and a running round cancelled when the page changes.
  */
 using System.ComponentModel;
 using System.IO;
@@ -103,9 +100,8 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// diagnosticVisible is set first; the seven fixed rows take indexes 0 to 6, the coexistence
-    /// row takes index 8, and rows added later by ordinary use the requirement's enum value as
-    /// their index.
+    /// diagnosticVisible is set first; the seven fixed rows are numbered 1 to 7 and the coexistence
+    /// row follows them.
     /// </summary>
     private void AddConnectionChecklist()
     {
@@ -141,21 +137,13 @@ public partial class MainWindow
             "应用请求与线路归属",
             "TUN 纯 IPv6 请求与线路归属"
         };
-        // Each row's index equals its position in rows; the progress callback relies on this when
-        // it indexes rows[index].
-        var rows = names.Select((name, index) => new ChecklistRow(name, index)).ToArray();
-        foreach (var row in rows) card.Children.Add(row);
-        var environmentRow = new ChecklistRow("系统代理与虚拟网卡并存检查", 8);
-        card.Children.Add(environmentRow);
-        ChecklistRow ordinary(ConnectionRequirement requirement)
-        {
-            var row = new ChecklistRow(RequirementName(requirement), (int)requirement);
-            card.Children.Add(row);
-            return row;
-        }
-        CancellationTokenSource? running = null;
-        Nortavia.Core.RouteValidationReceipt? validate = null;
-        var invalidated = false;
+        // The page helper numbers and keeps the rows, follows the high-contrast brushes while the
+        // frame is loaded, marks results stale when its validate callback reports a change, and
+        // runs the check round.
+        var page = new DiagnosticPage { window = this, frame = frame, card = card, headline = headline, conclusionGlyph = conclusionGlyph, summary = summary, names = names };
+        diagnosticPage = page;
+        page.rows = names.Select(page.Row).ToArray();
+        page.environmentRow = page.Row("系统代理与虚拟网卡并存检查", names.Length);
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) =>
         {
@@ -163,195 +151,16 @@ public partial class MainWindow
             // example after an account switch.
             if (!IsCurrentPage(pageEpoch) || !Equals(diagnosticPageOwner, DiagnosticOwner())) timer.Stop();
         };
+        timer.Tick += page.ClassifyInvalidation;
+        page.timer = timer;
         pageTimer = timer;
         timer.Start();
         leavePage = FinishCheckFrame;
-        var cancelRequested = false;
-        Button? cancel = null;
-        cancel = Button("取消检查", async () =>
-        {
-            // The button disables itself at once, and cancelRequested makes a second click a
-            // no-op; a cancelled receipt is recorded, and the journal is flushed only when a
-            // connection exists.
-            cancel!.IsEnabled = false;
-            if (!cancelRequested)
-            {
-                cancelRequested = true;
-                running?.Cancel();
-                diagnosticReceipt = diagnosticDraft?.Receipt(TimedOutcome.Cancelled, "用户取消", showLog: false);
-                if (diagnosticReceipt is not null) ConnectionLog.Record(ConnectionEvent.Failure, "用户取消", receipt: diagnosticReceipt);
-                if (connection is null) return;
-                await ConnectionLog.Flush();
-            }
-        }, false);
+        var cancel = Button("取消检查", page.Cancel, false);
         cancel.Visibility = Visibility.Collapsed;
-        Button? start = null;
-        start = Button("开始检查", async () =>
-        {
-            // Guards against a second start while a run is active.
-            if (running is not null) return;
-            running = new CancellationTokenSource();
-            invalidated = false;
-            checkRunning = running;
-            checkInvalidated = false;
-            validate = null;
-            start!.IsEnabled = false;
-            cancelRequested = false;
-            cancel!.Visibility = Visibility.Visible;
-            cancel.IsEnabled = true;
-            conclusionGlyph.Apply(CheckState.Running, headline);
-            summary.Text = "如需公开出口信息，会依次访问 https://api64.ipify.org 和 https://api6.ipify.org；不会上传线路凭据或诊断日志。";
-            // isCurrent is bound to this frame, so callbacks that arrive after navigating away are
-            // ignored.
-            var isCurrent = CurrentPageToken(frame);
-            // Disposes and clears the run's source, then bumps checkRevision and restores the
-            // buttons only if the page is still current; the start button stays disabled after
-            // invalidation.
-            void cancellationSettled()
-            {
-                running?.Dispose();
-                running = null;
-                if (checkRunning == running) { checkRunning = null; checkInvalidated = false; }
-                if (isCurrent())
-                {
-                    ++checkRevision;
-                    start.IsEnabled = !invalidated;
-                    cancel.Visibility = Visibility.Collapsed;
-                }
-            }
-            foreach (var row in rows)
-            {
-                row.State = CheckState.Waiting;
-                row.PropertyChanged += (sender, changed) =>
-                {
-                    if (changed.PropertyName == nameof(ChecklistRow.State))
-                        ChecklistRow.AnnounceChange(headline, sender);
-                };
-            }
-            foreach (var row in rows) row.Apply();
-            if (!isCurrent()) { cancellationSettled(); return; }
-            try
-            {
-                diagnosticDraft = new DiagnosticDraft(DiagnosticOwner(), "手动检查");
-                diagnosticReceipt = null;
-                checkCancel = running;
-                diagnosticReceipt = await DesktopChecker.Run(storage, api, (index, state) =>
-                {
-                    // Unknown indexes are dropped; a failure on any row shows the guard problem
-                    // text, and only a pass on the last row (index 6) marks the whole check as
-                    // passed.
-                    if (!isCurrent() || !rows.Any(row => row.Index == index)) return;
-                    rows[index].State = state;
-                    rows[index].Apply();
-                    if (state == CheckState.Failed)
-                    {
-                        conclusionGlyph.Apply(CheckState.Failed, headline);
-                        summary.Text = GuardCheckProblem(guardStatus?.Copy(), guardNotice);
-                    }
-                    else if (state == CheckState.Passed && index == rows.Length - 1)
-                    {
-                        conclusionGlyph.Apply(CheckState.Passed, headline);
-                        summary.Text = "测试未修改系统设置，并已取得应用入口与客户端 DNS 归属证明。TUN 另检查 AAAA 入口；如需保持接管，可回到首页点击左下角按钮。";
-                    }
-                }, (diagnosticRow, status) =>
-                {
-                    // Mismatched fails the row. For Matched or Unavailable on row 5, row 5 passes
-                    // only if row 4 has passed and row 6 is already settled as passed or failed;
-                    // otherwise it returns to Waiting.
-                    if (!isCurrent() || !rows.Any(row => row.Index == diagnosticRow)) return;
-                    switch (status)
-                    {
-                        case RouteHealthStatus.Mismatched:
-                            rows[diagnosticRow].State = CheckState.Failed;
-                            conclusionGlyph.Apply(CheckState.Failed, headline);
-                            summary.Text = "官方 IP 或 DNS 归属与当前线路不一致；应用流量可能走向其他出口。";
-                            rows[diagnosticRow].Description = summary.Text;
-                            break;
-                        case RouteHealthStatus.Unavailable:
-                            rows[diagnosticRow].Description = "当前网络的账户兼容检查不可用，您仍可继续访问目标。";
-                            if (diagnosticRow == 5 && rows[4].State == CheckState.Passed)
-                                rows[5].State = rows[6].State is CheckState.Passed or CheckState.Failed ? CheckState.Passed : CheckState.Waiting;
-                            break;
-                        case RouteHealthStatus.Matched:
-                            if (diagnosticRow == 5 && rows[4].State == CheckState.Passed)
-                                rows[5].State = rows[6].State is CheckState.Passed or CheckState.Failed ? CheckState.Passed : CheckState.Waiting;
-                            break;
-                        case RouteHealthStatus.Checking:
-                            rows[diagnosticRow].Description = "正在复核客户端是否建立本机 DNS 解析归属证明。";
-                            break;
-                    }
-                    rows[diagnosticRow].Apply();
-                }, () => ordinary(PeerRequirement), () => ordinary(RouteRequirement), () => ordinary(DnsRequirement),
-                    receipt => validate = receipt, () => environmentRow,
-                    retryRoute: true, retryDns: true, timeoutSeconds: 15, cancellation: running.Token, settled: cancellationSettled);
-            }
-            catch (Exception error) when (!isCurrent())
-            {
-                // Records a cancelled or failed receipt and a matching journal entry; a
-                // cancellation is reported as a user cancel rather than as the exception's text.
-                diagnosticReceipt = diagnosticDraft?.Receipt(cancelRequested ? TimedOutcome.Cancelled : TimedOutcome.Failed, cancelRequested ? "用户取消" : CheckProblem(error), showLog: false);
-                if (diagnosticReceipt is not null)
-                    ConnectionLog.Record(cancelRequested ? ConnectionEvent.Failure : ConnectionEvent.Failure, cancelRequested ? "用户取消" : CheckProblem(error), receipt: diagnosticReceipt);
-                if (cancelRequested || running?.Token.IsCancellationRequested == true)
-                {
-                    if (CurrentPageToken(frame)())
-                    {
-                        conclusionGlyph.Apply(CheckState.Canceled, headline);
-                        summary.Text = "已取消检查。诊断日志已自动收好，仅保留最近 8 个文件、总计 20 MiB；客户端版本、线路标识、接管模式和分校区基准都会附带在报告中。";
-                    }
-                    ConnectionLog.Record(ConnectionEvent.Cancelled, "用户取消");
-                }
-                conclusionGlyph.Apply(CheckState.Failed, headline);
-                summary.Text = CheckProblem(error) + "诊断日志已自动收好，仅保留最近 8 个文件、总计 20 MiB；客户端版本、线路标识、接管模式和分校区基准都会附带在报告中。";
-                ConnectionLog.Record(ConnectionEvent.Failure, CheckProblem(error));
-                if (conclusionGlyph.Outcome == TerminalOutcome.Unset) conclusionGlyph.Apply(CheckState.Failed, headline);
-                cancellationSettled();
-                return;
-            }
-            // A cancellation of this run during the flush is ignored.
-            try { await ConnectionLog.Flush(); }
-            catch (OperationCanceledException) when (running?.Token.IsCancellationRequested == true) { }
-            // The token is read before the validation step so the cancellation checks below all
-            // use this run's token.
-            var token = running.Token;
-            try
-            {
-                // Only a run that produced a receipt, and was not cancelled, starts a 10-second IP
-                // baseline, disposes the receipt, refreshes a loaded catalogue and refills the
-                // home route panel.
-                if (validate != null && !token.IsCancellationRequested)
-                {
-                    validate!.StartIpBaseline(TimeSpan.FromSeconds(10), token);
-                    summary.Text = "测试未修改系统设置，并已取得应用入口与客户端 DNS 归属证明。接受后会关闭分校区核对，TUN 另检查 AAAA 入口；如需保持接管，可回到首页点击左下角按钮。";
-                    headline.Text = "正在整理官方分校区线路…";
-                    // If an earlier cleanup is still pending, this disposal runs after it
-                    // finishes; Unwrap makes the await wait for the disposal itself, not just for
-                    // its scheduling.
-                    accountCleanup = accountCleanup == null ? validate.DisposeAsync().AsTask() : accountCleanup.ContinueWith(_ => validate.DisposeAsync().AsTask(), TaskScheduler.Default).Unwrap();
-                    await accountCleanup;
-                    if (catalogue != null) await RefreshCatalogueAsync(Bootstrap("subscription", "id"), lifetime.Token);
-                    token.ThrowIfCancellationRequested();
-                    FillHomeRoutePanel(true);
-                }
-            }
-            catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-            catch (Exception error)
-            {
-                // A failure here is reported as not affecting the check result that has already
-                // succeeded.
-                summary.Text = CheckProblem(error) + "系统未开启代理；此失败不影响已经成功的当前检查结果。";
-                ConnectionLog.Record(ConnectionEvent.Failure, CheckProblem(error));
-            }
-            // When the run was cancelled, the receipt is disposed through the same chain before
-            // the run settles.
-            if (validate != null && token.IsCancellationRequested)
-            {
-                accountCleanup = accountCleanup == null ? validate.DisposeAsync().AsTask() : accountCleanup.ContinueWith(_ => validate.DisposeAsync().AsTask(), TaskScheduler.Default).Unwrap();
-                await accountCleanup;
-            }
-            validate = null;
-            cancellationSettled();
-        }, true);
+        var start = Button("开始检查", page.RunDiagnosticChecksAsync, true);
+        page.cancel = cancel;
+        page.start = start;
         card.Children.Add(start);
         card.Children.Add(cancel);
     }

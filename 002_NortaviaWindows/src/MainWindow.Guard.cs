@@ -101,48 +101,27 @@ public partial class MainWindow
         Grid list = new();
         list.Children.Add(options);
         list.Children.Add(empty);
-        string? code = null;
         Button accept = new() { Content = "使用所选地区", IsDefault = true, Padding = new Thickness(8), Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(accept, Dock.Bottom);
         // The accept button is docked to the bottom before the list is added. The list is the
         // DockPanel's last child, so it fills the remaining space.
         panel.Children.Add(accept);
         panel.Children.Add(list);
-        // Matches the trimmed query against both code and name, ignoring case, sorts by name and
-        // keeps at most 80 entries. An empty query therefore shows the first 80 regions
-        // alphabetically.
-        void Filter()
-        {
-            string value = query.Text.Trim();
-            List<KeyValuePair<string, string>> choices = regions
-                .Where(pair => value.Length == 0 || pair.Key.Contains(value, StringComparison.OrdinalIgnoreCase) || pair.Value.Contains(value, StringComparison.OrdinalIgnoreCase))
-                .OrderBy(pair => pair.Value)
-                .Take(80)
-                .ToList();
-            options.ItemsSource = choices;
-            // The first match is preselected so Enter or the accept button works without clicking.
-            // With no matches, accept is disabled and nothing is selected.
-            options.SelectedIndex = choices.Count == 0 ? -1 : 0;
-            accept.IsEnabled = choices.Count != 0;
-            empty.Visibility = choices.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            options.Visibility = choices.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
-        }
-        query.TextChanged += (_, _) => Filter();
-        options.SelectionChanged += (_, _) => code = options.SelectedValue as string;
-        // Assigning DialogResult closes the window either way. With no selection it becomes false
-        // and the method returns null.
-        accept.Click += (_, _) => { code = options.SelectedValue as string; dialog.DialogResult = code != null; };
-        options.MouseDoubleClick += (_, _) => { code = options.SelectedValue as string; dialog.DialogResult = code != null; };
-        // Enter is caught at the window level so it also works while the search box has focus. It
-        // is marked handled so the IsDefault accept button does not handle the same key again.
-        dialog.PreviewKeyDown += (_, args) => { if (args.Key == Key.Enter) { code = options.SelectedValue as string; dialog.DialogResult = code != null; args.Handled = true; } };
+        // The picker filters the list as the query changes, keeps accept enabled only while
+        // something is selected, and closes the dialog with the chosen code; Escape closes it
+        // without one.
+        var picker = new RegionPicker { query = query, regions = regions, options = options, window = this, empty = empty, dialog = dialog, accept = accept };
+        query.TextChanged += picker.QueryChanged;
+        options.SelectionChanged += picker.SelectionChanged;
+        accept.Click += picker.AcceptClick;
+        options.MouseDoubleClick += picker.OptionsDoubleClick;
+        dialog.KeyDown += picker.DialogKeyDown;
         dialog.Content = panel;
-        dialog.Loaded += (_, _) => { query.Focus(); Keyboard.Focus(query); };
+        dialog.Loaded += picker.DialogLoaded;
         // Fills the list once before showing. ShowDialog then blocks until one of the handlers
         // above sets DialogResult or the window is closed.
-        Filter();
-        dialog.ShowDialog();
-        return code;
+        picker.Filter();
+        return dialog.ShowDialog() == true ? picker.code : null;
     }
 
     private Task TemporaryProxyPage() => TemporaryProxyPage(true);
@@ -160,9 +139,6 @@ public partial class MainWindow
         if (firstVisit) PageScroll.ScrollToTop();
         Page.MaxWidth = 1040;
         temporaryPageVisible = true;
-        // When the page is left, the visibility flag and any pending region choice are cleared so
-        // a later visit starts clean.
-        leavePage += () => { temporaryPageVisible = false; temporaryRegionCode = null; };
         // pageEpoch changes when another page is rendered. Comparing it after each await keeps a
         // slow refresh from drawing over a different page.
         long epoch = pageEpoch;
@@ -185,47 +161,42 @@ public partial class MainWindow
         TextBlock headline = Text(exitLive ? temporaryNode!.Name : active != null ? "正在恢复临时出口" : front?.Name ?? "守护未连接", 24, true);
         headline.Foreground = Brushes.White;
         hero.Children.Add(headline);
-        // The history button's closure reads this variable when clicked. ApplyTemporaryCatalog
-        // keeps it on the latest catalog, so history shows the newest data.
-        JsonElement displayed = default;
-        Button history = Button("最近订单明细", () => { ShowPlainPage("订单", () => TemporaryOrderHistory(displayed)); return Task.CompletedTask; }, false);
+        // The view renders each catalog snapshot into the page and keeps the latest one, so the
+        // history button always shows the newest data. When the page is left, the visibility flag
+        // is cleared so a later visit starts clean.
+        var view = new TemporaryView { window = this, epoch = epoch, front = front!, active = active!, exitLive = exitLive, pine = pine, headline = headline };
+        leavePage += view.Hide;
+        Button history = Button("最近订单明细", view.ShowHistory, false);
+        view.historyButton = history;
         history.HorizontalAlignment = HorizontalAlignment.Right;
         if (Page.Children[0] is Grid heading) heading.Children.Add(history);
 
         TextBlock loading = Caption("正在读取余额和 IP…");
         Page.Children.Add(loading);
-        int? visibleColumns = null;
-        TaskCompletionSource? regionDialog = null;
-        void ApplyTemporaryCatalog(JsonElement data, bool prompt) { displayed = data; RenderTemporaryCatalog(data, front, phase, activeAttempt?.Node, exitLive, prompt); SyncTemporaryChoice(data); }
-        // Runs only while this page is still current and the catalog knows the region. A choice
-        // that already equals last.RegionCode is cleared; any other known choice is copied into
-        // last.RegionCode.
-        void SyncTemporaryChoice(JsonElement data) { if (epoch == pageEpoch && TemporaryPageVisible() && TemporaryCatalog.RegionLabel(data, temporaryRegionCode) != null) { if (temporaryRegionCode == last.RegionCode) temporaryRegionCode = null; else last.RegionCode = temporaryRegionCode; } }
         // Without a session no cache is read. The default element has ValueKind Undefined, which
         // the checks below treat as "no saved catalog".
         JsonElement saved = api.HasSession ? TemporaryCatalog.Read(storage, TemporaryOwner()) : default;
-        // The first render prompts only when a refresh will follow and there is no cached object
-        // to show.
-        ApplyTemporaryCatalog(saved, refreshCatalog && saved.ValueKind != JsonValueKind.Object);
+        // The pay button stays disabled on the first render while a refresh will follow.
+        view.Render(saved, refreshCatalog);
         if (!refreshCatalog) { Page.Children.Remove(loading); return; }
         try
         {
             JsonElement data = await RefreshTemporaryCatalog();
-            if (regionDialog != null) await regionDialog.Task;
+            if (view.regionDialog != null) await view.regionDialog.Task;
             // If the user navigated away during the fetch, the result is discarded.
             if (pageEpoch != epoch) return;
-            ApplyTemporaryCatalog(data, false);
+            view.Render(data);
             Page.Children.Remove(loading);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
         catch (Exception)
         {
-            if (regionDialog != null) await regionDialog.Task;
+            if (view.regionDialog != null) await view.regionDialog.Task;
             if (epoch != pageEpoch) return;
             // On failure the loading caption stays as an error notice. The page is redrawn from
             // the cache, or from the empty default when none exists.
             loading.Text = saved.ValueKind == JsonValueKind.Object ? "刷新失败，显示上次获取的余额和 IP。" : "暂时无法读取余额和临时 IP，已保留所选地区。";
-            ApplyTemporaryCatalog(saved, false);
+            view.Render(saved);
         }
     }
 
@@ -246,8 +217,8 @@ public partial class MainWindow
         ConnectionPhase.Connecting => "正在连接",
         ConnectionPhase.Connected => "守护已开启",
         ConnectionPhase.Disconnecting => "正在断开",
-        ConnectionPhase.Reconnecting => runtime?.StopReason == "STARTUP_BACKOFF" ? "正在自动重试连接" : preferences.Reconnect == ReconnectMode.StrictOrigin ? "等待原线路恢复" : "正在自动恢复连接",
-        ConnectionPhase.Error => "连接未完成",
+        ConnectionPhase.Reconnecting => runtime?.StopReason == "STARTUP_BACKOFF" ? "正在自动重试连接" : preferences.Reconnect == ReconnectMode.OriginalLine ? "等待原线路恢复" : "正在自动恢复连接",
+        ConnectionPhase.Failed => "连接未完成",
         _ => AwaitingAutomaticStartup ? "等待自动连接" : "尚未连接"
     };
 
@@ -292,7 +263,7 @@ public partial class MainWindow
         selector.Margin = new Thickness(0);
         // The policy can change only while no update runs and the connection is disconnected or
         // failed, never during an attempt or live session.
-        selector.IsEnabled = !updateBusy && phase is ConnectionPhase.Disconnected or ConnectionPhase.Error;
+        selector.IsEnabled = !updateBusy && phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed;
         PreferenceOptions(panel, selector);
     }
 
@@ -323,7 +294,7 @@ public partial class MainWindow
             // Picking the route already running with the same tunnel settings only returns to the
             // home tab without reconnecting. Any other choice stops the live connection first.
             if (live?.Id == node.Id && live.SameTunnel(node)) { tab = 0; Render(); return; }
-            await StopConnection();
+            await StopAsync();
         }
         // Temporary exit state is cleared so the new route is not treated as a temporary IP.
         temporaryParent = null;
@@ -334,7 +305,7 @@ public partial class MainWindow
         if (!preview) storage.Save(preferences);
         tab = 0;
         Render();
-        if (!preview) await ConnectClick();
+        if (!preview) await ConnectAsync();
     }
 
     /// <summary>
@@ -357,31 +328,28 @@ public partial class MainWindow
         RouteLists results = new();
         StackPanel list = results.Show(favoritesOnly);
         visibleRouteList = list;
-        // Every keystroke stores the query in the search field and rebuilds the visible list.
-        query.TextChanged += (_, _) => { search = query.Text; RenderNodes(list); };
+        // The route search keeps the query, the visible list and the favourites filter; its methods
+        // serve the search box and the tool buttons. Every keystroke stores the query in the
+        // search field and rebuilds the visible list.
+        var routes = new RouteSearch { window = this, query = query, list = list, results = results };
+        query.TextChanged += routes.OnQueryChanged;
         Grid tools = new();
         tools.ColumnDefinitions.Add(new ColumnDefinition());
         tools.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         tools.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         // Toggling favourites also clears the search so the filtered list is not narrowed further
         // by an old query.
-        Button favorites = Plain(Label("star", "收藏", 15, favoritesOnly ? "Amber" : "Accent"), () =>
-        {
-            favoritesOnly = !favoritesOnly;
-            search = "";
-            query.Text = "";
-            RenderNodes(list);
-            return Task.CompletedTask;
-        });
+        Button favorites = Plain(Label("star", "收藏", 15, favoritesOnly ? "Amber" : "Accent"), routes.ToggleFavorites);
+        routes.favorites = favorites;
         tools.Children.Add(favorites);
-        Button speed = Button("", () => { MeasureVisible(list); return Task.CompletedTask; }, false);
+        Button speed = Button("", routes.RefreshLatenciesAsync, false);
         speed.SetResourceReference(StyleProperty, "RouteTool");
         speed.Content = Label("speed", "测速", 15, "Accent");
         speed.Padding = new Thickness(10, 0, 10, 0);
         speed.Margin = new Thickness(14, 0, 0, 0);
         Grid.SetColumn(speed, 1);
         tools.Children.Add(speed);
-        Button update = Button("", () => RefreshNodes(), false);
+        Button update = Button("", routes.SyncAsync, false);
         update.SetResourceReference(StyleProperty, "RouteTool");
         update.Content = Label("refresh", "更新", 15, "Accent");
         update.Padding = new Thickness(10, 0, 10, 0);

@@ -2,7 +2,7 @@
  * Builds several pages of the main window by adding controls to the shared Page panel, and drops
  * late async results by comparing a captured pageEpoch with the current one after each await. The
  * connection check captures a fixed report into a draft whose receipt moves through states such as
- * Confirmed, Processing, Accepted and Unconfirmed. After every state change the page rebuilds
+ * Local, Sending, Received and Unconfirmed. After every state change the page rebuilds
  * itself by calling Diagnostics again. The news page loads notifications ten per page and marks an
  * item read when its detail opens. The privacy and about pages are static, and the about page
  * reads license files from the application folder.
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
     {
         // A draft still waiting to be sent is dropped when the page is entered fresh, so reopening
         // captures a new report; drafts in other states are kept.
-        var owner=DiagnosticOwner(); if(!diagnosticVisible&&diagnosticReceipt?.State==DiagnosticState.Confirmed)
+        var owner=DiagnosticOwner(); if(!diagnosticVisible&&diagnosticReceipt?.State==DiagnosticState.Local)
             diagnosticDraft=null;
         if(!diagnosticVisible||diagnosticPageOwner!=owner)
         {
@@ -54,51 +54,25 @@ public partial class MainWindow : Window
             diagnosticDraft=DiagnosticDraft.Capture(owner,DiagnosticReport());
             diagnosticReceipt=diagnosticDraft.Receipt;
         }
-        // Captured so that button handlers act on this render's draft and receipt even after the
-        // fields change, and can use epoch to detect that the user has navigated away.
-        var draft=diagnosticDraft;var receipt=diagnosticReceipt;
-        var epoch=pageEpoch;
+        // The page helper acts on this render's draft and receipt even after the fields change,
+        // and uses epoch to detect that the user has navigated away.
+        var draft=diagnosticDraft;var receipt=diagnosticReceipt??draft.Receipt;
         var card=Card("诊断日志");card.Children.Add(Text(receipt.Id,16,true));
         var status=Text(receipt.Status,15,true);card.Children.Add(status);
+        var page=diagnosticPage!;page.receipt=receipt;page.owner=owner;page.draft=draft;page.status=status;page.epoch=pageEpoch;
         // Shows the ticket number, or the server id when no ticket was issued.
-        if(receipt.State==DiagnosticState.Accepted)card.Children.Add(Caption("服务端回执："+(receipt.TicketNo??receipt.ServerId)));
+        if(receipt.State==DiagnosticState.Received)card.Children.Add(Caption("服务端回执："+(receipt.TicketNo??receipt.ServerId)));
         card.Children.Add(new TextBox{Text=draft.Payload,IsReadOnly=true,Height=230,TextWrapping=TextWrapping.Wrap,VerticalScrollBarVisibility=ScrollBarVisibility.Auto,FontFamily=new("Consolas"),FontSize=12});
         card.Children.Add(Caption("预览内容生成后保持不变。包含版本、断线前后事件、连接阶段与脱敏错误；不包含节点地址、凭据或访问内容。确认发送后关联当前账户。"));
-        Page.Children.Add(Button("复制诊断编号",async()=>{if(PreviewData(epoch))Clipboard.SetText(receipt.Id);await Modal("复制成功",receipt.Id);},false));
-        var generate=Button("重新生成诊断",async()=>{if(!PreviewData(epoch))return;try
-            {diagnosticDraft=DiagnosticDraft.Capture(owner,DiagnosticReport());diagnosticReceipt=diagnosticDraft.Receipt;Heading("CONNECTION CHECK","看看连接状况。");Diagnostics();
-            }catch(Exception e)when(!(e is OperationCanceledException)){await Modal("无法重新生成",ErrorText(e));}},false);
+        Page.Children.Add(Button("复制诊断编号",page.Copy,false));
+        var generate=Button("重新生成诊断",page.Rebuild,false);
         // Disabled during a send, so the payload in flight cannot be replaced.
-        generate.IsEnabled=receipt.State!=DiagnosticState.Processing;
+        generate.IsEnabled=receipt.State!=DiagnosticState.Sending;
         Page.Children.Add(generate);
-        if(receipt.State==DiagnosticState.Confirmed)
-        {
-            // Saves the receipt to history and re-renders as Processing before the request. Only
-            // Confirmed shows the send button, so this re-render also removes it and blocks a
-            // second click.
-            var send=Button("发送诊断结果",async()=>{await Losing(()=>{DiagnosticHistory.Save(draft.Receipt);diagnosticReceipt=draft.Receipt with{State=DiagnosticState.Processing,Status="正在发送 · 请等待送达结果",Updated=DateTimeOffset.Now};Diagnostics();},"保存诊断记录");
-                if(pageEpoch!=epoch)return;
-                // The draft id and its creation time in milliseconds go with the payload. A
-                // Replayed result means the server already held a receipt, which the modal
-                // reports.
-                var result=await api.SendDiagnostic(draft.Payload,draft.Id,draft.CreatedMs.ToString(),default);if(pageEpoch!=epoch)return;
-                // The history entry takes the server id as its Id. A failed local save does not
-                // discard the server result; the status is suffixed to tell the user instead.
-                try{DiagnosticHistory.Save(draft.Receipt with{Id=result.Id,ServerId=result.Id,Status=result.Status,TicketNo=result.TicketNo,Replayed=result.Replayed,Updated=DateTimeOffset.Now});}catch(Exception e)when(!(e is OperationCanceledException))
-                    {result=result with{Status=result.Status+" · 本地保存失败"};}
-                // Unlike the history entry, the on-screen receipt keeps the draft's own Id and
-                // stores the server id separately.
-                diagnosticReceipt=draft.Receipt with{ServerId=result.Id,Status=result.Status,TicketNo=result.TicketNo,Replayed=result.Replayed,Updated=DateTimeOffset.Now};Diagnostics();
-                await Modal("诊断结果已发送",$"回执：{result.TicketNo??result.Id}{(result.Replayed?"（该账户已有回执）":"")}");
-            },true);
-            Page.Children.Add(send);
-        }
-        // An unconfirmed send is checked with a read-only GET by draft id instead of being
-        // resubmitted.
-        if(receipt.State==DiagnosticState.Unconfirmed)
-            Page.Children.Add(Button("核对接收状态",async()=>{var result=await api.Request("/api/user/diagnostic?id="+Uri.EscapeDataString(draft.Id),"GET",null,lifetime.Token);if(pageEpoch!=epoch)return;
-                diagnosticReceipt=draft.Receipt with{Status=S(result,"status"),TicketNo=S(result,"ticketNo"),Replayed=true,Updated=DateTimeOffset.Now};Diagnostics();
-                await Modal("诊断接收状态",S(result,"status"));},true));
+        // Only a local draft can be sent; the send saves the receipt before and after the request.
+        if(receipt.State==DiagnosticState.Local)Page.Children.Add(Button("发送诊断结果",page.Send,true));
+        // An unconfirmed send is checked against the ticket list instead of being resubmitted.
+        if(receipt.State==DiagnosticState.Unconfirmed)Page.Children.Add(Button("核对接收状态",page.Verify,true));
         Page.Children.Add(Caption("发送中断或没有回执时，接收状态为未确认；核对只读取记录，不会重复提交。"));
         try
         {
@@ -111,20 +85,10 @@ public partial class MainWindow : Window
                 foreach(var item in history)
                 {
                     historyCard.Children.Add(Text(item.Id,13,true));
-                    historyCard.Children.Add(Caption($"{item.Created.ToLocalTime():g} · {item.Status}{(item.State==DiagnosticState.Accepted?" · "+(item.TicketNo??item.ServerId):"")}"));
+                    historyCard.Children.Add(Caption($"{item.Created.ToLocalTime():g} · {item.Status}{(item.State==DiagnosticState.Received?" · "+(item.TicketNo??item.ServerId):"")}"));
                     // The current receipt is skipped here because it has its own check button
                     // above.
-                    if(item.State==DiagnosticState.Unconfirmed&&item.Id!=receipt.Id)historyCard.Children.Add(Button("核对 "+item.Id,async()=>{
-                        DiagnosticReceipt checkedReceipt;
-                        try{var result=await api.Request("/api/user/diagnostic?id="+Uri.EscapeDataString(item.Id),"GET",null,lifetime.Token);checkedReceipt=item with{Status=S(result,"status"),TicketNo=S(result,"ticketNo"),Replayed=true,Updated=DateTimeOffset.Now};}
-                        catch(Exception e)when(!(e is OperationCanceledException))
-                        {var failedAt=DateTimeOffset.Now;var failureMs=Math.Max(item.Created.ToUnixTimeMilliseconds(),failedAt.ToUnixTimeMilliseconds()-12000);
-                            // Timeouts and HTTP errors mark the item Failed with a resend hint;
-                            // any other error leaves it Unconfirmed so it can be checked again.
-                            var missing=e is TimeoutException or HttpRequestException or OperationCanceledException;
-                            checkedReceipt=item with{Status=missing?"没有收到该回执；可回到首页重发或更新后重新生成。":"无法核对：请稍后重试。",State=missing?DiagnosticState.Failed:DiagnosticState.Unconfirmed,Updated=failedAt,Timestamp=missing?failureMs:item.Timestamp};}
-                        Heading("CONNECTION CHECK","看看连接状况。");Diagnostics();await Modal("诊断接收状态",checkedReceipt.Status);
-                    },false));
+                    if(item.State==DiagnosticState.Unconfirmed&&item.Id!=receipt.Id)historyCard.Children.Add(Button("核对 "+item.Id,new ReceiptCheck{captured=item,page=page}.Check,false));
                 }
             }
         }

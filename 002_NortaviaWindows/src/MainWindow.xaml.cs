@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     /// The window starts Idle; TunnelRequested and the mode switches read this value to decide
     /// whether a tunnel is wanted and which toggles are enabled.
     /// </summary>
-    private ConnectionPhase phase = ConnectionPhase.Idle;
+    private ConnectionPhase phase = ConnectionPhase.Disconnected;
     private bool editingAccountSecurity;
     /// <summary>
     /// The checklist's cancel handler returns before flushing the journal while this is null.
@@ -55,7 +55,7 @@ public partial class MainWindow : Window
     /// Last reported tunnel status; the progress panel maps its Stage, Operation and StartedAt into
     /// the bar, label and elapsed time.
     /// </summary>
-    private TunnelStatus runtime = new();
+    private TunnelStatus? runtime;
     private int tab;
     private bool busy;
     private bool closing;
@@ -63,7 +63,7 @@ public partial class MainWindow : Window
     private bool updateDialog;
     private bool favoritesOnly;
     private ActiveAttempt? activeAttempt;
-    private RecoveryOrigin recoveryOrigin = RecoveryOrigin.None;
+    private RecoveryOrigin? recoveryOrigin;
     private long catalogueSync;
     private DateTimeOffset lastSync;
     private DateTimeOffset lastUpdateCheck;
@@ -112,6 +112,11 @@ public partial class MainWindow : Window
     private string? connectionJournalOwner;
     private DiagnosticDraft? diagnosticDraft;
     private DiagnosticReceipt? diagnosticReceipt;
+    /// <summary>
+    /// The connection check page's helper, made when its checklist is built; the log section of
+    /// later renders of the same page goes through it too.
+    /// </summary>
+    private DiagnosticPage? diagnosticPage;
     private int diagnosticLogStart;
     private string diagnosticPageOwner = "";
     private DateTimeOffset processUsageLastFlush;

@@ -28,7 +28,7 @@ HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
 Body.Children.Add(choices);
 
 // Options appear in this fixed order whichever mode is selected.
-foreach (var mode in new[] { ReconnectMode.Off, ReconnectMode.Conservative, ReconnectMode.Aggressive }) {
+foreach (var mode in new[] { ReconnectMode.Off, ReconnectMode.SameGroup, ReconnectMode.LowestLatency }) {
 var title = RecoveryPolicy.Title(mode);
 var detail = RecoveryPolicy.Detail(mode);
 var textBlock = new StackPanel();
