@@ -1,0 +1,71 @@
+/*
+ * The TUN helper's transport checks. VerifiedTransport builds a node's transport and hands it on
+ * only after a health probe has passed through it. Health asks the health target, a public DNS
+ * resolver reached through the transport, for the root zone's name servers over TCP and checks
+ * the referral with HealthDns. IsProbeFailure groups the errors such a probe can end with.
+ */
+using System.Security.Authentication;
+using System.Security.Cryptography;
+
+namespace Nortavia.Core;
+
+public sealed partial class TunnelWorker
+{
+    public const string HealthHost = "1.1.1.1";
+    public const int HealthPort = 53;
+
+    public static async Task<IProxyTransport> VerifiedTransport(Node node, PhysicalPath path, CancellationToken ct, ConnectionTrace? trace = null)
+    {
+        var transport = TransportFactory.Create(node, path);
+        try
+        {
+            await Health(transport, ct, trace, ct);
+            return transport;
+        }
+        catch
+        {
+            await transport.DisposeAsync();
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// probe bounds this one check; stop is the caller's own end, and only it surfaces as a
+    /// cancellation when both have fired.
+    /// </summary>
+    public static async Task Health(IProxyTransport transport, CancellationToken probe, ConnectionTrace? trace, CancellationToken stop)
+    {
+        var start = Environment.TickCount64;
+        trace?.Record("HEALTH_PROBE", "START");
+        try
+        {
+            await using var stream = trace is null
+                ? await transport.Open(HealthHost, HealthPort, false, probe)
+                : await transport.OpenDiagnosed(HealthHost, HealthPort, false, probe, trace.Probe("HEALTH"));
+            // A 17-byte query: random id, recursion desired, one question for the root's NS records.
+            var query = new byte[] { 0, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 2, 0, 1 };
+            RandomNumberGenerator.Fill(query.AsSpan(0, 2));
+            await stream.WriteAsync(new byte[] { 0, (byte)query.Length }, probe);
+            await stream.WriteAsync(query, probe);
+            await stream.FlushAsync(probe);
+            var length = new byte[2];
+            await stream.ReadExactlyAsync(length, probe);
+            int size = IpPacket.U16(length);
+            if (size is < 17 or > 4096) throw new InvalidDataException("HEALTH_DNS_SIZE");
+            var reply = new byte[size];
+            await stream.ReadExactlyAsync(reply, probe);
+            if (!HealthDns.Healthy(query, reply)) throw new InvalidDataException("HEALTH_TARGET_UNAVAILABLE");
+            trace?.Record("HEALTH_PROBE", "OK", null, (int)(Environment.TickCount64 - start));
+        }
+        catch (Exception error)
+        {
+            trace?.Record("HEALTH_PROBE", probe.IsCancellationRequested ? "TIMEOUT" : "FAIL", error, (int)(Environment.TickCount64 - start));
+            stop.ThrowIfCancellationRequested();
+            throw;
+        }
+    }
+
+    /// <summary>ControlClock's probe errors, plus the transports' own TLS and crypto failures.</summary>
+    public static bool IsProbeFailure(Exception error) =>
+        ControlClock.IsProbeFailure(error) || error is AuthenticationException or CryptographicException or TimeoutException;
+}
