@@ -25,6 +25,37 @@ public sealed partial class WindowsProcessOwner
     public (string Id,string Name) Resolve(IpPacket p)=>ResolveKey(p.Protocol,p.Source,p.SourcePort,p.Destination,p.DestinationPort);
     public (string Id,string Name) ResolveTcp(IPAddress source,int port,IPAddress target,int targetPort)=>ResolveKey(6,source.GetAddressBytes(),port,target.GetAddressBytes(),targetPort);
 
+    /// <summary>
+    /// A TCP flow is matched on both endpoints; a UDP socket has only its local endpoint, which may
+    /// be bound to the any address of its family or to IPv6's for a dual-mode socket. The tables
+    /// are re-read when they are over 5 s old, or on a miss at most every 200 ms. An unknown or
+    /// ambiguous owner is the shared unknown owner; a known one is keyed by its executable path
+    /// where that can be read, by its name otherwise.
+    /// </summary>
+    private (string Id,string Name) ResolveKey(int protocol,byte[] source,int sourcePort,byte[] destination,int destinationPort)
+    {
+        string[] keys=protocol==6?[Key(6,source,sourcePort,destination,destinationPort)]
+            :[Key(protocol,source,sourcePort),Key(protocol,new byte[source.Length],sourcePort),Key(protocol,new byte[16],sourcePort)];
+        uint pid=0;
+        lock(gate)
+        {
+            bool Find(out uint id){foreach(var key in keys)if(rows.TryGetValue(key,out id))return true;id=0;return false;}
+            long now=Environment.TickCount64;
+            if(!(now-refreshed<5000&&Find(out pid))&&now-refreshed>=200){rows=ReadTables();refreshed=now;Find(out pid);}
+        }
+        if(pid==0)return("unknown","未识别进程");
+        try
+        {
+            using var process=System.Diagnostics.Process.GetProcessById((int)pid);
+            var name=process.ProcessName;
+            string? file=null;
+            try{file=process.MainModule?.FileName;}catch(Exception error)when(error is System.ComponentModel.Win32Exception or InvalidOperationException or NotSupportedException){}
+            return((file??name).ToLowerInvariant(),name);
+        }
+        // The process may have exited since the table was read.
+        catch(Exception error)when(error is ArgumentException or InvalidOperationException){return("unknown","未识别进程");}
+    }
+
     private static Dictionary<string,uint> ReadTables()
     {
         var rows=new Dictionary<string,uint>();
