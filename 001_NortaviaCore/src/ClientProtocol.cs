@@ -16,7 +16,7 @@ namespace Nortavia.Core;
 /// <summary>
 /// TraceId defaults to empty and NodeId to null, so a plan can be built without either.
 /// </summary>
-public sealed record TunnelPlanMessage(string Link, RoutingMode Mode, TunnelRuleManifest Rules, string TraceId = "", string? NodeId = null)
+public sealed record TunnelPlanMessage(string Link, RoutingMode Mode, TunnelRuleManifest? Rules, string TraceId = "", string? NodeId = null)
 {
     /// <summary>A tunnel started for bound traffic is demand-driven rather than a manual connection.</summary>
     public bool OnDemand { get; init; }

@@ -37,6 +37,47 @@ internal sealed class TunSessionRecovery
     /// </summary>
     public bool PowerReset(int error) =>
         connected && error is 31 or 38 or 1167 && NetworkGeneration.DuringPowerTransition;
+
+    /// <summary>
+    /// Reopens a session that ended before it ever connected: errors 31, 38 and 1167 get up to
+    /// Maximum reopens, each after a pause of 100 ms per reopen already used. A connected
+    /// session, another error or a spent budget returns false, and the caller throws.
+    /// </summary>
+    public bool Recover(int error, CancellationToken ct, Action reopen)
+    {
+        if (connected || error is not (31 or 38 or 1167) || used >= Maximum) return false;
+        used++;
+        ct.WaitHandle.WaitOne(100 * used);
+        ct.ThrowIfCancellationRequested();
+        reopen();
+        return true;
+    }
+
+    /// <summary>
+    /// Waits out a suspension, then reopens; a failed reopen is retried every 500 ms while the
+    /// power transition lasts, and thrown once it is over. Cancellation ends the wait.
+    /// </summary>
+    public static void ReopenAfterPower(Action reopen, CancellationToken ct)
+    {
+        while (true)
+        {
+            while (NetworkGeneration.Suspended)
+            {
+                ct.WaitHandle.WaitOne(250);
+                ct.ThrowIfCancellationRequested();
+            }
+            try
+            {
+                reopen();
+                return;
+            }
+            catch (System.ComponentModel.Win32Exception) when (NetworkGeneration.DuringPowerTransition)
+            {
+                ct.WaitHandle.WaitOne(500);
+                ct.ThrowIfCancellationRequested();
+            }
+        }
+    }
 }
 
 public static class TunWriteBackpressure
