@@ -11,12 +11,11 @@ public sealed partial class DesktopProxySession
 {
     /// <summary>
     /// Returns the node actually serving, which differs from node after a startup recovery, and
-    /// the listener's port. A session whose listener already runs refuses a second start.
+    /// the listener's port.
     /// </summary>
     private async Task<(Node Node, int Port)> StartListener(Node node, PhysicalPath path, GeoRules? rules,
         ConnectionTrace trace, Func<(ReconnectMode, IReadOnlyList<Node>)> recoverySnapshot, CancellationToken ct)
     {
-        if (_proxy is not null) throw new IOException("PROXY_SESSION_ACTIVE");
         var verified = await StartupProxyRecovery.Open(node, path, trace, recoverySnapshot, ct);
         var activity = new ProxyReadActivity(verified.Transport);
         activity.Outcomes.Changed += wake.Pulse;

@@ -67,7 +67,7 @@ public sealed partial class LocalHttpProxy
                 return;
             }
             if (witnessed is not null) DiagnosticWitness!.Opened(witnessed);
-            if ((upstream as IUpstreamTcpSocket)?.UpstreamSocket ?? (upstream as NetworkStream)?.Socket is { } attached)
+            if (((upstream as IUpstreamTcpSocket)?.UpstreamSocket ?? (upstream as NetworkStream)?.Socket) is { } attached)
                 flow?.Attach(attached);
             flow?.Move(ProxyTransferMonitor.Phase.Idle);
             if (tunnel) await client.WriteAsync("HTTP/1.1 200 Connection Established\r\n\r\n"u8.ToArray(), ct);
@@ -197,9 +197,9 @@ public sealed partial class LocalHttpProxy
                 var n = await upstream.ReadAsync(buffer, relay.Token);
                 if (n == 0) break;
                 flow?.Move(ProxyTransferMonitor.Phase.Writing);
-                await client.WriteAsync(buffer.AsMemory(0, n), relay.Token);
                 Interlocked.Add(ref received, n);
                 counter?.Add(0, n);
+                await client.WriteAsync(buffer.AsMemory(0, n), relay.Token);
                 flow?.Move(ProxyTransferMonitor.Phase.Idle, n);
             }
         }
@@ -212,9 +212,10 @@ public sealed partial class LocalHttpProxy
 
     private async Task Upload(Stream upstream, byte[] data, int count, ProxyTransferMonitor.Flow? flow, IProcessTrafficCounter? counter, CancellationToken ct)
     {
-        await upstream.WriteAsync(data.AsMemory(0, count), ct);
+        // Counted as taken from the client, before the write, like the download side.
         Interlocked.Add(ref sent, count);
         counter?.Add(count, 0);
         flow?.Uploaded();
+        await upstream.WriteAsync(data.AsMemory(0, count), ct);
     }
 }
