@@ -135,7 +135,7 @@ public sealed class TunnelRoutes : IAsyncDisposable
     /// are doubled so the name stays one PowerShell literal. Setting ErrorActionPreference to Stop
     /// makes any cmdlet error end the script.
     /// </summary>
-    private async Task RestoreAfterResume(CancellationToken ct)
+    internal async Task RestoreAfterResume(CancellationToken ct)
     {
         var script = $$"""
 $ErrorActionPreference='Stop'

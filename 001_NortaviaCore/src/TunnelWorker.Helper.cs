@@ -225,7 +225,7 @@ public sealed partial class TunnelWorker
             await Send(Status("CONNECTED", null, true) with
                 { AdapterName = created.Name, AdapterLuid = created.DiagnosticLuid }, token);
             health = new SelectedNodeHealth(node, trace, token);
-            await Watch(health, token);
+            await Watch(health, routes, token);
         }
         catch (Exception error)
         {
@@ -286,14 +286,22 @@ public sealed partial class TunnelWorker
     }
 
     /// <summary>
-    /// Once a second, asks SelectedNodeHealth about the active node and reports each change. A
-    /// fault opens a new epoch and remembers what an automatic switch for it must still find.
+    /// Once a second, asks SelectedNodeHealth about the active node and reports each change, and
+    /// puts the routes back after a power reopen. A fault opens a new epoch and remembers what an
+    /// automatic switch for it must still find.
     /// </summary>
-    async Task Watch(SelectedNodeHealth health, CancellationToken token)
+    async Task Watch(SelectedNodeHealth health, TunnelRoutes routes, CancellationToken token)
     {
+        int reopens = adapter!.PowerReopens;
         while (true)
         {
             await Task.Delay(1000, token);
+            // A session reopened after sleep may have lost the adapter's addresses and routes.
+            if (adapter.PowerReopens != reopens)
+            {
+                reopens = adapter.PowerReopens;
+                await routes.RestoreAfterResume(token);
+            }
             string? changed;
             lock (gate)
             {
