@@ -92,7 +92,7 @@ public partial class MainWindow : Window
           // report; cancelling both ends the loop.
           VerifiedChoice choice;lock(this.stock)this.selecting=candidateLease;
             try{choice=await this.connection.window.SelectVerified(active,CanSelect,candidateLease.Token,(node,token)=>this.connection.proxy is{}?
-              this.connection.proxy.ProbeNew(node.Id,token,node.Host):Task.FromResult(true));}catch(OperationCanceledException) when(!this.both.IsCancellationRequested){continue;
+              this.connection.proxy.ProbeNew(node.Id,token,node.Host):Task.FromResult(true),(node,token)=>this.connection.VerifyCandidate(report,node,token));}catch(OperationCanceledException) when(!this.both.IsCancellationRequested){continue;
           }finally{lock(this.stock)this.selecting=null;}if(choice is null)continue;var selected=choice.Node;var routeDialed=false;IProxyTransport? routeProxy=null;try{
           // The route is sampled before and after the transport is created, and the candidate is
           // dropped if it changed in between.

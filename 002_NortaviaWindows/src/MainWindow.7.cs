@@ -92,7 +92,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Passes the report's FaultEpoch so the verification belongs to that epoch.
     /// </summary>
-    private Task<VerifiedChoice> VerifyCandidate(TunnelStatus report, Node candidate, CancellationToken token)
+    internal Task<VerifiedChoice?> VerifyCandidate(TunnelStatus report, Node candidate, CancellationToken token)
         => window.broker.VerifyCandidate(candidate, report.FaultEpoch, token);
     }
 

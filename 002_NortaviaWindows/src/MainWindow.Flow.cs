@@ -445,17 +445,18 @@ public partial class MainWindow
     /// Looks for a verified node to replace current among the catalogue's automatic, in-scope
     /// lines. When none passes, the catalogue is synced once within ten seconds and the search
     /// runs again over the fresh list. The choice must still belong to the catalogue and the
-    /// reconnect mode afterwards, and pass accept when given; otherwise it is disposed.
+    /// reconnect mode afterwards, and pass accept when given; otherwise it is disposed. With
+    /// verify, candidates are verified by it, such as the tunnel's worker, instead of from here.
     /// </summary>
     private async Task<VerifiedChoice?> SelectVerified(Node current, Func<bool> stillNeeded, CancellationToken ct,
-        Func<Node, CancellationToken, Task<bool>>? accept = null)
+        Func<Node, CancellationToken, Task<bool>>? accept = null, Func<Node, CancellationToken, Task<VerifiedChoice?>>? verify = null)
     {
         var recovery = await Dispatcher.InvokeAsync(() => new NodeRecovery
         {
             // Recovery scope is taken from the line the attempt started on, re-anchored through
             // every catalogue refresh since.
             window = this, stillNeeded = stillNeeded, current = recoveryOrigin?.Current ?? current,
-            attempted = new(StringComparer.Ordinal), ct = ct,
+            attempted = new(StringComparer.Ordinal), ct = ct, workerVerify = verify!,
         });
         recovery.snapshot = await Dispatcher.InvokeAsync(() => recovery.Snapshot());
         var choice = await recovery.FindReplacement(await Dispatcher.InvokeAsync(recovery.Nodes));
