@@ -95,10 +95,10 @@ public partial class MainWindow : Window
 
         Page = new StackPanel();
         PageScroll = new ScrollViewer { Content = Page };
-        var tabs = new StackPanel();
+        var tabs = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
         for (int i = 0; i < 4; i++)
         {
-            var tab = new Button();
+            var tab = new Button { Tag = i.ToString() };
             tab.Click += TabClick;
             tabs.Children.Add(tab);
         }

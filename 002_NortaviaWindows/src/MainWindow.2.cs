@@ -363,7 +363,7 @@ public partial class MainWindow : Window
             text.SetResourceReference(TextBlock.ForegroundProperty, index == tab ? "Accent" : "Muted");
             content.Children.Add(text);
             button.Content = content;
-            if (index == tab) button.SetResourceReference(Button.BackgroundProperty, "AccentTint");
+            if (index == tab) button.SetResourceReference(Control.BackgroundProperty, "AccentTint");
             else button.Background = Brushes.Transparent;
             // The tab title is given as the automation name, so assistive tools read the title
             // rather than the icon and text content.

@@ -495,7 +495,7 @@ public partial class MainWindow : Window
         RequestExit();
     }
 
-    async Task<string> DownloadForInstall(ClientUpdate release)
+    async Task<string?> DownloadForInstall(ClientUpdate release)
     {
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         // The dialog already owns session and network-failure copy; this window
@@ -506,13 +506,12 @@ public partial class MainWindow : Window
         // cancel.
         panel.CancelRequested += cancellation.Cancel;
         // The download starts before the modal dialog opens, so it runs while ShowDialog pumps
-        // messages; progress is sent back through Dispatcher.Invoke.
-        var transfer = UpdateApi.DownloadAndVerifyAsync(release,
-            progress: progress => Dispatcher.Invoke(() => panel.Update(progress)),
-            cancellation: cancellation.Token);
+        // messages; UpdateInstall reports progress to the dialog and closes it when the installer
+        // is ready.
+        var transfer = new UpdateInstall { cancellation = cancellation, panel = panel, release = release, window = this }.Install();
         panel.ShowDialog();
         // The file path comes only after the dialog has closed; a cancelled or failed download
-        // comes out here as an exception.
+        // has been shown in the dialog and comes out here as null.
         return await transfer;
     }
 }

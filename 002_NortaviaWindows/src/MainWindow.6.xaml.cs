@@ -541,16 +541,13 @@ public partial class MainWindow : Window
         public TemporaryRender render;
 
         /// <summary>
-        /// Each item gets its own co instance carrying this entry and the given action, and its
-        /// Click is wired to that instance's ue.
+        /// Each item's Click runs the given action through the window's Switch, so its errors
+        /// reach Error.
         /// </summary>
         internal void AddMenuItem(string title, Func<Task> action)
         {
-            var handler = new co();
-            handler.ud = this;
-            handler.action = action;
             var item = new MenuItem { Header = title };
-            item.Click += handler.ue;
+            item.Click += render.view.te.Switch(action);
             menu.Items.Add(item);
         }
     }

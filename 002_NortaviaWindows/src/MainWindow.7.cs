@@ -3,9 +3,10 @@
  * PublishOutcomes loops, sending connection outcomes to the broker only when proxy activity or the
  * outcome revision has changed. ActivateVerified gives proxy.Run a selector that swaps one
  * verified choice for another, and StillIdle checks whether an earlier status report still
- * describes the tunnel. SecurityPage keeps all its state in captured locals and a nested Render
- * closure, which redraws the page for step 1 (code entry), step 2 (new password or new email) and
- * the completion card; leavePage wipes that state on navigation.
+ * describes the tunnel. SecurityForm, opened from the security page's menu for the password or the
+ * e-mail, keeps all its state in captured locals and a nested Render closure, which redraws the
+ * page for step 1 (code entry), step 2 (new password or new email) and the completion card;
+ * leavePage wipes that state on navigation.
  */
 using System.Buffers;
 using System.Buffers.Binary;
@@ -18,9 +19,12 @@ using System.Numerics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
 using Nortavia.Core;
 using Microsoft.Win32;
-using NortaviaBridge;
 using FontStyles = System.Windows.FontStyles;
 using FontWeights = System.Windows.FontWeights;
 using FontFamily = System.Windows.Media.FontFamily;
@@ -111,14 +115,14 @@ public partial class MainWindow : Window
         return false;
     }
 
-    void SecurityPage()
+    void SecurityForm(bool email)
     {
         editingAccountSecurity = false;
 
         // Re-entering this page always begins with no sensitive material.
         string code = "", target = "", sentEmail = "";
         PasswordBox? password = null, again = null;
-        bool active = false, email = false, complete = false;
+        bool active = false, complete = false;
         // step is 1 or 2. expires ends the window that follows confirming the current email.
         // nextSend sets the 60-second resend gap, and MinValue allows an immediate send.
         int step = 1;

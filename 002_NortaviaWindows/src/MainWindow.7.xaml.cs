@@ -8,7 +8,6 @@
  * round started if the round did not pass, and stores a validate predicate.
  */
 using Nortavia.Core;
-using Nortavia.Core.ControlApi;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -27,11 +27,11 @@ public partial class MainWindow : Window
         public int[] elapsed = [];
         public string[] steps = [];
         public int index;
-        public DiagnosticScope scope = null!;
+        public TemporaryCardController scope = null!;
 
         internal bool StillSampled() =>
-            sampledNode is not null && !sampledNode.Notice && scope.host.api.HasSession && scope.host.catalogue != null
-            && scope.host.api.OwnsCatalogue(scope.host.catalogue) && scope.host.catalogue.Nodes.Any(n => SameCheckNode(n, sampledNode));
+            sampledNode is not null && !sampledNode.Notice && scope.self.api.HasSession && scope.self.catalogue != null
+            && scope.self.api.OwnsCatalogue(scope.self.catalogue) && scope.self.catalogue.Nodes.Any(n => SameCheckNode(n, sampledNode));
 
         internal async Task<LineCheck> ProbeLineAsync()
         {
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
 
         internal async Task RecordEnvironmentAsync(bool after)
         {
-            var ownership = scope.Ownership();
+            var ownership = scope.Owner();
             var generation = NetworkGeneration.Changed;
             var snapshot = Inspect();
             var line = after
@@ -65,10 +65,10 @@ public partial class MainWindow : Window
                 : await ProbeLineAsync();
             var environment = (await snapshot) with { Line = line };
             ct.ThrowIfCancellationRequested();
-            var host = scope.host;
+            var host = scope.self;
             if (!host.diagnosticVisible || sampledSession != host.api.SessionIdentity) return;
             if (!ReferenceEquals(host.selected, sampledNode) && !SameCheckNode(host.selected, sampledNode)
-                || generation != NetworkGeneration.Changed || ownership != scope.Ownership())
+                || generation != NetworkGeneration.Changed || ownership != scope.Owner())
                 environment = new CaptureEnvironment(ProxyUse.Unknown, RouteUse.Unknown, LineCheck.Unchecked);
             environment.Record(check, after);
             if (!after) before = environment;
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
             check?.Record(steps[step], "START", null, 0, 0, 0, null, null, null);
             index = step;
             scope.rows[index].Set(CheckState.Running, "", "");
-            scope.ShowProgress($"检查中 · {index + 1}/{scope.rows.Length}", scope.names[index], CheckState.Running);
+            scope.Outcome($"检查中 · {index + 1}/{scope.rows.Length}", scope.names[index], CheckState.Running);
         }
 
         internal void Pass(string reason)
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         public List<IPAddress> verifiedV6 = [];
         public DiagnosticRun run = null!;
 
-        private MainWindow host => run.scope.host;
+        private MainWindow host => run.scope.self;
 
         internal bool ListsNode(ControlApi.Catalogue list) =>
             list.Nodes.Any(n => SameCheckNode(n, node))
@@ -180,7 +180,7 @@ public partial class MainWindow : Window
                 run.ct.ThrowIfCancellationRequested();
                 if (!StillConnected())
                 {
-                    run.scope.Abandon();
+                    run.scope.Invalidate();
                     run.ct.ThrowIfCancellationRequested();
                 }
                 using var budget = CancellationTokenSource.CreateLinkedTokenSource(run.ct);
@@ -240,9 +240,9 @@ public partial class MainWindow : Window
         public DiagnosticRun run = null!;
 
         internal bool Unchanged() =>
-            NetworkGeneration.Changed == failedNetwork && run.scope.host.DiagnosticOwner() == failedOwner
-            && ReferenceEquals(run.scope.host.selected, failedNode) && run.scope.host.guardCapture == failedCapture
-            && run.scope.host.preferences.Mode == failedRouting;
+            NetworkGeneration.Changed == failedNetwork && run.scope.self.DiagnosticOwner() == failedOwner
+            && ReferenceEquals(run.scope.self.selected, failedNode) && run.scope.self.guardCapture == failedCapture
+            && run.scope.self.preferences.Mode == failedRouting;
     }
 
     private sealed class RouteSearch

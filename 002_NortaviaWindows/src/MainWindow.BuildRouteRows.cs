@@ -20,7 +20,14 @@ public partial class MainWindow
     private void BuildRouteRows(StackPanel list, RouteAction? focused)
     {
         if (list.IsKeyboardFocusWithin && focused is null) focused = FocusedRouteControl();
-        RouteAction? restore = null;
+        FrameworkElement? restore = null;
+        // Tags a row control with its route action, and remembers the control matching the focused
+        // action so focus returns to it after the rebuild.
+        void Track(FrameworkElement control, string nodeId, string operation)
+        {
+            control.Tag = new RouteAction(nodeId, operation);
+            if (control.Tag.Equals(focused)) restore = control;
+        }
         // The list is cleared before the catalogue check, so with no catalogue it is left empty
         // and the placeholder caption below is not added.
         list.Children.Clear();
@@ -82,8 +89,8 @@ public partial class MainWindow
                 // Both handlers share one body and branch on the routed event. Checking appends
                 // the id and drops duplicates, while unchecking removes every copy; the change is
                 // saved before Sync runs.
-                star.Checked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).Distinct().ToArray() : preferences.Favorites.Where(id => id != node.Id).ToArray(); Save(); await Sync(); };
-                star.Unchecked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).Distinct().ToArray() : preferences.Favorites.Where(id => id != node.Id).ToArray(); Save(); await Sync(); };
+                star.Checked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); storage.Save(preferences); await Sync(); };
+                star.Unchecked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); storage.Save(preferences); await Sync(); };
                 actions.Children.Add(star);
                 extra.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
             }

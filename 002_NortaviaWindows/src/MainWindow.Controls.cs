@@ -296,7 +296,7 @@ public partial class MainWindow
                 {
                     if (CurrentPageToken(frame)())
                     {
-                        conclusionGlyph.Apply(CheckState.Canceled, headline);
+                        conclusionGlyph.Apply(CheckState.Cancelled, headline);
                         summary.Text = "已取消检查。诊断日志已自动收好，仅保留最近 8 个文件、总计 20 MiB；客户端版本、线路标识、接管模式和分校区基准都会附带在报告中。";
                     }
                     ConnectionLog.Record(ConnectionEvent.Cancelled, "用户取消");

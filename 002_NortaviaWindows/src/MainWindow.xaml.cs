@@ -124,7 +124,7 @@ public partial class MainWindow : Window
     private const string TemporaryApi = "/api/client/v1/temporary-proxies";
     private Node? temporaryParent;
     private Node? temporaryNode;
-    private string temporaryLease = "";
+    private string? temporaryLease;
     private string temporaryExitLabel = "";
     private DateTimeOffset temporaryEnd;
     private long catalogRequest;

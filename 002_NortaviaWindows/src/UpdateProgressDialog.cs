@@ -15,6 +15,21 @@ private readonly TextBlock stage = new(); private readonly TextBlock amount = ne
 private readonly ProgressBar bar = new(); private readonly Button action; private bool running, cancellable, acceptProgress, allowClose;
 public event Action CancelRequested;
 /// <summary>
+/// Opens in the running state: the bar waits indeterminately for the first report, and the one
+/// button cancels. installer tells whether the package is started by the client or unpacked by hand.
+/// </summary>
+public UpdateProgressDialog(string version, bool installer) : base("更新") {
+Heading($"正在更新到 {version}", installer ? "下载并校验后，客户端会结束当前连接并启动安装程序。" : "下载并校验后，需要手动解压更新包完成安装。");
+stage.Text = "正在连接更新服务…"; stage.FontSize = 15; stage.FontWeight = System.Windows.FontWeights.SemiBold; stage.TextWrapping = System.Windows.TextWrapping.Wrap;
+bar.Height = 6; bar.Maximum = 100; bar.IsIndeterminate = true; bar.Margin = new System.Windows.Thickness(0, 12, 0, 10);
+bar.SetResourceReference(StyleProperty, "UpdateProgress"); bar.SetResourceReference(ForegroundProperty, "Accent"); bar.SetResourceReference(BackgroundProperty, "AccentTint");
+foreach (var text in new[] { amount, speed }) { text.FontSize = 13; text.TextWrapping = System.Windows.TextWrapping.Wrap; text.SetResourceReference(TextBlock.ForegroundProperty, "Muted"); }
+action = Action("取消更新", false, CancelOrClose); action.Margin = new System.Windows.Thickness(0, 18, 0, 0);
+Body.Children.Add(stage); Body.Children.Add(bar); Body.Children.Add(amount); Body.Children.Add(speed); Body.Children.Add(action);
+running = cancellable = acceptProgress = true;
+PreviewKeyDown += HandleKeyDown;
+}
+/// <summary>
 /// Only Receiving shows a determinate bar: 5 MB of 20 MB gives 25%, and a zero Total shows 0
 /// instead of dividing.
 /// </summary>
