@@ -60,6 +60,8 @@ public partial class MainWindow : Window
             // A rejected report leaves the markers unchanged, so the same change is retried on the
             // next pass.
             if (!await window.broker.ReportOutcomes(outcomes, token)) continue;
+            // Reads the worker cannot see still mark the node as in use there.
+            if (activity != publishedActivity) await window.broker.ReportProxyActivity(token);
             // The markers advance only after the broker accepts the report.
             publishedActivity = activity;
             publishedRevision = revision;

@@ -111,7 +111,8 @@ public partial class MainWindow
             recoveryOrigin = new RecoveryOrigin(node, token);
             var account = ProcessAccountKey();
             phase = ConnectionPhase.Connecting; Render();
-            await RunSelectedAsync(node, geo, token, status => ConnectionStatus(status, owner, account), connectionTraceId, ConnectionLog.Add);
+            // StopAsync awaits the run, so a stop returns only once the session is released.
+            await (modeConnection = RunSelectedAsync(node, geo, token, status => ConnectionStatus(status, owner, account), connectionTraceId, ConnectionLog.Add));
             geo = null;
             // A run that ends without a stop or a failure, such as a worker that finished, leaves
             // the window disconnected.
