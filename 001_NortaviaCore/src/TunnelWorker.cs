@@ -1,6 +1,7 @@
 /*
  * The TUN helper's transport checks. VerifiedTransport builds a node's transport and hands it on
- * only after a health probe has passed through it. Health asks the health target, a public DNS
+ * only after a health probe has passed through it and, for a temporary exit, after the gateway's
+ * exit address was found to be the leased one. Health asks the health target, a public DNS
  * resolver reached through the transport, for the root zone's name servers over TCP and checks
  * the referral with HealthDns. IsProbeFailure groups the errors such a probe can end with.
  */
@@ -20,6 +21,8 @@ public sealed partial class TunnelWorker
         try
         {
             await Health(transport, ct, trace, ct);
+            // A temporary exit is used only while the gateway still leaves from its leased address.
+            if (transport is TemporaryGatewayTransport gateway) await gateway.VerifyExit(ct);
             return transport;
         }
         catch

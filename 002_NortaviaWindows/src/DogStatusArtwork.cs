@@ -63,12 +63,15 @@ return group;
 private static readonly Dictionary<ConnectionPhase, DrawingGroup> Drawings = new() {
 [ConnectionPhase.Disconnected] = Build(Geometry.Empty,
 Parse("M35 49 H47 M61 49 H73"), Geometry.Empty, Geometry.Empty, Parse("M47 70 H61")),
-[ConnectionPhase.Connecting] = Build(Parse(
+[ConnectionPhase.Preparing] = Build(Parse(
 "M45.5 49 C45.5 51.485 43.485 53.5 41 53.5 C38.515 53.5 36.5 51.485 36.5 49 C36.5 46.515 38.515 44.5 41 44.5 C43.485 44.5 45.5 46.515 45.5 49 Z " +
 "M71.5 49 C71.5 51.485 69.485 53.5 67 53.5 C64.515 53.5 62.5 51.485 62.5 49 C62.5 46.515 64.515 44.5 67 44.5 C69.485 44.5 71.5 46.515 71.5 49 Z"),
 Geometry.Empty,
 Parse("M35 39 Q41 34 47 39 M61 39 Q67 34 73 39"),
 Geometry.Empty, Parse("M50 70 H58")),
+[ConnectionPhase.Connecting] = Build(Parse(
+"M71.5 49 C71.5 51.485 69.485 53.5 67 53.5 C64.515 53.5 62.5 51.485 62.5 49 C62.5 46.515 64.515 44.5 67 44.5 C69.485 44.5 71.5 46.515 71.5 49 Z"),
+Parse("M35 48 Q41 56 47 48"), Geometry.Empty, Geometry.Empty, Parse("M45 69 Q54 79 64 67")),
 [ConnectionPhase.Connected] = Build(Geometry.Empty,
 Parse("M35 50 Q41 40 47 50 M61 50 Q67 40 73 50"),
 Geometry.Empty, Geometry.Empty, Parse("M42 66 Q54 85 66 66")),

@@ -79,6 +79,8 @@ public partial class MainWindow : Window
                 CloseStep();
                 i = step; current = step; started[step] = Stopwatch.GetTimestamp();
                 rows[step].Set(CheckState.Running);
+                // The conclusion shows the step under way, and the trace records its start.
+                Outcome($"检查中 · {step + 1}/{rows.Length}", names[step], CheckState.Running); check?.Record(steps[step], "START");
             }
             // Uses i, so it always marks the step most recently begun.
             void PassStep(string text) => rows[i].Set(CheckState.Passed, text);

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
             diagnosticDraft=null;
         if(!diagnosticVisible||diagnosticPageOwner!=owner)
         {
-            Back("连接诊断",Diagnostics);Heading("CONNECTION CHECK","看看连接状况。");
+            Back("连接诊断",()=>diagnosticPage?.Back());Heading("CONNECTION CHECK","看看连接状况。");
             AddConnectionChecklist();
             // Marks where the log section begins, so the refresh branch can remove exactly the
             // rebuilt part.
