@@ -1,8 +1,8 @@
 /*
  * The phases a connection passes through, as the broker's statuses and the window report them.
  * Paused is the idle phase under the name StartupConnection gives it, so it is Disconnected.
- * TemporaryIp is the window's phase while a temporary exit is in use; mode switches and new
- * connections wait it out.
+ * TemporaryIp is a phase the window's mode switches and new connections wait out; nothing
+ * enters it.
  */
 namespace Nortavia.Core;
 
