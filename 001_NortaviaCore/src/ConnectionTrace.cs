@@ -159,11 +159,14 @@ public sealed class ConnectionJournal
         if (!e.Valid()) return;
         lock (gate)
         {
+            // The incident is rebuilt from the rows queued before this one, so the trigger stays
+            // its last row, the one Report anchors on.
+            var pinned = UpdateIncident(e);
             Remember(e);
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                if (UpdateIncident(e)) SaveSnapshot(".incident", incident);
+                if (pinned) SaveSnapshot(".incident", incident);
                 if (IsEnvironment(e))
                 {
                     environment = environment.Where(x => x.Stage != e.Stage).Append(e).ToArray();
