@@ -13,8 +13,10 @@ namespace Nortavia.Core;
 /// <summary>Captures allowlisted sequential events for one connection operation.</summary>
 public sealed partial class ConnectionTrace
 {
-    private readonly object rateGate = new();
-    private readonly Dictionary<string, (long Window, int Count)> rate = new();
+    /// <summary>
+    /// Shared with the ForNode copies, which write to the same sink; it is also their lock.
+    /// </summary>
+    private Dictionary<string, (long Window, int Count)> rate = new();
     private string session;
     private readonly string endpoint;
     private Action<ConnectionEvent>? sink;
@@ -28,10 +30,10 @@ public sealed partial class ConnectionTrace
             DiagnosticDraft.Digest(node.EndpointKey)[..12];
     }
     /// <summary>
-    /// The new trace keeps the same session and sink, so events for several nodes group under one
-    /// session.
+    /// The new trace keeps the same session, sink and rate limit, so events for several nodes group
+    /// under one session.
     /// </summary>
-    public ConnectionTrace ForNode(Node target) => new(session, target, sink);
+    public ConnectionTrace ForNode(Node target) => new(session, target, sink) { rate = this.rate };
     /// <summary>
     /// Each stage is prefixed with the target name, e.g. target DNS and stage START give stage
     /// DNS_START.
@@ -46,7 +48,7 @@ public sealed partial class ConnectionTrace
         long tx = 0, NetshEvidence? command = null, ProxyTransferSample? usage = null, TunLoadSample? load = null)
     {
         long window = Environment.TickCount64 / 1000;
-        lock (rateGate)
+        lock (rate)
         {
             rate.TryGetValue(stage, out var seen);
             seen = seen.Window == window ? (window, seen.Count + 1) : (window, 1);

@@ -28,4 +28,18 @@ public sealed class CoreReviewTests : IDisposable
 
         Assert.Contains(failure, report);
     }
+
+    [Fact]
+    public void NodeCopiesOfATraceShareItsRateLimit()
+    {
+        var rows = 0;
+        var trace = new ConnectionTrace("run5", null, _ => rows++);
+        var node = new Node("vless://00000000-0000-0000-0000-000000000001@127.0.0.1:9#review");
+
+        // As the proxy's flow failures arrive, each through a fresh ForNode copy.
+        for (var i = 0; i < 50; i++) trace.ForNode(node).Record("PROXY_TCP_CONNECT", "FAIL");
+
+        // 20 a second; a second boundary crossed in the loop allows at most twice that.
+        Assert.True(rows <= 40, $"{rows} rows");
+    }
 }
