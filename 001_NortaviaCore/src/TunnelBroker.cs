@@ -223,7 +223,7 @@ public sealed class TunnelBroker : IAsyncDisposable {
                     node.WorkerPlan(), mode, rules?.Manifest, traceId, node.Id) {
                     OnDemand = onDemand, Automatic = automatic,
                 }, instance.Writing, stop);
-                if (rules is not null) await rules.Write(instance.Pipe, stop);
+                if (rules is not null) await rules.Write(instance.Pipe, instance.Writing, stop);
                 // From here on, ReportOutcomes, SetAutomatic, ReportProxyActivity and
                 // FlushProcessUsage may send messages.
                 instance.UsageReady = true;

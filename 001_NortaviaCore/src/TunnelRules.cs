@@ -46,15 +46,22 @@ public sealed class TunnelRules
 
     /// <summary>
     /// The site file goes first and the IP file second, each in consecutive chunks whose offsets
-    /// count from the start of their file.
+    /// count from the start of their file. The session's other writers wait on writing until the
+    /// last chunk is out, since the helper reads nothing but chunks until then.
     /// </summary>
-    public async Task Write(Stream stream, CancellationToken ct)
+    public async Task Write(Stream stream, SemaphoreSlim writing, CancellationToken ct)
     {
-        var gate = new SemaphoreSlim(1);
-        for (var file = 0; file < 2; file++)
-            for (var offset = 0; offset < files[file].Length; offset += ChunkSize)
-                await PipeProtocol.Write(stream, new TunnelRuleChunk(file, offset,
-                    files[file][offset..Math.Min(files[file].Length, offset + ChunkSize)]), gate, ct);
+        await writing.WaitAsync(ct);
+        try
+        {
+            // Each chunk is framed through a gate of its own, which nothing else contends for.
+            var gate = new SemaphoreSlim(1);
+            for (var file = 0; file < 2; file++)
+                for (var offset = 0; offset < files[file].Length; offset += ChunkSize)
+                    await PipeProtocol.Write(stream, new TunnelRuleChunk(file, offset,
+                        files[file][offset..Math.Min(files[file].Length, offset + ChunkSize)]), gate, ct);
+        }
+        finally { writing.Release(); }
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ public sealed class TunnelRulesTests : IDisposable
         RuleFiles.Write(directory, Enumerable.Range(0, 2000).Select(i => (2, $"d{i}.example")).ToArray(), [([10, 0, 0, 0], 8)]);
         var rules = await TunnelRules.Load(directory, default);
         using var pipe = new MemoryStream();
-        await rules.Write(pipe, default);
+        await rules.Write(pipe, new SemaphoreSlim(1), default);
         pipe.Position = 0;
 
         var read = await TunnelRules.Read(pipe, rules.Manifest, default);
@@ -35,7 +35,7 @@ public sealed class TunnelRulesTests : IDisposable
         RuleFiles.Write(directory, [(3, "one.example")], [([10, 0, 0, 0], 8)]);
         var rules = await TunnelRules.Load(directory, default);
         using var pipe = new MemoryStream();
-        await rules.Write(pipe, default);
+        await rules.Write(pipe, new SemaphoreSlim(1), default);
         var bytes = pipe.ToArray();
         // One base64 character of the first chunk changes: the frame still parses, the data differs.
         var data = Encoding.ASCII.GetString(bytes).IndexOf("\"Data\":\"", StringComparison.Ordinal) + 8;
