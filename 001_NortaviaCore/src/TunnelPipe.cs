@@ -30,8 +30,9 @@ internal static partial class TunnelPipe
     [return: MarshalAs(UnmanagedType.Bool)]
     private static partial bool GetNamedPipeClientProcessId(SafePipeHandle pipe, out uint clientProcessId);
 
+    /// <summary>The broker's name for a session pipe, which the helper checks on its side too.</summary>
     [GeneratedRegex("^nortavia-native-[0-9a-f]{32}$")]
-    private static partial Regex PipeName();
+    internal static partial Regex PipeName();
 
     public static Identity CurrentIdentity()
     {

@@ -16,7 +16,6 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
 using Nortavia.Core.ProcessUsage;
 
@@ -117,7 +116,7 @@ public sealed partial class TunnelWorker
     /// </summary>
     static async Task<NamedPipeClientStream> Connect(string name, int pid, long created, string userSid)
     {
-        if (!Regex.IsMatch(name, "^nortavia-native-[0-9a-f]{32}$")) throw new ArgumentException("PIPE_NAME");
+        if (!TunnelPipe.PipeName().IsMatch(name)) throw new ArgumentException("PIPE_NAME");
         using (var self = WindowsIdentity.GetCurrent())
             if (!new WindowsPrincipal(self).IsInRole(WindowsBuiltInRole.Administrator))
                 throw new UnauthorizedAccessException("WORKER_ELEVATION");
