@@ -8,7 +8,6 @@ namespace Nortavia.Core;
 
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 
 internal static class ExitAddressFamily
@@ -114,26 +113,9 @@ internal static class ExitAddressFamily
                 return ok ? Reply.Reachable : Reply.Unknown;
             }
 
-            var query = new byte[]
-            {
-                0, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0,
-                2, 0, 1
-            };
-            RandomNumberGenerator.Fill(query.AsSpan(0, 2));
-            // Any port other than 80 is handled as DNS over TCP, so the query follows a two-byte
-            // big-endian length prefix.
-            await stream.WriteAsync(new[] { (byte)0, (byte)query.Length }, token);
-            await stream.WriteAsync(query, token);
-            var header = new byte[2];
-            await stream.ReadExactlyAsync(header, token);
-            int length = (header[0] << 8) | header[1];
-            // Rejects replies shorter than the 17-byte query or longer than 4096 bytes before
-            // allocating.
-            if(length is < 17 or > 4096)
-                return Reply.Unknown;
-            var answer = new byte[length];
-            await stream.ReadExactlyAsync(answer, token);
-            return HealthDns.Healthy(query, answer) ? Reply.Reachable : Reply.Unknown;
+            // Any port other than 80 is handled as DNS over TCP, the health query. A reply length
+            // out of bounds throws HEALTH_DNS_SIZE, which the catch below reads as Unknown.
+            return await HealthDns.Ask(stream, token) ? Reply.Reachable : Reply.Unknown;
         }
         catch(OutOfMemoryException) { throw; }
         catch(Exception ex)

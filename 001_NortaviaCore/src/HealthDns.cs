@@ -1,9 +1,10 @@
 /*
  * Checks that a DNS reply answers a query for the NS records of the root zone and carries a root
- * referral. Healthy validates the header and question against the query, then walks every resource
+ * referral; Ask sends that query over a stream and reads the reply. Healthy validates the header and question against the query, then walks every resource
  * record using Name, which decodes possibly compressed names. Malformed structure throws instead
  * of returning false.
  */
+using System.Security.Cryptography;
 using System.Text;
 
 namespace Nortavia.Core;
@@ -48,6 +49,27 @@ public static class HealthDns {
             }
         }
         throw Invalid();
+    }
+
+    /// <summary>
+    /// Asks a DNS-over-TCP stream for the root zone's name servers: the 17-byte query Healthy
+    /// expects, with a random id and recursion desired, after its two-byte length. A reply length
+    /// outside 17 to 4096 throws HEALTH_DNS_SIZE before anything is allocated; the reply that
+    /// follows is judged by Healthy.
+    /// </summary>
+    public static async Task<bool> Ask(Stream stream, CancellationToken ct) {
+        var query = new byte[] { 0, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 2, 0, 1 };
+        RandomNumberGenerator.Fill(query.AsSpan(0, 2));
+        await stream.WriteAsync(new byte[] { 0, (byte)query.Length }, ct);
+        await stream.WriteAsync(query, ct);
+        await stream.FlushAsync(ct);
+        var length = new byte[2];
+        await stream.ReadExactlyAsync(length, ct);
+        var size = IpPacket.U16(length);
+        if (size is < 17 or > 4096) throw new InvalidDataException("HEALTH_DNS_SIZE");
+        var reply = new byte[size];
+        await stream.ReadExactlyAsync(reply, ct);
+        return Healthy(query, reply);
     }
 
     public static bool Healthy(byte[] query, byte[] reply) {

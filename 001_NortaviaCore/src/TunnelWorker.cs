@@ -45,19 +45,7 @@ public sealed partial class TunnelWorker
             await using var stream = trace is null
                 ? await transport.Open(HealthHost, HealthPort, false, probe)
                 : await transport.OpenDiagnosed(HealthHost, HealthPort, false, probe, trace.Probe("HEALTH"));
-            // A 17-byte query: random id, recursion desired, one question for the root's NS records.
-            var query = new byte[] { 0, 0, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0, 2, 0, 1 };
-            RandomNumberGenerator.Fill(query.AsSpan(0, 2));
-            await stream.WriteAsync(new byte[] { 0, (byte)query.Length }, probe);
-            await stream.WriteAsync(query, probe);
-            await stream.FlushAsync(probe);
-            var length = new byte[2];
-            await stream.ReadExactlyAsync(length, probe);
-            int size = IpPacket.U16(length);
-            if (size is < 17 or > 4096) throw new InvalidDataException("HEALTH_DNS_SIZE");
-            var reply = new byte[size];
-            await stream.ReadExactlyAsync(reply, probe);
-            if (!HealthDns.Healthy(query, reply)) throw new InvalidDataException("HEALTH_TARGET_UNAVAILABLE");
+            if (!await HealthDns.Ask(stream, probe)) throw new InvalidDataException("HEALTH_TARGET_UNAVAILABLE");
             trace?.Record("HEALTH_PROBE", "OK", null, (int)(Environment.TickCount64 - start));
         }
         catch (Exception error)
