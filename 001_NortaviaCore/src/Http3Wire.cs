@@ -214,19 +214,15 @@ public static class Http3Wire
   }
 
   /// <summary>
-  /// Reads from a buffer; running past its end throws WIRE_TRUNCATED.
+  /// Reads from a buffer through Tls13.Cursor, so running past its end throws WIRE_TRUNCATED.
   /// </summary>
   public sealed class Cursor(byte[] bytes)
   {
-    int position;
-    public int Remaining => bytes.Length - position;
-    public byte[] Take(int size)
-    {
-      if (size < 0 || size > Remaining) throw new InvalidDataException("WIRE_TRUNCATED");
-      var result = bytes[position..(position + size)]; position += size; return result;
-    }
-    public int Octet() => Take(1)[0];
-    internal int Peek() => Remaining > 0 ? bytes[position] : throw new InvalidDataException("WIRE_TRUNCATED");
+    readonly Tls13.Cursor inner = new(bytes);
+    public int Remaining => inner.Remaining;
+    public byte[] Take(int size) => inner.Take(size);
+    public int Octet() => inner.Number(1);
+    internal int Peek() => Remaining > 0 ? bytes[inner.Position] : throw new InvalidDataException("WIRE_TRUNCATED");
     /// <summary>
     /// A QUIC variable-length integer: 40 25 and 25 both give 37.
     /// </summary>
