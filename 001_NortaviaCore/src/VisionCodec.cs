@@ -97,15 +97,16 @@ public static class VisionCodec
         private readonly byte[] identity = Identity(credential);
         /// <summary>
         /// Bytes of the identity or of a frame header read so far; header holds 5 bytes.
+        /// headerRead stays at 5 while the frame's content and padding are read and returns to 0
+        /// at its end, so it is non-zero exactly while a frame is open.
         /// </summary>
         private int identityRead, headerRead, content, padding;
         private readonly byte[] header = new byte[5];
-        private bool inFrame;
 
         /// <summary>True once a frame with command 1 or 2 has been read to its end.</summary>
         public bool Ended { get; private set; }
         /// <summary>True while part of the identity or of a frame has arrived but not all of it.</summary>
-        public bool Incomplete => !Ended && (identityRead is > 0 and < 16 || inFrame);
+        public bool Incomplete => !Ended && (identityRead is > 0 and < 16 || headerRead > 0);
 
         /// <summary>
         /// Returns the content carried by raw; Direct is set when a command-2 frame ended in it.
@@ -127,7 +128,6 @@ public static class VisionCodec
                 }
                 if (headerRead < 5)
                 {
-                    inFrame = true;
                     header[headerRead++] = raw[i++];
                     if (headerRead < 5) continue;
                     if (header[0] > Direct) throw new InvalidDataException("VISION_COMMAND");
@@ -147,7 +147,7 @@ public static class VisionCodec
                 }
                 if (content == 0 && padding == 0)
                 {
-                    inFrame = false; headerRead = 0;
+                    headerRead = 0;
                     if (header[0] != Continue)
                     {
                         Ended = true;
