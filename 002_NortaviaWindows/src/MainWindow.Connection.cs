@@ -1,7 +1,7 @@
 /*
  * Handles capture-mode switching, connection start-up and temporary-node expiry for the main
  * window. GuardCapture stops a running tunnel before flipping the system-proxy or TUN flag,
- * persists the choice and reconnects through ConnectClick if a capture mode remains on.
+ * persists the choice and reconnects through ConnectAsync if a capture mode remains on.
  * ConnectAsync checks the selected node and capture settings, creates a connection token linked to
  * the window lifetime, prepares rules in Rule mode and then hands off to RunSelectedAsync, recording
  * each outcome in a ConnectionTrace. GuardTemporary waits for a lease end time and, if nothing has
@@ -27,14 +27,14 @@ public partial class MainWindow
         try
         {
             if (tunnelRequested) { if (preview) phase = ConnectionPhase.Disconnected; else await EndGuard(); }
-            // If stopping did not reach Idle, the flag is left unchanged and nothing is saved.
+            // If stopping did not reach Disconnected, the flag is left unchanged and nothing is saved.
             if (tunnelRequested && phase != ConnectionPhase.Disconnected) return;
             guardCapture = tunnel ? guardCapture with { Tun = enabled } : guardCapture with { SystemProxy = enabled };
             preferences.Capture = guardCapture;
             if (!preview) storage.Save(preferences);
             // It reconnects only if a tunnel was running before and at least one capture mode is
             // still enabled.
-            if (tunnelRequested && guardCapture.Enabled) { if (preview) phase = ConnectionPhase.Connected; else modeConnection = ConnectAsync(); }
+            if (tunnelRequested && guardCapture.Enabled) { if (preview) phase = ConnectionPhase.Connected; else _ = ConnectAsync(); }
             ShowGuardNotice(!guardCapture.Enabled ? "系统代理和 TUN 均已关闭，连接已停止。" : guardCapture.SystemProxy ? "系统代理模式已开启。" : "使用 TUN 模式，系统代理已关闭。");
         }
         finally { changingMode = false; Render(); }
@@ -127,7 +127,7 @@ public partial class MainWindow
             // is capped at int.MaxValue so the cast cannot overflow.
             trace.Record(preparingRules ? "RULE_PREPARATION" : "CONNECT_END", token.IsCancellationRequested || exception is Win32Exception { NativeErrorCode: 1223 } ? "CANCELLED"
                 : exception is TimeoutException ? "TIMEOUT" : "FAIL", exception, elapsedMs: (int)Math.Min(int.MaxValue, Environment.TickCount64 - routed));
-            // Only the current, uncancelled attempt moves the window to the Error phase.
+            // Only the current, uncancelled attempt moves the window to the Failed phase.
             if (!token.IsCancellationRequested && ReferenceEquals(connection, owner))
             {
                 phase = ConnectionPhase.Failed;
