@@ -12,8 +12,6 @@
 using System.ComponentModel;
 using System.IO;
 using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;
@@ -394,7 +392,7 @@ public partial class MainWindow
     /// Process usage is kept per account: the trimmed, lower-cased e-mail's SHA-256, in hex.
     /// </summary>
     private string ProcessAccountKey() =>
-        "account-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Bootstrap("account", "email").Trim().ToLowerInvariant())));
+        "account-" + DiagnosticDraft.Digest(Bootstrap("account", "email").Trim().ToLowerInvariant());
 
     /// <summary>
     /// Opens the account's local usage database; without an account the current one is used.
@@ -433,10 +431,11 @@ public partial class MainWindow
         if (phase == ConnectionPhase.Connected && previous != ConnectionPhase.Connected && recoveryOrigin is { } origin && catalogue is not null)
             origin.Refresh(catalogue.Nodes);
         if (phase != previous || previousNode != value.ActiveNodeId) diagnosticRevision++;
+        // Render refreshes the tray itself; without a redraw the tray is refreshed alone.
         if (phase != previous)
         {
-            UpdateTrayStatus();
             if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
+            else UpdateTrayStatus();
         }
         else refreshConnectionProgress?.Invoke();
     });
