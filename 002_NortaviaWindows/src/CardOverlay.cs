@@ -1,8 +1,8 @@
 /*
  * The base window of the small modal dialogs. It lays a dimmed, borderless window over its owner
  * and centres one surface-coloured card on it. Heading puts a title and a detail line at the top
- * of the card's Body, Action builds the card's buttons, and Color reads a theme brush from the
- * application resources.
+ * of the card's Body, Action builds the card's buttons, and Color reads a theme brush through the
+ * main window's Brush lookup.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -96,5 +96,5 @@ public class CardOverlay : Window
         return button;
     }
 
-    protected static Brush Color(string key) => (Brush)Application.Current.Resources[key];
+    protected static Brush Color(string key) => MainWindow.Brush(key);
 }

@@ -174,5 +174,5 @@ public partial class MainWindow : Window
     /// <summary>
     /// Looks up an application resource by key; the cast throws if that resource is not a Brush.
     /// </summary>
-    static Brush Brush(string key)=>(Brush)Application.Current.Resources[key];
+    internal static Brush Brush(string key)=>(Brush)Application.Current.Resources[key];
 }
