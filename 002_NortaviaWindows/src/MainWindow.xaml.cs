@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     private ControlApi.Catalogue? catalogue;
     private Node? selected;
     /// <summary>
-    /// The window starts Idle; TunnelRequested and the mode switches read this value to decide
+    /// The window starts Disconnected; TunnelRequested and the mode switches read this value to decide
     /// whether a tunnel is wanted and which toggles are enabled.
     /// </summary>
     private ConnectionPhase phase = ConnectionPhase.Disconnected;
@@ -46,11 +46,6 @@ public partial class MainWindow : Window
     /// The checklist's cancel handler returns before flushing the journal while this is null.
     /// </summary>
     private CancellationTokenSource? connection;
-    /// <summary>
-    /// Holds the chain of pending receipt disposals; each new DisposeAsync is appended so disposals
-    /// run one after another, and callers await the whole chain.
-    /// </summary>
-    private Task? accountCleanup;
     /// <summary>
     /// Last reported tunnel status; the progress panel maps its Stage, Operation and StartedAt into
     /// the bar, label and elapsed time.
