@@ -57,7 +57,7 @@ return group;
 }
 
 /// <summary>
-/// Built once when the class is first used; Render falls back to the Idle drawing for any phase
+/// Built once when the class is first used; Render falls back to the Disconnected drawing for any phase
 /// missing here.
 /// </summary>
 private static readonly Dictionary<ConnectionPhase, DrawingGroup> Drawings = new() {

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             mode.Background = active ? new SolidColorBrush(Color.FromRgb(255, 228, 171)) : Brushes.Transparent;
             mode.BorderBrush = active ? mode.Foreground : Brushes.Transparent;
             mode.BorderThickness = new Thickness(1);
-            // Mode buttons accept clicks only when phase is Idle or Failed.
+            // Mode buttons accept clicks only when phase is Disconnected or Failed.
             mode.IsEnabled = phase is ConnectionPhase.Disconnected or ConnectionPhase.Failed;
             AutomationProperties.SetItemStatus(mode, active ? "已选中" : "未选中");
             Grid.SetColumn(mode, index);
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
         // values so it can ignore a caption that no longer matches the current state.
         ConnectionPhase displayedPhase = phase;
         bool pendingStartup = AwaitingAutomaticStartup;
-        // Idle and any other phase fall to the default arm, where a pending automatic startup
+        // Disconnected and any other phase fall to the default arm, where a pending automatic startup
         // turns the action into cancelling it.
         string actionText = phase switch
         {

@@ -213,8 +213,9 @@ public partial class MainWindow
             bar.IsIndeterminate = !sized;
             // Received 300 of Total 1200 gives 25, shown later as "25%".
             bar.Value = sized ? Math.Clamp(100d * progress.Received / progress.Total.Value, 0d, 100d) : 0d;
-            // Starting shows a TUN or system-proxy message; otherwise the rule stage is shown,
-            // with the file number out of 2 when positive and the percentage when sized.
+            // Connecting shows the tunnel's stage, or a TUN or system-proxy message; otherwise the
+            // rule stage is shown, with the file number out of 2 when positive and the percentage
+            // when sized.
             stage.Text = window.phase == ConnectionPhase.Connecting
                 ? StageLabel(window.runtime?.Stage) ?? (window.guardCapture.Tun ? "正在准备 TUN 连接…" : "正在验证线路并启动系统代理…")
                 : progress == null

@@ -223,7 +223,7 @@ public partial class MainWindow
             temporaryEnd = default;
         }
         trace.Record("BROKER_STOP", "COMPLETE");
-        // Phase becomes Stopped only after every resource is released, and all runtime state is
+        // Phase becomes Disconnected only after every resource is released, and all runtime state is
         // cleared in the same render.
         phase = ConnectionPhase.Disconnected; runtime = null; ruleProgress = null; connectionStarted = null; Render();
     }

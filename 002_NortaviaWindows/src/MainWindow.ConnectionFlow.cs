@@ -1,8 +1,8 @@
 /*
  * Shows connection progress and supplies the per-account connection journal. ConnectionProgress
  * adds a stage label, a progress bar and a detail line, then installs refreshConnectionProgress. A
- * one-second page timer calls that callback, which maps ruleProgress or runtime.Stage into a
- * percentage and text and retunes the timer's interval. ConnectionLog and DiagnosticOwner key the
+ * one-second page timer calls that callback, which maps the phase, ruleProgress and runtime.Stage
+ * into the bar and its texts. ConnectionLog and DiagnosticOwner key the
  * journal by a digest of the subscription id or the e-mail, so switching accounts opens a
  * different journal.
  */

@@ -30,7 +30,7 @@ running = cancellable = acceptProgress = true;
 PreviewKeyDown += HandleKeyDown;
 }
 /// <summary>
-/// Only Receiving shows a determinate bar: 5 MB of 20 MB gives 25%, and a zero Total shows 0
+/// Only Downloading shows a determinate bar: 5 MB of 20 MB gives 25%, and a zero Total shows 0
 /// instead of dividing.
 /// </summary>
 public void Report(UpdateDownloadProgress p) { if (!acceptProgress) return; bar.IsIndeterminate = p.Stage != UpdateDownloadStage.Downloading; if (p.Stage == UpdateDownloadStage.Downloading) { bar.Value = p.Total > 0 ? 100.0 * p.Received / p.Total : 0; stage.Text = $"正在下载更新 {bar.Value:F0}%"; amount.Text = Size(p.Received)+" / "+Size(p.Total); speed.Text = p.BytesPerSecond > 0 ? Size(p.BytesPerSecond)+"/s" : "正在估算速度…"; } else if (p.Stage == UpdateDownloadStage.Verifying) { stage.Text = "正在校验更新包…"; amount.Text = Size(p.Total)+" 已下载"; speed.Text = "正在检查更新包是否完整，请稍候。"; } else if (p.Stage == UpdateDownloadStage.Ready) { stage.Text = "校验已通过"; speed.Text = "正在准备更新…"; } }
