@@ -78,7 +78,7 @@ public sealed class VlessTransportTests
         {
             var node = new Node($"vless://{Id}@127.0.0.1:{port}?type=tcp&security={security}&sni=localhost#loop");
             var server = Serve(listener, certificate, cts.Token);
-            await using var transport = new VlessTransport(node, Connect);
+            await using var transport = TransportFactory.Create(node, new PhysicalPath(0, "", ""));
             var stages = new List<string>();
             await using var stream = await transport.OpenPipelined("example.test", 443, false, cts.Token,
                 (stage, outcome, _, _) => stages.Add(stage + ":" + outcome), () => "ping"u8.ToArray());
