@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.IO.Pipes;
 using System.Text.Json;
 using Nortavia.Core;
@@ -103,5 +105,48 @@ public sealed class TunnelWorkerTests : IAsyncDisposable
             Assert.Contains(last.Events!, e => e.Stage == "TUN_CREATE" && e.Outcome == "FAIL");
         }
         finally { Directory.Delete(directory, true); }
+    }
+
+    // Every open reaches a loopback resolver that answers the health query with or without the
+    // root's name servers.
+    sealed class Resolver(bool referral) : IProxyTransport
+    {
+        public async Task<Stream> Open(string host, int port, bool udp, CancellationToken ct)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port, ct);
+            _ = Answer(listener, ct);
+            return client.GetStream();
+        }
+
+        async Task Answer(TcpListener listener, CancellationToken ct)
+        {
+            using var server = await listener.AcceptTcpClientAsync(ct);
+            listener.Stop();
+            var stream = server.GetStream();
+            var query = new byte[19];
+            await stream.ReadExactlyAsync(query, ct);
+            byte[] target = [1, (byte)'a', 12, .. "root-servers"u8, 3, .. "net"u8, 0];
+            byte[] reply = [query[2], query[3], 0x81, 0x80, 0, 1, 0, (byte)(referral ? 1 : 0), 0, 0, 0, 0, 0, 0, 2, 0, 1,
+                .. referral ? (byte[])[0, 0, 2, 0, 1, 0, 0, 0, 60, 0, (byte)target.Length, .. target] : []];
+            await stream.WriteAsync(new byte[] { 0, (byte)reply.Length }, ct);
+            await stream.WriteAsync(reply, ct);
+        }
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task HealthProbeNeedsTheRootReferral()
+    {
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+
+        await TunnelWorker.Health(new Resolver(true), deadline.Token, null, deadline.Token);
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
+            TunnelWorker.Health(new Resolver(false), deadline.Token, null, deadline.Token));
+
+        Assert.Equal("HEALTH_TARGET_UNAVAILABLE", error.Message);
     }
 }
