@@ -50,11 +50,15 @@ public partial class MainWindow : Window
     });
 
     /// <summary>
-    /// LoginView, MainView and Notice share one grid cell and so overlay each other below an
-    /// auto-height caption row. All four tab buttons route to TabClick.
+    /// LoginView and MainView share one grid cell and so overlay each other below an auto-height
+    /// caption row as high as the chrome's caption; Notice is the status line under them. All four
+    /// tab buttons route to TabClick.
     /// </summary>
     public void InitializeComponent()
     {
+        Title = "老狗";
+        Height = 800;
+        MinHeight = 600;
         Loaded += LoadedWindow;
         Closing += ClosingWindow;
 
@@ -68,7 +72,7 @@ public partial class MainWindow : Window
         captionButtons.Children.Add(CaptionMinimize);
         captionButtons.Children.Add(CaptionMaximize);
         captionButtons.Children.Add(CaptionClose);
-        CaptionBar = new Grid();
+        CaptionBar = new Grid { Height = captionChrome.CaptionHeight };
         CaptionBar.Children.Add(CaptionBrand);
         CaptionBar.Children.Add(captionButtons);
 
@@ -80,6 +84,8 @@ public partial class MainWindow : Window
         Email = new TextBox();
         Password = new PasswordBox();
         LoginButton = new Button();
+        // Its content is white, so it takes the dark fill made to carry white text.
+        LoginButton.SetResourceReference(Control.BackgroundProperty, "Ink");
         LoginButton.Click += LoginClick;
         var loginFields = new StackPanel();
         loginFields.Children.Add(Email);
@@ -88,7 +94,10 @@ public partial class MainWindow : Window
         LoginCard = new Border { Child = loginFields };
         LoginForm = new StackPanel();
         LoginForm.Children.Add(LoginCard);
+        // ArrangeLogin sizes three columns (intro, gap, form) and two rows.
         LoginLayout = new Grid();
+        for (int i = 0; i < 3; i++) LoginLayout.ColumnDefinitions.Add(new ColumnDefinition());
+        for (int i = 0; i < 2; i++) LoginLayout.RowDefinitions.Add(new RowDefinition());
         LoginLayout.Children.Add(LoginIntro);
         LoginLayout.Children.Add(LoginForm);
         LoginView = new ScrollViewer { Content = LoginLayout };
@@ -103,14 +112,19 @@ public partial class MainWindow : Window
             tab.Click += TabClick;
             tabs.Children.Add(tab);
         }
+        // The tab bar lies over the scrolling page, so it takes the page's fill.
         Navigation = new Border { Child = tabs };
+        Navigation.SetResourceReference(Border.BackgroundProperty, "Paper");
         // The account view shows once a session's catalogue is loaded (ShowAccount).
         MainView = new Grid { Visibility = Visibility.Collapsed };
         MainView.Children.Add(PageScroll);
         MainView.Children.Add(Navigation);
-        Notice = new TextBlock();
+        Notice = new TextBlock { IsHitTestVisible = false, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16, 4, 16, 6) };
 
         LayoutRoot = new Grid();
+        LayoutRoot.RowDefinitions.Add(new RowDefinition());
+        LayoutRoot.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        Grid.SetRow(Notice, 1);
         LayoutRoot.Children.Add(LoginView);
         LayoutRoot.Children.Add(MainView);
         LayoutRoot.Children.Add(Notice);

@@ -108,6 +108,8 @@ public partial class MainWindow
         {
             busy = false;
             UpdateLoginAvailability();
+            // The page drawn during the sign-in has its guard button and mode switches off.
+            if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
         }
     }
 

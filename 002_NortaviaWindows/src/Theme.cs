@@ -74,6 +74,13 @@ internal static class Theme
         resources["RouteTool"] = Derived(button, 12, new Setter(FrameworkElement.MinHeightProperty, 36d),
             new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Surface")));
 
+        // Typed text takes the theme's text colour on the theme's surface; a box that sets its own
+        // fill keeps it.
+        var textBox = new Style(typeof(TextBox));
+        textBox.Setters.Add(new Setter(Control.ForegroundProperty, new DynamicResourceExtension("PrimaryText")));
+        textBox.Setters.Add(new Setter(Control.BackgroundProperty, new DynamicResourceExtension("Surface")));
+        resources[typeof(TextBox)] = textBox;
+
         var favorite = new Style(typeof(ToggleButton));
         favorite.Setters.Add(new Setter(Control.TemplateProperty, Flat(12)));
         favorite.Setters.Add(new Setter(Control.BackgroundProperty, Brushes.Transparent));
