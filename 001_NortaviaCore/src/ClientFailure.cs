@@ -24,7 +24,8 @@ public static class ClientFailure
             if (e is OperationCanceledException) return FailureKind.Cancelled;
             if (e is AuthenticationException || e.Message is "REALITY_SERVER_AUTH" or "HY2_AUTH_REJECTED" or "HY2_AUTH_STATUS"
                 or "TLS_CERT_AUTH" or "TLS_CERTIFICATE_VERIFY" or "VLESS_UUID") return FailureKind.Authentication;
-            if (e.Message.StartsWith("PHYSICAL_", StringComparison.Ordinal)) return FailureKind.PhysicalNetwork;
+            // PHYSICAL_CONNECT wraps the line's own connect error, which is judged below instead.
+            if (e.Message.StartsWith("PHYSICAL_", StringComparison.Ordinal) && e.Message != "PHYSICAL_CONNECT") return FailureKind.PhysicalNetwork;
             if (e is SocketException socket)
                 return socket.SocketErrorCode switch
                 {

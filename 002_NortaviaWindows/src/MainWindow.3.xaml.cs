@@ -218,6 +218,11 @@ public partial class MainWindow : Window
         public MainWindow window = null!;
         public Func<bool> stillNeeded = null!;
         public Node current = null!;
+        /// <summary>
+        /// The line whose fault started the search; current is the recovery's origin, which sets
+        /// the scope.
+        /// </summary>
+        public Node failing = null!;
         public (ReconnectMode Mode, IReadOnlyList<Node> Nodes) snapshot;
         public HashSet<string> attempted = null!;
         public CancellationToken ct;
@@ -225,10 +230,9 @@ public partial class MainWindow : Window
         public VerifiedChoice selected = null!;
 
         /// <summary>
-        /// Pairs the current reconnect preference with the catalogue's nodes; with no catalogue the
-        /// list is null.
+        /// The same snapshot as the running connection's: a temporary exit pins reconnect off.
         /// </summary>
-        internal (ReconnectMode, IReadOnlyList<Node>) Snapshot() => (window.preferences.Reconnect, window.catalogue?.Nodes!);
+        internal (ReconnectMode, IReadOnlyList<Node>) Snapshot() => ProxyConnection.CurrentSnapshot(window);
 
         internal async Task<VerifiedChoice?> FindReplacement(IReadOnlyList<Node>? nodes)
         {
@@ -237,7 +241,7 @@ public partial class MainWindow : Window
             // endpoint is tried once across every search sharing this set, and being last it marks
             // only nodes that passed the other checks.
             IEnumerable<Node> candidates = nodes.Where(n => n.Automatic
-                && n.EndpointKey != current.EndpointKey
+                && n.EndpointKey != failing.EndpointKey
                 && RecoveryPolicy.InScope(current, n, snapshot.Mode)
                 && TransportFactory.Unsupported(n) is null
                 && attempted.Add(n.EndpointKey));
@@ -381,9 +385,9 @@ public partial class MainWindow : Window
         public Action<TunnelStatus> status = null!;
 
         internal (ReconnectMode, IReadOnlyList<Node>) Snapshot() =>
-            window.Dispatcher.Invoke<(ReconnectMode, IReadOnlyList<Node>)>(CurrentSnapshot);
+            window.Dispatcher.Invoke<(ReconnectMode, IReadOnlyList<Node>)>(() => CurrentSnapshot(window));
 
-        (ReconnectMode, IReadOnlyList<Node>) CurrentSnapshot()
+        internal static (ReconnectMode, IReadOnlyList<Node>) CurrentSnapshot(MainWindow window)
         {
             // A temporary node or manual switch target in the temporary-proxy group pins the
             // snapshot to that one node with reconnect off; otherwise it's the preference and the

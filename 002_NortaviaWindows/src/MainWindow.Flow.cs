@@ -262,14 +262,15 @@ public partial class MainWindow
     {
         if (preview || closing || timedRefreshRunning || !api.HasSession || busy) return;
         var now = Environment.TickCount64;
-        if (nextAutomaticRefresh == 0) nextAutomaticRefresh = now + preferences.RefreshMinutes * 60_000L;
-        if (now < nextAutomaticRefresh) return;
+        // The interval in force now is measured from the last refresh, so a shorter choice counts at once.
+        if (lastAutomaticRefresh == 0) lastAutomaticRefresh = now;
+        if (now - lastAutomaticRefresh < preferences.RefreshMinutes * 60_000L) return;
         timedRefreshRunning = true;
         try { await Sync(OnTabRoot && tab == 1); }
         finally
         {
             timedRefreshRunning = false;
-            nextAutomaticRefresh = Environment.TickCount64 + preferences.RefreshMinutes * 60_000L;
+            lastAutomaticRefresh = Environment.TickCount64;
         }
     }
 
@@ -332,7 +333,7 @@ public partial class MainWindow
         if (preview) return;
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         limit.CancelAfter(TimeSpan.FromSeconds(5));
-        try { latencies[node.Id] = await NodeProbe.Measure(node, PhysicalPath.OnDemand, limit.Token); }
+        try { latencies[node.Id] = await NodeProbe.Measure(node, PhysicalPath.OnDemand.ForNewFlow(), limit.Token); }
         catch (Exception error) when (!lifetime.IsCancellationRequested && error is IOException or System.Net.Sockets.SocketException or OperationCanceledException or TimeoutException)
         {
             latencies.Remove(node.Id);
@@ -355,7 +356,7 @@ public partial class MainWindow
             {
                 using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 limit.CancelAfter(TimeSpan.FromSeconds(5));
-                return ((string Id, double Latency)?)(node.Id, await NodeProbe.Measure(node, PhysicalPath.OnDemand, limit.Token));
+                return ((string Id, double Latency)?)(node.Id, await NodeProbe.Measure(node, PhysicalPath.OnDemand.ForNewFlow(), limit.Token));
             }
             catch (Exception error) when (!ct.IsCancellationRequested && error is IOException or System.Net.Sockets.SocketException or OperationCanceledException or TimeoutException)
             {
@@ -455,8 +456,8 @@ public partial class MainWindow
         var recovery = await Dispatcher.InvokeAsync(() => new NodeRecovery
         {
             // Recovery scope is taken from the line the attempt started on, re-anchored through
-            // every catalogue refresh since.
-            window = this, stillNeeded = stillNeeded, current = recoveryOrigin?.Current ?? current,
+            // every catalogue refresh since; the failing line's endpoint is the one left out.
+            window = this, stillNeeded = stillNeeded, current = recoveryOrigin?.Current ?? current, failing = current,
             attempted = new(StringComparer.Ordinal), ct = ct, workerVerify = verify!,
         });
         recovery.snapshot = await Dispatcher.InvokeAsync(() => recovery.Snapshot());

@@ -70,7 +70,7 @@ public partial class MainWindow : Window
     /// </summary>
     private readonly bool preview;
     private bool timedRefreshRunning;
-    private long nextAutomaticRefresh;
+    private long lastAutomaticRefresh;
     private bool diagnosticVisible;
     private Action? leavePage;
     /// <summary>

@@ -54,7 +54,7 @@ public sealed class RecoveryTests
     [InlineData("cancel", true, true, FailureKind.Cancelled, false, "CANCELLED")]
     [InlineData("other", true, true, FailureKind.ProxyPath, true, "PROXY_PATH_UNVERIFIED")]
     [InlineData("other", false, true, FailureKind.LocalRuntime, false, "LOCAL_RUNTIME_FAILED")]
-    public void FailureIsClassifiedAndPenalizedAsTheRulesSay(string error, bool tunnelAlive, bool probe, FailureKind kind, bool penalize, string code)
+    public async Task FailureIsClassifiedAndPenalizedAsTheRulesSay(string error, bool tunnelAlive, bool probe, FailureKind kind, bool penalize, string code)
     {
         Exception failure = error switch
         {
@@ -65,7 +65,7 @@ public sealed class RecoveryTests
             "reset" => new HttpRequestException("send", new SocketException((int)SocketError.ConnectionReset)),
             "aggregate-timeout" => new AggregateException(new SocketException((int)SocketError.TimedOut)),
             "timeout" => new TimeoutException(),
-            "refused" => new SocketException((int)SocketError.ConnectionRefused),
+            "refused" => await RefusedByDeadLine(),
             "health" => new InvalidDataException("HEALTH_TARGET_UNAVAILABLE"),
             "tun" => new IOException("TUN_SESSION_CLOSED"),
             "cancel" => new OperationCanceledException(),
@@ -75,6 +75,17 @@ public sealed class RecoveryTests
         var classified = ClientFailure.Classify(failure, tunnelAlive, probe);
 
         Assert.Equal((kind, penalize, code), (classified, ClientFailure.Penalize(classified), ClientFailure.Code(classified)));
+    }
+
+    /// <summary>A line on a loopback port where nothing listens, opened as the program opens it.</summary>
+    private static async Task<Exception> RefusedByDeadLine()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        await using var transport = TransportFactory.Create(new Node($"vless://{U}@localhost:{port}?type=tcp&security=none#dead"), new PhysicalPath(0, "", ""));
+        return await Assert.ThrowsAnyAsync<Exception>(() => transport.Open("example.test", 443, false, CancellationToken.None));
     }
 
     [Theory]
