@@ -237,8 +237,9 @@ namespace Nortavia.Core
         }
 
         /// <summary>
-        /// Sends one HEAD request while pinning its connection through ConnectCallback, and returns
-        /// the direct destination address, which stays null on the proxy path.
+        /// Sends one HEAD request (a GET to an IPv6 echo target when pureV6 is given) while pinning
+        /// its connection through ConnectCallback, finishes the flow once the reply passes, and
+        /// returns the direct destination address, which stays null on the proxy path.
         /// </summary>
         internal static async Task<IPAddress?> Request(Uri target, string nodeId, int proxyPort, int adapterIndex, SocketsHttpHandler handler, Func<DiagnosticFlow, bool, CancellationToken, Task<bool>> check, CancellationToken ct, IPAddress? pureV6 = null)
         {
@@ -312,14 +313,23 @@ namespace Nortavia.Core
                 CheckTargets(proxyPort, new[] { target });
             }
             using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
-            using var request = new HttpRequestMessage(HttpMethod.Head, target);
+            using var request = new HttpRequestMessage(pureV6 == null ? HttpMethod.Head : HttpMethod.Get, target);
             // Connection: close keeps the handler from holding the connection for reuse, and only
             // the headers are awaited.
             request.Headers.ConnectionClose = true;
             using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
-            if (!Expected(response))
+            if (pureV6 != null)
+            {
+                await PureIpv6Check.CheckEcho(response, ct);
+            }
+            else if (!Expected(response))
             {
                 throw new PathCheckException("返回内容与预期不一致，请使用另一条线路后复查");
+            }
+            // The guard must have seen this very connection; the finish answers once per flow.
+            if (!await check(flow!, true, ct))
+            {
+                throw new PathCheckException("守护未能确认本次连接经过所选线路。请确认线路仍在使用后复查。");
             }
             if (system)
             {

@@ -109,7 +109,9 @@ public partial class MainWindow : Window
                     // change counter, not a state.
                     var capture = window.guardCapture; var routing = window.preferences.Mode; var network = NetworkGeneration.Changed;
                     var parent = window.temporaryParent;
-                    var fresh = await window.api.LoadCatalogue(ct);
+                    // The fresh list must still be this account's and subscription's and hold the
+                    // selected line.
+                    var fresh = await new PathCheck { run = round!, node = node, parent = parent }.LoadFreshCatalogueAsync();
                     // Any change to catalogue, node identity, owner, session, capture or routing
                     // ends the round through Stale instead of as a failure.
                     bool SameRound() => window.api.OwnsCatalogue(fresh) && window.selected is { } now && sampledNode?.SameTunnel(now) == true && owner == window.DiagnosticOwner() && sessionIdentity == window.api.SessionIdentity && capture == window.guardCapture && routing == window.preferences.Mode;
@@ -176,7 +178,7 @@ public partial class MainWindow : Window
                         // and the runtime checked again before going on.
                         if (runtimeNetwork != network)
                         {
-                            fresh = await window.api.LoadCatalogue(ct);
+                            fresh = await pathCheck!.LoadFreshCatalogueAsync();
                             if (!SameRuntime()) { Invalidate(); return; }
                         }
                         // TUN needs an authenticated receipt from the elevated process; without an

@@ -199,7 +199,7 @@ public partial class MainWindow
         // Stays true until DrainProcessTraffic completes.
         stoppingConnection = true;
         ClearGuardNotice();
-        phase = ConnectionPhase.Disconnecting; Render();
+        phase = ConnectionPhase.Disconnecting; Redraw();
         // A live v2 mux pushes a final cumulative process sample whenever its
         // session ends. Await it before TERM; the store still replays it on demand.
         await broker.FlushProcessUsage();
@@ -225,6 +225,6 @@ public partial class MainWindow
         trace.Record("BROKER_STOP", "COMPLETE");
         // Phase becomes Disconnected only after every resource is released, and all runtime state is
         // cleared in the same render.
-        phase = ConnectionPhase.Disconnected; runtime = null; ruleProgress = null; connectionStarted = null; Render();
+        phase = ConnectionPhase.Disconnected; runtime = null; ruleProgress = null; connectionStarted = null; Redraw();
     }
 }

@@ -83,7 +83,7 @@ public partial class MainWindow
         var preparingRules = preferences.Mode == RoutingMode.Rule;
         try
         {
-            phase = ConnectionPhase.Preparing; Render();
+            phase = ConnectionPhase.Preparing; Redraw();
             string? geo = null;
             if (preparingRules)
             {
@@ -96,7 +96,7 @@ public partial class MainWindow
                     // panel. Each report marks the time of the last progress.
                     var changed = ruleProgress?.Stage != report.Stage || ruleProgress?.FileNumber != report.FileNumber;
                     ruleProgress = report; ruleProgressAt = DateTimeOffset.UtcNow;
-                    if (changed) Render(); else refreshConnectionProgress?.Invoke();
+                    if (changed) Redraw(); else refreshConnectionProgress?.Invoke();
                 });
                 await GeoRules.Prepare(api, geo, token, progress: progress, bundledDirectory: BundledRuleDirectory());
             }
@@ -110,7 +110,7 @@ public partial class MainWindow
             activeAttempt = new ActiveAttempt(node, owner) { Owner = DiagnosticOwner(), SessionIdentity = api.SessionIdentity, Capture = guardCapture, Routing = preferences.Mode };
             recoveryOrigin = new RecoveryOrigin(node, token);
             var account = ProcessAccountKey();
-            phase = ConnectionPhase.Connecting; Render();
+            phase = ConnectionPhase.Connecting; Redraw();
             // StopAsync awaits the run, so a stop returns only once the session is released.
             await (modeConnection = RunSelectedAsync(node, geo, token, status => ConnectionStatus(status, owner, account), connectionTraceId, ConnectionLog.Add));
             geo = null;
@@ -118,7 +118,7 @@ public partial class MainWindow
             // the window disconnected.
             if (ReferenceEquals(connection, owner) && !stoppingConnection && phase != ConnectionPhase.Failed)
             {
-                phase = ConnectionPhase.Disconnected; Render();
+                phase = ConnectionPhase.Disconnected; Redraw();
             }
         }
         catch (Exception exception)
@@ -134,7 +134,7 @@ public partial class MainWindow
                 if (preparingRules) Error(exception, exception is TimeoutException ? "分流规则准备超时，请重试。" : "分流规则加载失败，请在国内分流规则中检查状态。");
                 else Error(exception, GuardStartMessage(exception, guardCapture.Tun));
                 if (api.HasSession) guardNotice = Notice.Text;
-                Render();
+                Redraw();
             }
         }
         finally

@@ -109,7 +109,7 @@ public partial class MainWindow
             busy = false;
             UpdateLoginAvailability();
             // The page drawn during the sign-in has its guard button and mode switches off.
-            if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
+            Redraw();
         }
     }
 
@@ -434,14 +434,20 @@ public partial class MainWindow
         if (phase == ConnectionPhase.Connected && previous != ConnectionPhase.Connected && recoveryOrigin is { } origin && catalogue is not null)
             origin.Refresh(catalogue.Nodes);
         if (phase != previous || previousNode != value.ActiveNodeId) diagnosticRevision++;
-        // Render refreshes the tray itself; without a redraw the tray is refreshed alone.
-        if (phase != previous)
-        {
-            if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
-            else UpdateTrayStatus();
-        }
+        if (phase != previous) Redraw();
         else refreshConnectionProgress?.Invoke();
     });
+
+    /// <summary>
+    /// Redraws for a change of the connection's state on a tab's root page only, so a sub-page
+    /// such as the connection check keeps its state; Render refreshes the tray itself, and
+    /// without a redraw the tray is refreshed alone.
+    /// </summary>
+    private void Redraw()
+    {
+        if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
+        else UpdateTrayStatus();
+    }
 
     /// <summary>
     /// Looks for a verified node to replace current among the catalogue's automatic, in-scope

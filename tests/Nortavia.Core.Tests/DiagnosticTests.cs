@@ -14,6 +14,17 @@ public sealed class DiagnosticTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, true);
 
+    [Theory]
+    [InlineData(HttpStatusCode.OK, "2606:4700::1\n", true)]
+    [InlineData(HttpStatusCode.NoContent, "", false)]      // the empty 204 of the IPv4 targets is no echo
+    [InlineData(HttpStatusCode.OK, "2001:db8::1", false)]  // a documentation address is no public exit
+    public async Task PureIpv6StepNeedsAnEchoOfAPublicAddress(HttpStatusCode status, string body, bool valid)
+    {
+        using var response = new HttpResponseMessage(status) { Content = new StringContent(body) };
+        var check = PureIpv6Check.CheckEcho(response, CancellationToken.None);
+        if (valid) await check; else await Assert.ThrowsAsync<PathCheckException>(() => check);
+    }
+
     [Fact]
     public async Task ReportIsCapturedSentAndReconciled()
     {
