@@ -439,9 +439,9 @@ public partial class MainWindow
     });
 
     /// <summary>
-    /// Redraws for a change of the connection's state on a tab's root page only, so a sub-page
-    /// such as the connection check keeps its state; Render refreshes the tray itself, and
-    /// without a redraw the tray is refreshed alone.
+    /// Redraws the current tab only while a tab's root page shows, so a sub-page such as the
+    /// connection check keeps its state; Render refreshes the tray itself, and without a redraw
+    /// the tray is refreshed alone.
     /// </summary>
     private void Redraw()
     {
