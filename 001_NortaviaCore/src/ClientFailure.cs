@@ -30,7 +30,7 @@ public static class ClientFailure
                 return socket.SocketErrorCode switch
                 {
                     SocketError.NetworkDown or SocketError.NetworkUnreachable or SocketError.HostUnreachable => FailureKind.PhysicalNetwork,
-                    SocketError.ConnectionReset or SocketError.ConnectionAborted => FailureKind.PeerReset,
+                    SocketError.ConnectionReset or SocketError.ConnectionAborted or SocketError.ConnectionRefused => FailureKind.PeerReset,
                     SocketError.TimedOut => FailureKind.PathStalled,
                     _ => FailureKind.ProxyPath,
                 };

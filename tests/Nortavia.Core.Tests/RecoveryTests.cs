@@ -47,7 +47,7 @@ public sealed class RecoveryTests
     [InlineData("reset", true, true, FailureKind.PeerReset, true, "PROXY_PEER_RESET")]
     [InlineData("aggregate-timeout", true, true, FailureKind.PathStalled, true, "PROXY_PATH_STALLED")]
     [InlineData("timeout", true, true, FailureKind.PathStalled, true, "PROXY_PATH_STALLED")]
-    [InlineData("refused", true, true, FailureKind.ProxyPath, true, "PROXY_PATH_UNVERIFIED")]
+    [InlineData("refused", true, true, FailureKind.PeerReset, true, "PROXY_PEER_RESET")]
     [InlineData("health", true, true, FailureKind.HealthTarget, false, "HEALTH_TARGET_UNAVAILABLE")]
     [InlineData("health", true, false, FailureKind.ProxyPath, true, "PROXY_PATH_UNVERIFIED")]
     [InlineData("tun", true, true, FailureKind.LocalRuntime, false, "LOCAL_RUNTIME_FAILED")]
@@ -75,6 +75,8 @@ public sealed class RecoveryTests
         var classified = ClientFailure.Classify(failure, tunnelAlive, probe);
 
         Assert.Equal((kind, penalize, code), (classified, ClientFailure.Penalize(classified), ClientFailure.Code(classified)));
+        // The running check fails a refused line over as well.
+        if (error == "refused") Assert.True(IdleProxyHealth.IsPathFault(IdleProxyHealth.ClassifyProbe(failure)));
     }
 
     /// <summary>A line on a loopback port where nothing listens, opened as the program opens it.</summary>
