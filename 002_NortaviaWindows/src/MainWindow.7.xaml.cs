@@ -344,8 +344,9 @@ public partial class MainWindow : Window
                 if (traced && !ct.IsCancellationRequested && !invalidated && window.diagnosticVisible)
                     try { await CaptureAsync(true); } catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
                 // Stops the connection only if this round started it and it is still the window's
-                // current connection.
-                if (!passed && connection != null && ReferenceEquals(window.connection, connection) && !window.closing) try { await window.StopAsync(); } catch (Exception e) { check?.Record("CHECK_GUARD_STOP", "FAIL", e); summary.Text += " 自动停止未能确认，请返回连接页检查守护状态。"; }
+                // current connection. That stop changes neither network nor guard, so the round's
+                // runtime predicate is dropped first; the failure snapshot below takes its place.
+                if (!passed && connection != null && ReferenceEquals(window.connection, connection) && !window.closing) try { validate = null; await window.StopAsync(); } catch (Exception e) { check?.Record("CHECK_GUARD_STOP", "FAIL", e); summary.Text += " 自动停止未能确认，请返回连接页检查守护状态。"; }
                 // A failure result stays valid only while owner, network generation, node, capture
                 // and routing match their values at failure time.
                 if (!passed && !invalidated)
