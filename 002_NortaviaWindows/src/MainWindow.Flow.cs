@@ -285,7 +285,7 @@ public partial class MainWindow
         {
             if (closing) return;
             ApplyTheme();
-            if (MainView.Visibility == Visibility.Visible && OnTabRoot) Render();
+            Redraw();
         });
     }
 
