@@ -30,7 +30,7 @@ public sealed record ConnectionEvent(long At, string Session, string Endpoint, s
             At > 0 && At <= 253402300799999L && Label(Session, 16) && Label(Endpoint, 16) &&
             Label(Stage, 40) && Label(Outcome, 24) && Ms >= 0 && Rx >= 0 && Tx >= 0 &&
             Error is not null && Error.Length <= 440 && (Error.Length == 0 ||
-                System.Text.RegularExpressions.Regex.IsMatch(Error, "^(?:(?:Socket|Win32|Cancelled|Timeout|EOF|InvalidData|Authentication|Crypto|Disposed|HTTP|IO|Exception):hr-?[0-9]+(?:,(?:sock|native|exit|http)-?[0-9]+|,[A-Z0-9_]+)*(?:/|$)){1,4}$"));
+                System.Text.RegularExpressions.Regex.IsMatch(Error, "^(?:(?:Socket|Win32|Cancelled|Timeout|EOF|InvalidData|Authentication|Crypto|Disposed|HTTP|IO|Exception):hr-?[0-9]+(?:,(?:sock|native|exit|http)-?[0-9]+|,[A-Z0-9_]+)*(?:/|\\z)){1,4}\\z"));
     }
     /// <summary>
     /// Ms is shown when it is positive or for NETSH_ and UNDO_ stages, so a zero-duration command

@@ -63,9 +63,9 @@ public sealed partial class ConnectionTrace
     public void Captured(string stage, string outcome, string? error)
     {
         var row = new ConnectionEvent(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), session,
-            endpoint, stage, outcome, 0, error, 0, 0);
+            endpoint, stage, outcome, 0, error ?? "", 0, 0);
         // Rows that fail Valid are dropped rather than passed to the sink.
-        if (row.Valid()) sink!.Invoke(row);
+        if (row.Valid()) sink?.Invoke(row);
     }
 }
 

@@ -214,7 +214,7 @@ public sealed class ControlApi : IDisposable
             LoadEntranceFloors();
             // The cache check takes its time from clock.Now, or system time only with an injected
             // transport. If no time is available, the cache is skipped and probing runs.
-            if (origin is not null && ((DateTimeOffset?)clock.Now ?? (injectedTransport ? DateTimeOffset.UtcNow : null)) is { } now && verifiedUntil > now.AddSeconds(15)) return origin;
+            if (origin is { } cached && ((DateTimeOffset?)clock.Now ?? (injectedTransport ? DateTimeOffset.UtcNow : null)) is { } now && verifiedUntil > now.AddSeconds(15)) return cached;
             // One 18-second budget covers every probing round in this call.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
             deadline.CancelAfter(TimeSpan.FromSeconds(18));

@@ -47,7 +47,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
     /// Keyed by the destination address text. An entry is used by Direct only until its Expires
     /// time, and the Tick loop purges stale entries once there are more than 4096.
     /// </summary>
-    private readonly ConcurrentDictionary<string, (bool Proxy, DateTimeOffset Expires)> bindings = new();
+    private readonly ConcurrentDictionary<string, (bool Direct, DateTimeOffset Expires)> bindings = new();
     private long received, sent, flowSequence;
     private readonly Action<string>? diagnostic;
     private readonly Action<string, Exception>? failure;
@@ -101,7 +101,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
             // An unexpired binding for the address overrides the rules, and its stored flag is
             // returned as it is. Otherwise the rules decide from the address.
             return bindings.TryGetValue(destination.ToString(), out var bound) && bound.Expires > DateTimeOffset.UtcNow
-                ? bound.Proxy
+                ? bound.Direct
                 : rules.Address(destination);
         }
         // Without rules, every flow takes the proxy.

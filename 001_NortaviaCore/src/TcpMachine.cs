@@ -24,7 +24,8 @@ public sealed class TcpMachine{
  /// </summary>
  sealed class Flight{public uint Sequence;public int Flags,Retries,TimeoutBackoffs;public byte[] Data;public long Sent;public Flight(uint sequence,int flags,byte[] data,long sent){Sequence=sequence;Flags=flags;Data=data;Sent=sent;}}
  /// <summary>
- /// deferred holds out-of-order device data keyed by starting sequence, with at most 64 entries.
+ /// deferred holds out-of-order device data keyed by starting sequence, with at most 64 entries
+ /// besides the in-order piece that Receive releases at once.
  /// </summary>
  readonly Queue<Flight> flight=new();readonly Dictionary<uint,byte[]> deferred=new();int downloadBufferLimit=DownloadBufferLimit;
  public int CurrentDownloadBufferLimit=>downloadBufferLimit;
@@ -128,8 +129,9 @@ public sealed class TcpMachine{
  /// </summary>
  void Insert(byte[] input,uint sequence){var data=input;if(Less(sequence,receiveNext)){int overlap=(int)Math.Min((uint)data.Length,Distance(receiveNext,sequence));data=data[overlap..];sequence+=(uint)overlap;}if(data.Length==0||Less(sequence,receiveNext))return;int relative=(int)Distance(sequence,receiveNext);int budget=65535-upstreamBuffered;if(pendingFin is uint fin)budget=Math.Min(budget,(int)Distance(fin,receiveNext));if(relative>=budget)return;data=data[..Math.Min(data.Length,budget-relative)];int end=relative+data.Length,start=relative;var segments=new Dictionary<uint,byte[]>();foreach(uint old in deferred.Keys.OrderBy(k=>Distance(k,receiveNext))){int oldStart=(int)Distance(old,receiveNext),oldEnd=oldStart+deferred[old].Length;if(oldEnd<=start)continue;if(oldStart>=end)break;if(start<oldStart)segments[receiveNext+(uint)start]=data[(start-relative)..(Math.Min(end,oldStart)-relative)];start=Math.Max(start,Math.Min(end,oldEnd));}
   if(start<end)segments[receiveNext+(uint)start]=data[(start-relative)..(end-relative)];
-  // Pieces beyond the 64-entry cap are dropped and must be resent.
-  foreach(var item in segments)if(deferred.Count<64)deferred[item.Key]=item.Value;}
+  // Pieces beyond the 64-entry cap are dropped and must be resent; the in-order piece is always
+  // kept, since Receive releases it at once.
+  foreach(var item in segments)if(deferred.Count<64||item.Key==receiveNext)deferred[item.Key]=item.Value;}
  /// <summary>
  /// Sends a window update only when the window climbs from below 32768 to at least 32768.
  /// </summary>

@@ -12,7 +12,7 @@ public static class TunnelDiagnostics
     /// Null becomes NONE, and any value outside 1–48 letters, digits or underscores becomes
     /// INVALID.
     /// </summary>
-    static string Label(string? value) => value == null ? "NONE" : Regex.IsMatch(value, "^[A-Za-z0-9_]{1,48}$") ? value : "INVALID";
+    static string Label(string? value) => value == null ? "NONE" : Regex.IsMatch(value, @"^[A-Za-z0-9_]{1,48}\z") ? value : "INVALID";
 
     public static void Import(TunnelStatus status, ConnectionTrace trace, Action<ConnectionEvent> add)
     {

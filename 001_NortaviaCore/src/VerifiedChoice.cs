@@ -1,6 +1,6 @@
 /*
  * Holds a chosen node with its tested transport; disposal closes the transport unless Take already
- * handed it out, then runs the release callback.
+ * handed it out, then runs the release callback once.
  */
 namespace Nortavia.Core;
 
@@ -19,6 +19,6 @@ public sealed class VerifiedChoice(Node node, IProxyTransport? transport = null,
     {
         IProxyTransport? value = Take();
         if (value != null) await value.DisposeAsync();
-        if (release != null) await release();
+        if (Interlocked.Exchange(ref release, null) is { } callback) await callback();
     }
 }

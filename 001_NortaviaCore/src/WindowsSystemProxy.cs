@@ -77,7 +77,8 @@ public sealed class WindowsSystemProxy : IDisposable
 
     /// <summary>
     /// The owner counts as alive only if a process with that pid exists, has not exited and started
-    /// at the recorded tick. Either exception means it is gone.
+    /// at the recorded tick. Any of these exceptions means it is gone; access is denied when the pid
+    /// now belongs to another user's or a protected process.
     /// </summary>
     private static bool Alive(ProxyLease lease)
     {
@@ -92,6 +93,10 @@ public sealed class WindowsSystemProxy : IDisposable
             return false;
         }
         catch (InvalidOperationException)
+        {
+            return false;
+        }
+        catch (System.ComponentModel.Win32Exception)
         {
             return false;
         }
@@ -264,6 +269,7 @@ public sealed class WindowsSystemProxy : IDisposable
             {
                 if (!mutex.WaitOne(TimeSpan.FromSeconds(10)))
                 {
+                    mutex.Dispose();
                     throw new IOException("PROXY_LEASE_BUSY");
                 }
             }

@@ -232,11 +232,12 @@ public sealed class WintunAdapter : IDisposable
             if(wait!=nint.Zero)WaitForSingleObject(wait,100);
             else TunSessionRecovery.ReopenAfterPower(()=>
                 {
-                    // Takes gate again and rechecks cancellation; the flag is cleared and the
-                    // reopen counted only after ReopenSession succeeds.
+                    // Takes gate again and rechecks cancellation and disposal; the flag is cleared
+                    // and the reopen counted only after ReopenSession succeeds.
                     lock(gate)
                     {
                         ct.ThrowIfCancellationRequested();
+                        if(disposed)return;
                         ReopenSession();
                         needsPowerReopen=false;
                         Interlocked.Increment(ref powerReopens);

@@ -33,8 +33,9 @@ internal sealed class WorkerChecks(CancellationToken lifetime, Func<long, bool, 
         lock (entries)
         {
             // Add throws on a duplicate ticket before any task starts, so the earlier check keeps
-            // running.
-            entries.Add(value.Ticket, entry);
+            // running and the new entry's token source is released.
+            try { entries.Add(value.Ticket, entry); }
+            catch (ArgumentException) { entry.Stop.Dispose(); throw; }
             // Task is assigned inside the lock, so Close, which removes the entry under the same
             // lock, always awaits the real check.
             entry.Task = Task.Run(() => Verify(entry));

@@ -29,7 +29,11 @@ public sealed class DiagnosticTests : IDisposable
     public async Task ReportIsCapturedSentAndReconciled()
     {
         var journal = new ConnectionJournal(directory, Owner);
-        new ConnectionTrace("run1", null, journal.Add).Record("CONNECT_END", "FAIL", new IOException("BROKEN"));
+        var trace = new ConnectionTrace("run1", null, journal.Add);
+        trace.Record("CONNECT_END", "FAIL", new IOException("BROKEN"));
+        // A stage captured with no error reaches the journal; a trace with no sink drops it quietly.
+        trace.Captured("CONNECT_START", "OK", null);
+        new ConnectionTrace("run2", null, null).Captured("CONNECT_START", "OK", null);
         var node = new Node("vless://00000000-0000-0000-0000-000000000001@a.example:443?security=reality&fp=chrome#A");
         var draft = DiagnosticDraft.Capture(Owner, DiagnosticDraft.Report("state=Failed\n" + TunnelDiagnostics.Report(null) + ProtocolCapabilities.Report(node), journal));
         var saved = new List<DiagnosticState>();
@@ -44,6 +48,7 @@ public sealed class DiagnosticTests : IDisposable
         Assert.Equal((DiagnosticState.Received, true, (string?)null, (string?)"T-100"), (outcome.Receipt.State, outcome.Saved, outcome.Error, outcome.Receipt.TicketNo));
         Assert.Equal([DiagnosticState.Sending, DiagnosticState.Received], saved);
         Assert.Contains("CONNECT_END:FAIL", posted);
+        Assert.Contains("CONNECT_START:OK", posted);
         // The ticket list proves receipt only with the exact payload under an identified issue.
         string Rows(string content) => JsonSerializer.Serialize(new[] { new { id = "issue_7", messages = new[] { new { content } } } });
         Assert.Equal(DiagnosticState.Received, DiagnosticJournal.Reconcile(outcome.Receipt, JsonDocument.Parse(Rows(draft.Payload)).RootElement).State);

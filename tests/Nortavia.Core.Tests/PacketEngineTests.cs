@@ -106,6 +106,18 @@ public class PacketEngineTests
         finally { await engine.DisposeAsync(); }
     }
 
+    [Fact]
+    public void MissingSegmentIsDeliveredWhenTheOutOfOrderStoreIsFull()
+    {
+        var machine = new TcpMachine(new IpPacket(Tcp(80, 1000, 0, TcpMachine.Syn)), 5000);
+        machine.Begin(0);
+        machine.Receive(new IpPacket(Tcp(80, 1001, 5001, TcpMachine.Ack)), 0);
+        // 64 pieces after a lost first one fill the store; the resent first piece still goes upstream.
+        for (uint i = 1; i <= 64; i++) machine.Receive(new IpPacket(Tcp(80, 1001 + i * 20, 5001, TcpMachine.Ack, new byte[10])), 0);
+        var actions = machine.Receive(new IpPacket(Tcp(80, 1001, 5001, TcpMachine.Ack, "first"u8.ToArray())), 0);
+        Assert.Equal("first", Encoding.ASCII.GetString(Assert.Single(actions, a => a.Upstream is not null).Upstream!));
+    }
+
     // A loopback resolver for the proxy's 1.1.1.1:53: it reads one length-prefixed query and
     // answers it with what reply makes of it.
     static async Task<byte[]> Resolve(TcpListener listener, Func<byte[], byte[]> reply)

@@ -123,6 +123,16 @@ public sealed class RecoveryTests
     }
 
     [Fact]
+    public async Task AChoiceDisposedTwiceReleasesItsWorkerSlotOnce()
+    {
+        var released = 0;
+        var choice = new VerifiedChoice(Lines["A"], new Closing(), 7, () => { released++; return Task.CompletedTask; });
+        await choice.DisposeAsync();
+        await choice.DisposeAsync();
+        Assert.Equal(1, released);
+    }
+
+    [Fact]
     public async Task Hysteria2LatencyWaitsForAVersionNegotiationReply()
     {
         using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
