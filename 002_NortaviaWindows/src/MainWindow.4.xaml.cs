@@ -105,7 +105,10 @@ public partial class MainWindow : Window
             // Only probe failures are traced and skipped; other exceptions, or any exception after
             // cancellation, propagate out of fg.
             await this.connection.window.broker.SwitchNode(selected,report.FaultEpoch,this.both.Token,choice.WorkerTicket);routeDialed=true;}
-          catch(Exception ex)when(!this.both.IsCancellationRequested&&TunnelWorker.IsProbeFailure(ex)){this.connection.trace.Record("RECOVERY_SWITCH","FAIL",ex);}
+          // A failed switch clears its own registration, as the manual path does, and the finally
+          // block disposes its transport.
+          catch(Exception ex)when(!this.both.IsCancellationRequested&&TunnelWorker.IsProbeFailure(ex)){this.connection.trace.Record("RECOVERY_SWITCH","FAIL",ex);
+            lock(this.stock)if(this.manualResult is null&&ReferenceEquals(this.pending?.Node,selected)){routeProxy=this.pending?.Transport;this.pending=null;}}
           finally{if(!routeDialed)await choice.DisposeAsync();if(routeProxy is not null)await routeProxy.DisposeAsync();}
           // The detached NODE_SWITCHED owns the completed route, activity, and authoritative refresh.
         }}

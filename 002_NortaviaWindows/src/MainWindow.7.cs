@@ -78,9 +78,10 @@ public partial class MainWindow : Window
             status,
             async (current, c, activity, token) =>
             {
-                // The previous choice is disposed before a new one is requested, so at most one
-                // choice is held at a time.
+                // The previous choice is disposed and dropped before a new one is requested, so at
+                // most one choice is held at a time.
                 if (ready is not null) await ready.DisposeAsync();
+                ready = null;
                 // The predicate stays true only while ProxyActivity still equals the activity
                 // value this call was given.
                 var selected = await window.SelectVerified(
@@ -154,13 +155,14 @@ public partial class MainWindow : Window
         {
             if (preview || DateTimeOffset.UtcNow < v.nextSend) return;
             if (action == "SEND_NEW_EMAIL_CODE" && !v.TargetValid()) return;
+            var target = v.target.Trim();
             await api.Request("/api/user/account-security", "POST",
-                new { action, email = action == "SEND_NEW_EMAIL_CODE" ? v.target.Trim() : null },
+                new { action, email = action == "SEND_NEW_EMAIL_CODE" ? target : null },
                 lifetime.Token);
             v.nextSend = DateTimeOffset.UtcNow.AddSeconds(60);
-            // Records the exact trimmed address the code went to, so the final submit can compare
-            // against it.
-            if (action == "SEND_NEW_EMAIL_CODE") v.sentEmail = v.target.Trim();
+            // Records the exact trimmed address the code went to, even if the field was edited
+            // meanwhile, so the final submit can compare against it.
+            if (action == "SEND_NEW_EMAIL_CODE") v.sentEmail = target;
             Notice.Text = "验证码已发送。";
         }
 
@@ -339,11 +341,12 @@ public partial class MainWindow : Window
                 pageTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 pageTimer.Tick += codeField.Tick;
                 pageTimer.Start();
-                // Each render of a code step requests a code automatically. The cooldown makes
-                // re-renders within 60 seconds send nothing.
-                sendCode(email
+                // Each render of a code step requests a code automatically, and a failure is shown
+                // as the send button shows it. The cooldown makes re-renders within 60 seconds
+                // send nothing.
+                Switch(() => sendCode(email
                     ? (v.step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
-                    : "SEND_PASSWORD_CODE");
+                    : "SEND_PASSWORD_CODE"))(send, new RoutedEventArgs());
                 return;
             }
 

@@ -20,16 +20,18 @@ public partial class MainWindow
         if (preview || !Confirm("退出账户", "确定退出？当前 VPN 将断开。")) return;
         await EndGuard();
         // An HTTP failure is absorbed only when not cancelled and the session is already gone; it
-        // is then reported and the views are left unchanged.
+        // is then reported in place of the sign-out notice, and the cached state is still reset.
+        var confirmed = true;
         try { await api.Logout(lifetime.Token); }
         catch (HttpRequestException error) when (!lifetime.IsCancellationRequested && !api.HasSession)
         {
             Error(error, "已清除本机登录，未能确认服务器注销。");
-            return;
+            confirmed = false;
         }
         Clear();
         collapsedRouteGroups.Clear();
         catalogue = null; selected = null; usage = null; diagnosticDraft = null; diagnosticReceipt = null;
-        LoginView.Visibility = Visibility.Visible; MainView.Visibility = Navigation.Visibility = Visibility.Collapsed; Notice.Text = "已退出当前账户。";
+        LoginView.Visibility = Visibility.Visible; MainView.Visibility = Navigation.Visibility = Visibility.Collapsed;
+        if (confirmed) Notice.Text = "已退出当前账户。";
     }
 }
