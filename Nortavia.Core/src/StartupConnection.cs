@@ -5,8 +5,7 @@
  */
 namespace Nortavia.Core;
 
-// The host factory defines an authenticated, until-stopped packet loader. StartAsync stores this value.
-// WebUI submits it first (after persistence), then flips ConnectionEnabled to start automatic establishment.
+// The window creates it from the auto-connect preference.
 public sealed class StartupConnection(bool enabled)
 {
     public bool Pending { get; private set; } = enabled;
@@ -23,7 +22,7 @@ public sealed class StartupConnection(bool enabled)
     public void Cancel() => Pending = false;
 }
 
-// Only this worker-internal startup failure can be transformed into a user group failover.
+// Thrown by StartupProxyRecovery when startup found no verified line.
 public sealed class StartupProxyFailure(Exception cause, ReconnectMode mode)
     : Exception("PROXY_START_FAILED", cause)
 {
