@@ -16,7 +16,7 @@ using System.Threading.Channels;
 
 namespace Nortavia.Core;
 
-/// What the pump sees, sampled from the shared video relay, plus THIS
+/// What the local proxy sees of its video flows, plus THIS
 /// process's own cost. Only counters and timings are carried here; no
 /// payload bytes are inspected.
 public sealed record ProxyTransferSample(
