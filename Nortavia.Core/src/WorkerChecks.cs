@@ -36,8 +36,8 @@ internal sealed class WorkerChecks(CancellationToken lifetime, Func<long, bool, 
             // running and the new entry's token source is released.
             try { entries.Add(value.Ticket, entry); }
             catch (ArgumentException) { entry.Stop.Dispose(); throw; }
-            // Task is assigned inside the lock, so Close, which removes the entry under the same
-            // lock, always awaits the real check.
+            // Task is assigned inside the lock, so the Close that Release starts under the same
+            // lock always awaits the real check.
             entry.Task = Task.Run(() => Verify(entry));
         }
     }
