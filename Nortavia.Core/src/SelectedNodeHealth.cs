@@ -133,7 +133,7 @@ internal sealed class SelectedNodeHealth : IAsyncDisposable
                 // The probe gets ten seconds and also ends as soon as stop is cancelled.
                 cts.CancelAfter(TimeSpan.FromSeconds(10));
                 await TunnelWorker.Health(transport, cts.Token, trace, stop.Token);
-                return (FailureKind?)null;
+                return null;
             }
             finally { if (transport is not null) await transport.DisposeAsync(); }
         }
