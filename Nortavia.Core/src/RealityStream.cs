@@ -85,7 +85,6 @@ public sealed class RealityStream : Stream, IHalfClose
             throw;
         }
     }
-    static byte[] Ext(int type, byte[] data) => [.. new byte[] { (byte) (type >> 8), (byte) type }, .. Vector(data, 2)];
     /// <summary>
     /// Returns the 5-byte header together with the body because Records.Open takes the whole
     /// record; e.g. header 17 03 03 00 20 gives a 37-byte array.
