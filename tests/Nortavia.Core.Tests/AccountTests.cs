@@ -3,7 +3,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Jobs 4 and 31: a refused sign-in reaches the window as its reason, and signing out
+/// <summary>A refused sign-in reaches the window as its reason, and signing out
 /// clears the local session even when the service cannot be reached.</summary>
 public sealed class AccountTests : IDisposable
 {

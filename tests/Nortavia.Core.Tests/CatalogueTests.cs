@@ -3,7 +3,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Job 5: a profile's node links become the grouped catalogue the window shows, and a
+/// <summary>A profile's node links become the grouped catalogue the window shows, and a
 /// refreshed catalogue continues the chosen line only under its server identity.</summary>
 public sealed class CatalogueTests
 {

@@ -4,7 +4,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Job 37: an update notice is accepted only with its identity, validity window and
+/// <summary>An update notice is accepted only with its identity, validity window and
 /// Ed25519 signature intact.</summary>
 public sealed class ClientUpdateTests
 {

@@ -4,7 +4,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Jobs 33 and 34: the connection check's capture findings, and a diagnostic report
+/// <summary>The connection check's capture findings, and a diagnostic report
 /// captured, sent and reconciled with the service's tickets.</summary>
 public sealed class DiagnosticTests : IDisposable
 {

@@ -5,7 +5,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Jobs 17 and 19: latency of a line, and recovery to another line in scope after a
+/// <summary>Latency of a line, and recovery to another line in scope after a
 /// failure classified as the node's own fault.</summary>
 public sealed class RecoveryTests
 {

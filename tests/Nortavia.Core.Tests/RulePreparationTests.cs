@@ -3,7 +3,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Job 13: split rules come from the local cache; a damaged cache falls through to the
+/// <summary>Split rules come from the local cache; a damaged cache falls through to the
 /// bundled copies and then to a download, and is never replaced by anything unverified.</summary>
 public sealed class RulePreparationTests : IDisposable
 {

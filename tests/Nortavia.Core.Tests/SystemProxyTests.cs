@@ -3,7 +3,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Jobs 2 and 9: giving the system proxy back restores the user's settings except what
+/// <summary>Giving the system proxy back restores the user's settings except what
 /// the user changed while the lease was held.</summary>
 public sealed class SystemProxyTests
 {

@@ -6,7 +6,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Jobs 20-25: a leased exit from the temporary catalogue becomes a node whose streams
+/// <summary>A leased exit from the temporary catalogue becomes a node whose streams
 /// pass an authenticated CONNECT through the front line; lease dates follow the catalogue rules.</summary>
 public sealed class TemporaryExitTests
 {

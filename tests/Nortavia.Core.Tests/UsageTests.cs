@@ -3,7 +3,7 @@ using Nortavia.Core;
 
 namespace Nortavia.Core.Tests;
 
-/// <summary>Job 26: the usage page's pages are gathered, checked and summed as the page shows them.</summary>
+/// <summary>The usage page's pages are gathered, checked and summed as the page shows them.</summary>
 public sealed class UsageTests
 {
     private static string Item(string id, string name = "plan", string expiresAt = "", string total = "1073741824", string createdAt = "2026-01-01") =>

@@ -4,7 +4,7 @@ using Nortavia.Core;
 namespace Nortavia.Core.Tests;
 
 /// <summary>
-/// The Core members the window's jobs call: the connection journal its traces write to, sign-in,
+/// The Core members the window calls: the connection journal its traces write to, sign-in,
 /// and the idle phase the start-up connection waits for.
 /// </summary>
 public sealed class WindowCoreTests : IDisposable
