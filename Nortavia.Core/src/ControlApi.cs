@@ -214,13 +214,13 @@ public sealed class ControlApi : IDisposable
             LoadEntranceFloors();
             // The cache check takes its time from clock.Now, or system time only with an injected
             // transport. If no time is available, the cache is skipped and probing runs.
-            if (origin is { } cached && ((DateTimeOffset?)clock.Now ?? (injectedTransport ? DateTimeOffset.UtcNow : null)) is { } now && verifiedUntil > now.AddSeconds(15)) return cached;
+            if (origin is { } cached && (clock.Now ?? (injectedTransport ? DateTimeOffset.UtcNow : null)) is { } now && verifiedUntil > now.AddSeconds(15)) return cached;
             // One 18-second budget covers every probing round in this call.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
             deadline.CancelAfter(TimeSpan.FromSeconds(18));
             // OrderBy is stable and puts false before true, so only the current origin moves to
             // the end. For example, discovered [a,b], candidates [b,c] and origin b give [a,c,b].
-            var hosts = discovered.Concat(Trust.Candidates(floor, (DateTimeOffset?)clock.Now ?? DateTimeOffset.UtcNow)).Distinct()
+            var hosts = discovered.Concat(Trust.Candidates(floor, clock.Now ?? DateTimeOffset.UtcNow)).Distinct()
                 .OrderBy(host => host == origin?.Host).ToArray();
             // Probes three hosts at a time, each round limited to 9 s; two rounds that use their
             // full time exhaust the overall deadline.
