@@ -166,9 +166,8 @@ public static class DiagnosticOperations
         trace?.Record("DIAGNOSTIC_UPLOAD", "START");
         try
         {
-            var previous = working;
             var reply = await post(draft.Payload, ct).ConfigureAwait(false);
-            working = DiagnosticJournal.Acknowledge(previous, reply);
+            working = DiagnosticJournal.Acknowledge(working, reply);
             if (working.State != DiagnosticState.Received) error = "ACK_ID_MISSING";
             trace?.Record("DIAGNOSTIC_UPLOAD", error ?? "RECEIVED", null, CheckedElapsed(start));
         }
