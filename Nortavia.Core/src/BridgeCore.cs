@@ -324,13 +324,13 @@ public sealed partial class DesktopProxySession : IAsyncDisposable
         lock (swapGate)
         {
             installed = expected is null || ReferenceEquals(expected, _transport);
-            var outcomes = installed ? _activity!.TryReplace(verified, expectedReads, idleSince) : null;
-            installed = outcomes is not null;
-            if (outcomes is not null)
+            var replaced = installed ? _activity!.TryReplace(verified, expectedReads, idleSince) : null;
+            installed = replaced is not null;
+            if (replaced is not null)
             {
                 // Flows armed for the previous transport must not carry over to the new one.
                 diagnosticWitness.Reset();
-                old = outcomes; _transport = verified; _physical = path; _active = node;
+                old = replaced; _transport = verified; _physical = path; _active = node;
                 _proxy!.UsePhysicalPath(path);
             }
             else old = verified;
