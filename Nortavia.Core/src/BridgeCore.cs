@@ -279,7 +279,7 @@ public sealed partial class DesktopProxySession : IAsyncDisposable
         ct.ThrowIfCancellationRequested();
         if (!deferSystemSettings)
             await EnableSystemSettings(trace, ct);
-        return ready.Item1;
+        return ready.Node;
     }
 
     /// <summary>
