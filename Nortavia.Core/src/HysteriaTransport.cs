@@ -54,9 +54,9 @@ public sealed partial class HysteriaTransport(Node node, Func<CancellationToken,
     if (n.Credential.Length > 4096) return "认证资料过长。";
     // Both spellings of the skip-verification flag are checked; any value other than "0" or
     // "false", such as "1" or "true", is refused.
-    foreach (var camouflage in new[] { "insecure", "allowInsecure" })
+    foreach (var key in new[] { "insecure", "allowInsecure" })
     {
-      var value = n.Param(camouflage, "0");
+      var value = n.Param(key, "0");
       if (value != "0" && value != "false") return "不允许跳过证书校验。";
     }
     if (n.Param("obfs", "").Length != 0 || n.Param("pinSHA256", "").Length != 0 || n.Param("mport", "").Length != 0) return "当前线路的混淆、跳端口或指纹约束尚未支持。";
