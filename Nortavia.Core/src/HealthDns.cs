@@ -88,7 +88,7 @@ public static class HealthDns {
         int answers = IpPacket.U16(reply, 6), authority = IpPacket.U16(reply, 8), extra = IpPacket.U16(reply, 10);
         if (answers > 128 || authority > 128 || extra > 128) throw Invalid();
         var referrals = false;
-        var optOutside = false;
+        var extendedError = false;
         // A referral counts only when an answer-section NS record for the root, with class IN, has
         // a non-empty target that fills its RDATA exactly.
         for (var i = 0; i < answers + authority + extra; i++) {
@@ -108,13 +108,13 @@ public static class HealthDns {
             }
             // A nonzero top byte in an OPT record's TTL is an extended RCODE, so the reply is
             // treated as an error.
-            if (type == 41 && ttl >> 24 != 0) optOutside = true;
+            if (type == 41 && ttl >> 24 != 0) extendedError = true;
             next += width;
         }
         // Every byte must be consumed. A healthy reply also needs a root referral, no extended
         // error, RCODE 0 and the TC bit clear.
         if (next != reply.Length) throw Invalid();
-        return referrals && !optOutside &&
+        return referrals && !extendedError &&
                (reply[3] & 0xf) == 0 && (reply[2] & 2) == 0;
     }
 
