@@ -30,7 +30,7 @@ namespace Nortavia.Core {
         /// one whose field 3 holds the number 1, is rejected. Input that is empty, larger than 64
         /// MiB (67,108,864 bytes) or has no cn items also throws.
         /// </summary>
-        private static System.Collections.Generic.List<byte[]> Country(byte[] bytes, CancellationToken ct) {
+        private static List<byte[]> Country(byte[] bytes, CancellationToken ct) {
             if (bytes.Length is > 67_108_864 or 0) throw new InvalidDataException("GEO_SIZE");
             List<byte[]>? cn = null;
             foreach (var file in Fields(bytes, ct)) {
