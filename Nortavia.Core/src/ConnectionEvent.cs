@@ -18,7 +18,7 @@ public sealed record ConnectionEvent(long At, string Session, string Endpoint, s
     /// Accepts only non-null text of 1 to max ASCII letters, digits or underscores, so labels
     /// cannot carry spaces or separators into the line.
     /// </summary>
-    static bool Label(string s, int max) => s is not null && s.Length is > 0 and { } &&
+    static bool Label(string s, int max) => s is not null && s.Length > 0 &&
         s.Length <= max && s.All(c => char.IsAsciiLetterOrDigit(c) || c == '_');
     public bool Valid()
     {
