@@ -109,7 +109,7 @@ public sealed partial class HysteriaTransport
     /// <summary>
     /// The decoder stream is read and discarded. On the encoder stream the only instruction
     /// allowed with the table capacity left at zero is Set Dynamic Table Capacity 0, the single
-    /// byte 20; anything else is QPACK_DYNAMIC_DISABLED. Returns when the stream ends.
+    /// byte 0x20; anything else is QPACK_DYNAMIC_DISABLED. Returns when the stream ends.
     /// </summary>
     async Task Instructions(NativeQuic.QuicStream stream, bool encoder)
     {
