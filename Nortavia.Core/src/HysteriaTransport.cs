@@ -14,7 +14,7 @@ using System.Threading.Channels;
 
 namespace Nortavia.Core;
 
-public sealed partial class HysteriaTransport(Node node, Func<CancellationToken, Task<(string Address, string Server, int Port)>> resolve, Action<Exception>? failure = null) : IProxyTransport, IAsyncDisposable
+public sealed partial class HysteriaTransport(Node node, Func<CancellationToken, Task<(string Server, string Bind, int Interface)>> resolve, Action<Exception>? failure = null) : IProxyTransport, IAsyncDisposable
 {
   /// <summary>
   /// Static sink for background failure text written by Connection.Fail; it is shared by every
@@ -22,7 +22,7 @@ public sealed partial class HysteriaTransport(Node node, Func<CancellationToken,
   /// </summary>
   public static Action<string>? Diagnostics { get; set; }
   Node node = node;
-  Func<CancellationToken, Task<(string Address, string Server, int Port)>> resolve = resolve;
+  Func<CancellationToken, Task<(string Server, string Bind, int Interface)>> resolve = resolve;
   Action<Exception>? failure = failure;
   /// <summary>
   /// creation guards active, boundPath and disposed; alternateOpen lets only one replacement
@@ -67,7 +67,7 @@ public sealed partial class HysteriaTransport(Node node, Func<CancellationToken,
   /// When set, every new flow gets a route identity and connections are bound to it; when null,
   /// resolve is used and routes are never compared.
   /// </summary>
-  internal Func<PhysicalPath?, CancellationToken, Task<(string Address, string Server, int Port)>>? ResolveOnCurrentRoute { get; init; }
+  internal Func<PhysicalPath?, CancellationToken, Task<(string Server, string Bind, int Interface)>>? ResolveOnCurrentRoute { get; init; }
 
   async Task<Connection> CreateFor(PhysicalPath? route, CancellationToken ct)
   {
@@ -247,9 +247,9 @@ public sealed partial class HysteriaTransport(Node node, Func<CancellationToken,
     /// accept and datagram loops before authenticating. Any failure disposes the half-built
     /// connection.
     /// </summary>
-    public static async Task<Connection> Create(Node node, (string Address, string Server, int Port) path, CancellationToken ct, Action<Exception>? failure)
+    public static async Task<Connection> Create(Node node, (string Server, string Bind, int Interface) path, CancellationToken ct, Action<Exception>? failure)
     {
-      var quic = await NativeQuic.Connect(path.Address, node.Port, node.Param("sni", node.Host), path.Server, path.Port, ct);
+      var quic = await NativeQuic.Connect(path.Server, node.Port, node.Param("sni", node.Host), path.Bind, path.Interface, ct);
       var self = new Connection(node, quic, failure);
       try
       {
