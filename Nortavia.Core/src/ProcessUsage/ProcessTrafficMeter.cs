@@ -22,13 +22,13 @@ public sealed class ProcessTrafficMeter:IProcessTrafficMeter
         /// <summary>
         /// Keyed by Unix seconds divided by 300, a five-minute bucket index.
         /// </summary>
-        public readonly ConcurrentDictionary<long,Bucket> Hours=new();
+        public readonly ConcurrentDictionary<long,Bucket> Buckets=new();
         internal sealed class Bucket {public long Up,Down;}
         public void Add(long upload,long download)
         {
             lock(Gate)
             {
-                var bucket=DateTimeOffset.UtcNow.ToUnixTimeSeconds()/300; var b=Hours.GetOrAdd(bucket,_=>new Bucket());
+                var bucket=DateTimeOffset.UtcNow.ToUnixTimeSeconds()/300; var b=Buckets.GetOrAdd(bucket,_=>new Bucket());
                 // Zero and negative amounts are ignored.
                 if(upload>0)Interlocked.Add(ref b.Up,upload);
                 if(download>0)Interlocked.Add(ref b.Down,download);
@@ -72,14 +72,14 @@ public sealed class ProcessTrafficMeter:IProcessTrafficMeter
             var c=values[cursor%values.Length];cursor=(cursor+1)%values.Length;
             lock(c.Gate)
             {
-                foreach(var h in c.Hours)
+                foreach(var h in c.Buckets)
                 {
                     if(deltas.Count>=maximum)break;
                     long up=Interlocked.Exchange(ref h.Value.Up,0),down=Interlocked.Exchange(ref h.Value.Down,0);
                     if(up>0||down>0)deltas.Add(new(c.Key,c.Name,up,down,h.Key));
                     // The bucket still being filled is kept so adds can continue into it; past
                     // buckets are removed once taken.
-                    if(h.Key<DateTimeOffset.UtcNow.ToUnixTimeSeconds()/300)c.Hours.TryRemove(h.Key,out _);
+                    if(h.Key<DateTimeOffset.UtcNow.ToUnixTimeSeconds()/300)c.Buckets.TryRemove(h.Key,out _);
                 }
             }
         }
