@@ -40,12 +40,12 @@ namespace Nortavia.Core
             var props = nic.GetIPProperties();
             // The address must be listed among the adapter's DNS servers and then routed through
             // this same adapter before the index is returned for later CheckRoute calls.
-            if (!props.DnsAddresses.Contains(IPAddress.Parse("198.18.0.53")))
+            if (!props.DnsAddresses.Contains(IPAddress.Parse(TunnelRoutes.VirtualDns)))
             {
                 throw new PathCheckException("本次适配器缺少守护 DNS。请检查其他 VPN 或 DNS 管理工具，再重新开启 TUN。");
             }
             var index = props.GetIPv4Properties().Index;
-            CheckRoute(IPAddress.Parse("198.18.0.53"), index);
+            CheckRoute(IPAddress.Parse(TunnelRoutes.VirtualDns), index);
             return index;
         }
 

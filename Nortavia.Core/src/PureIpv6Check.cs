@@ -26,7 +26,7 @@ public static class PureIpv6Check
     /// AdapterIndex accepts only these two addresses as the tunnel's IPv6 source.
     /// </summary>
     private static readonly IPAddress TunnelAddress = IPAddress.Parse("fd42:6c67::1");
-    private static readonly IPAddress TranslatedSource = IPAddress.Parse("64:ff9b:1:6c67::c612:1");
+    private static readonly IPAddress TranslatedSource = IPAddress.Parse(TunnelRoutes.TranslatedSource);
 
     /// <summary>
     /// Mirrors the fixed head of a Windows DNS_RECORD; the address bytes follow right after it in

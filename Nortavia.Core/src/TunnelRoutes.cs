@@ -119,12 +119,12 @@ public sealed class TunnelRoutes : IAsyncDisposable
                 ["interface","ipv4","delete","address","name=" + name,"address=198.18.0.1","store=active"], ct);
             await Command(["interface","ipv6","add","address",name,"fd42:6c67::1/126","store=active"],
                 ["interface","ipv6","delete","address",name,"fd42:6c67::1","store=active"], ct);
-            await Command(["interface","ipv6","add","address",name,"64:ff9b:1:6c67::c612:1/128","store=active"],
+            await Command(["interface","ipv6","add","address",name,TranslatedSource + "/128","store=active"],
                 ["interface","ipv6","delete","address",name,TranslatedSource,"store=active"], ct);
             // Host route to the virtual DNS address through this adapter, with metric 1.
-            await Command(["interface","ipv4","add","route","198.18.0.53/32",name,"0.0.0.0","metric=1","store=active"],
-                ["interface","ipv4","delete","route","198.18.0.53/32",name,"store=active"], ct);
-            await Run("IPV4_DNS", ["interface","ipv4","set","dnsservers","name=" + name,"source=static","address=198.18.0.53","validate=no"], ct);
+            await Command(["interface","ipv4","add","route",VirtualDns + "/32",name,"0.0.0.0","metric=1","store=active"],
+                ["interface","ipv4","delete","route",VirtualDns + "/32",name,"store=active"], ct);
+            await Run("IPV4_DNS", ["interface","ipv4","set","dnsservers","name=" + name,"source=static","address=" + VirtualDns,"validate=no"], ct);
         }
         catch { await DisposeAsync(); throw; }
     }
