@@ -30,7 +30,7 @@ internal static class OriginalChaChaPoly1305
   Span<uint> s=stackalloc uint[16],w=stackalloc uint[16];
   try
   {
-   // Row 0 holds the fixed ChaCha20 constants, row 12 the counter and rows 13–15 the nonce.
+   // Words 0–3 hold the fixed ChaCha20 constants, word 12 the counter and words 13–15 the nonce.
    s[0]=0x61707865;s[1]=0x3320646e;s[2]=0x79622d32;s[3]=0x6b206574;
    for(int i=0;i<8;i++)s[4+i]=Word(key,4*i);s[12]=counter;
    for(int i=0;i<3;i++)s[13+i]=Word(nonce,4*i);s.CopyTo(w);

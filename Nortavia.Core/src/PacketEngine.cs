@@ -264,7 +264,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
         if (end > query.Length || IpPacket.U16(query, typeOffset) != 28 || IpPacket.U16(query, typeOffset + 2) != 1) return false;
         // The query is accepted either bare, ending exactly after the question with no additional
         // records, or with exactly one 11-byte OPT record (root name, type 41, zero extended flags
-        // and no data). In the example, that means a length of 33 or 44.
+        // and no data). For www.example.com, that means a length of 33 or 44.
         return end == query.Length && IpPacket.U16(query, 10) == 0
             || query.Length == end + 11 && IpPacket.U16(query, 10) == 1 && query[end] == 0 && IpPacket.U16(query, end + 1) == 41
                 && IpPacket.U32(query, end + 5) == 0 && IpPacket.U16(query, end + 9) == 0;
