@@ -46,7 +46,7 @@ public sealed class QuicPing
 
 public static class NodeProbe
 {
-    private const SocketOptionName UnicastInterface = (SocketOptionName)31;
+    internal const SocketOptionName UnicastInterface = (SocketOptionName)31;
 
     public static async Task<double> Measure(Node node, PhysicalPath path, CancellationToken ct)
     {

@@ -125,14 +125,14 @@ public sealed record PhysicalPath(
             if(iface<=0)throw new IOException("PHYSICAL_ROUTE_UNAVAILABLE");
             // For IPv6 the interface index is passed as given, and the socket binds to any address
             // on an ephemeral port.
-            socket.SetSocketOption(SocketOptionLevel.IPv6,(SocketOptionName)31,iface);
+            socket.SetSocketOption(SocketOptionLevel.IPv6,NodeProbe.UnicastInterface,iface);
             socket.Bind(new IPEndPoint(IPAddress.IPv6Any,0));
             return;
         }
         if(InterfaceIndex<=0)throw new IOException("PHYSICAL_ROUTE_UNAVAILABLE");
         // For IPv4 the index goes through HostToNetworkOrder, so on a little-endian host index 12
         // is passed as 0x0C000000; the socket is then bound to the detected local address.
-        socket.SetSocketOption(SocketOptionLevel.IP,(SocketOptionName)31,IPAddress.HostToNetworkOrder(InterfaceIndex));
+        socket.SetSocketOption(SocketOptionLevel.IP,NodeProbe.UnicastInterface,IPAddress.HostToNetworkOrder(InterfaceIndex));
         socket.Bind(new IPEndPoint(IPAddress.Parse(Address),0));
     }
 
