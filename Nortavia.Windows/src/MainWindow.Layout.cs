@@ -143,7 +143,7 @@ public partial class MainWindow : Window
 
     internal static bool IsUsable(TunnelStatus state) => state.Phase == ConnectionPhase.Connected;
 
-    internal static Button gz(string label, int delta)
+    internal static Button StepButton(string label, int delta)
     {
         var button = new Button { Content = label, MinWidth = 30, MinHeight = 30 };
         // Any delta that is not positive, zero included, is labelled as a decrease. The delta

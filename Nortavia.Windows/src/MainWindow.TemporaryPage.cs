@@ -352,8 +352,8 @@ public partial class MainWindow : Window
             buy.count = view.window.Text($"{view.window.temporaryQuantity} 个", 14, true);
             buy.count.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             buy.count.Margin = new Thickness(8, 0, 8, 0);
-            buy.minus = gz("−", -1);
-            buy.plus = gz("+", 1);
+            buy.minus = StepButton("−", -1);
+            buy.plus = StepButton("+", 1);
             stepper.Children.Add(buy.minus);
             stepper.Children.Add(buy.count);
             stepper.Children.Add(buy.plus);
