@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         StackPanel card = Card(null);
         var status = new StackPanel();
         status.Children.Add(Label("checkered", "连接状态", 13, "Muted"));
-        TextBlock phaseText = Text(IosPhase(), 41, true);
+        TextBlock phaseText = Text(PhaseTitle(), 41, true);
         phaseText.SetResourceReference(TextBlock.ForegroundProperty, "Accent");
         phaseText.Margin = new Thickness(0, 6, 0, 0);
         status.Children.Add(phaseText);

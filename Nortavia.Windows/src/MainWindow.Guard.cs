@@ -211,7 +211,7 @@ public partial class MainWindow
     /// Maps the connection phase to status text. Reconnecting is split by cause: a startup backoff,
     /// a strict wait for the original route, or ordinary recovery.
     /// </summary>
-    private string IosPhase() => phase switch
+    private string PhaseTitle() => phase switch
     {
         ConnectionPhase.Preparing => "准备线路",
         ConnectionPhase.Connecting => "正在连接",
