@@ -427,7 +427,7 @@ public partial class MainWindow : Window
         public RoutingMode mode;
         public TunnelStatus? lastStatus;
         public CancellationTokenSource both = null!;
-        public object stock = null!;
+        public object gate = null!;
         public (Node Node, PhysicalPath Path, IProxyTransport? Transport)? pending;
         public TaskCompletionSource<bool>? manualResult;
         public Channel<TunnelStatus> faultReports = null!;

@@ -63,8 +63,8 @@ public partial class MainWindow
                 SingleReader = true, SingleWriter = true,
                 FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest });
         // lastStatus, selecting and pending are shared between the status callback, the manual
-        // switch and the fault loop, and only touched under the stock lock.
-        var run = new ProxyConnectionRun { mode = mode, both = both, stock = new object(), faultReports = faultReports, active = n, connection = connection };
+        // switch and the fault loop, and only touched under the gate lock.
+        var run = new ProxyConnectionRun { mode = mode, both = both, gate = new object(), faultReports = faultReports, active = n, connection = connection };
         if (proxy is not null) {
             // The session may start on another verified node of the same recovery scope; when the
             // started endpoint differs, n and the trace switch and NODE_SWITCHED reports the new
@@ -112,7 +112,7 @@ public partial class MainWindow
             await Task.WhenAll(faults, outcomes, quiet).ConfigureAwait(
                 ConfigureAwaitOptions.ContinueOnCapturedContext | ConfigureAwaitOptions.SuppressThrowing);
             IProxyTransport? parked;
-            lock (run.stock) { parked = run.pending?.Transport; run.pending = null; }
+            lock (run.gate) { parked = run.pending?.Transport; run.pending = null; }
             if (parked is not null) await parked.DisposeAsync();
         }
         } finally {
