@@ -1,7 +1,7 @@
 /*
  * Builds the connection-mode settings: independent TUN and system-proxy switches whose state and
  * labels follow guardCapture and the connection phase, followed by the reconnect option. Toggling
- * a switch starts ChangeConnectionMode without awaiting it. ChooseReconnect persists the chosen
+ * a switch starts GuardCapture without awaiting it. ChooseReconnect persists the chosen
  * mode before telling the broker. Two helpers end a guard and pick a verified replacement node.
  */
 using System.Windows;
@@ -45,7 +45,7 @@ public partial class MainWindow
             description.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
             copy.Children.Add(description);
             // Both switches are locked during mode changes, updates, busy work, temporary proxy
-            // work and the connecting, verifying and disconnecting phases; only the system proxy
+            // work and the connecting and disconnecting phases; only the system proxy
             // switch is also locked while recovering.
             var toggle = new ToggleButton
             {

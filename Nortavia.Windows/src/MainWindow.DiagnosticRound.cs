@@ -52,7 +52,7 @@ public partial class MainWindow : Window
             // check?.Record call below does nothing.
             var journal = !window.preview && window.api.HasSession && window.catalogue != null ? window.ConnectionLog : null;
             // The id is the first 8 hex characters of a GUID without dashes; it is also handed to
-            // ConnectClick so that a connection started here shares it.
+            // ConnectAsync so that a connection started here shares it.
             var traceId = Guid.NewGuid().ToString("N")[..8]; var check = journal == null ? null : new ConnectionTrace(traceId, null, journal.Add);
             // Node and session are sampled before any await, so later comparisons catch changes
             // made during the environment snapshot.

@@ -4,7 +4,7 @@
  * page lifecycle hooks, diagnostic journal state, temporary proxy lease data and tray objects. The
  * other partial files read and write these fields directly rather than passing values around. That
  * lets a page builder, a DispatcherTimer tick and an async button handler all see the same phase,
- * pending task or page epoch. It also holds references to named elements of the window's markup
+ * pending task or page epoch. It also holds references to named elements of the window's control tree
  * and imports the Win32 and DWM calls used by the custom caption bar.
  */
 using System;
@@ -43,12 +43,11 @@ public partial class MainWindow : Window
     private ConnectionPhase phase = ConnectionPhase.Disconnected;
     private bool editingAccountSecurity;
     /// <summary>
-    /// The checklist's cancel handler returns before flushing the journal while this is null.
+    /// The current connection attempt's cancellation; each ConnectAsync replaces it.
     /// </summary>
     private CancellationTokenSource? connection;
     /// <summary>
-    /// Last reported tunnel status; the progress panel maps its Stage, Operation and StartedAt into
-    /// the bar, label and elapsed time.
+    /// Last reported tunnel status; the progress panel shows a label for its Stage.
     /// </summary>
     private TunnelStatus? runtime;
     private int tab;

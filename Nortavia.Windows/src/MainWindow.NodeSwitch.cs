@@ -103,7 +103,7 @@ public partial class MainWindow : Window
             // ownership to pending so the finally block skips it.
             lock(this.gate){if(this.manualResult is not null)continue;this.pending=(selected,PhysicalPath.OnDemand,routeProxy);routeProxy=null;}
             // Only probe failures are traced and skipped; other exceptions, or any exception after
-            // cancellation, propagate out of fg.
+            // cancellation, propagate out of FaultLoop.
             await this.connection.window.broker.SwitchNode(selected,report.FaultEpoch,this.both.Token,choice.WorkerTicket);routeDialed=true;}
           // A failed switch clears its own registration, as the manual path does, and the finally
           // block disposes its transport.
