@@ -83,7 +83,7 @@ public partial class MainWindow : Window
             // window text brush; otherwise the overrides are removed so lookups fall back to
             // inherited resources.
             foreach (string key in new[] { "PrimaryText", "Muted", "CheckSuccess", "CheckFailure", "CheckAttention", "CheckNeutral", "Accent", "Line", "Surface" })
-                if (SystemParameters.HighContrast) frame.Resources[key] = key == "Surface" ? (object)SystemColors.WindowBrush : SystemColors.WindowTextBrush;
+                if (SystemParameters.HighContrast) frame.Resources[key] = key == "Surface" ? SystemColors.WindowBrush : SystemColors.WindowTextBrush;
                 else frame.Resources.Remove(key);
         }
         /// <summary>
