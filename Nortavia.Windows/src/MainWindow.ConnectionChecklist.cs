@@ -41,8 +41,8 @@ public partial class MainWindow
             if (current is PathCheckException) return current.Message;
             // The three native codes listed here are reported as missing permission, ahead of the
             // generic Win32 rule below.
-            if ((current is UnauthorizedAccessException
-                || current is Win32Exception { NativeErrorCode: 5 or 740 or 1223 }))
+            if (current is UnauthorizedAccessException
+                || current is Win32Exception { NativeErrorCode: 5 or 740 or 1223 })
                 return "未获得所需权限。请允许本次 Windows 授权；受管理设备请联系管理员。";
             if (current.Message == "TUN_DRIVER_UNAVAILABLE") return "Wintun 文件缺失或摘要不匹配。请从完整客户端包重新安装后复查。";
             if (current.Message is "PHYSICAL_ROUTE_UNAVAILABLE" or "PHYSICAL_ADAPTER_UNAVAILABLE")
