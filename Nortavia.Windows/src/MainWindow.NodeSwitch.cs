@@ -57,8 +57,8 @@ public partial class MainWindow : Window
             source=drained;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;value=value with{ProcessTraffic=merged};}
           this.connection.status(value);
         }
-        // locked candidate snapshot, manual route disposition, registration, then no-refresh NodeSwitch.
-        // One switch task owns the registration. BOTH is the only cancellation input from Closing.
+        // locked candidate snapshot, manual route disposition, registration, then no-refresh SwitchNode.
+        // One switch task owns the registration. both is the only cancellation input from Closing.
         public async Task SwitchManually(Node next){var status=Volatile.Read(ref this.lastStatus);if(status?.Phase is not ConnectionPhase.Connected||status.ActiveNodeId is null)throw new IOException("GUARD_NOT_READY");
           // The transport is dialed before the busy check, so a call that loses to a concurrent
           // one disposes it before throwing.
