@@ -74,7 +74,7 @@ public partial class MainWindow
             return;
         }
         // The node is captured so a later change to selected does not affect this attempt.
-        var routed = Environment.TickCount64; var node = selected;
+        var started = Environment.TickCount64; var node = selected;
         // The previous attempt's source is disposed, and owner keeps a reference so callbacks can
         // tell whether their attempt has since been replaced.
         connection?.Dispose(); connection = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
@@ -100,7 +100,7 @@ public partial class MainWindow
                 });
                 await GeoRules.Prepare(api, geo, token, progress: progress, bundledDirectory: BundledRuleDirectory());
             }
-            trace.Record("RULE_PREPARATION", preparingRules ? "OK" : "SKIP", elapsedMs: (int)(Environment.TickCount64 - routed));
+            trace.Record("RULE_PREPARATION", preparingRules ? "OK" : "SKIP", elapsedMs: (int)(Environment.TickCount64 - started));
             // Once rules are ready, the flag is cleared so a later failure is logged as
             // CONNECT_END rather than RULE_PREPARATION.
             preparingRules = false;
@@ -126,7 +126,7 @@ public partial class MainWindow
             // Token cancellation or native error code 1223 is recorded as CANCELLED. Elapsed time
             // is capped at int.MaxValue so the cast cannot overflow.
             trace.Record(preparingRules ? "RULE_PREPARATION" : "CONNECT_END", token.IsCancellationRequested || exception is Win32Exception { NativeErrorCode: 1223 } ? "CANCELLED"
-                : exception is TimeoutException ? "TIMEOUT" : "FAIL", exception, elapsedMs: (int)Math.Min(int.MaxValue, Environment.TickCount64 - routed));
+                : exception is TimeoutException ? "TIMEOUT" : "FAIL", exception, elapsedMs: (int)Math.Min(int.MaxValue, Environment.TickCount64 - started));
             // Only the current, uncancelled attempt moves the window to the Failed phase.
             if (!token.IsCancellationRequested && ReferenceEquals(connection, owner))
             {
