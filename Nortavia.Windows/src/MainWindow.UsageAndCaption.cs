@@ -340,9 +340,9 @@ public partial class MainWindow
     }
     private nint CaptionMessage(nint hwnd, int message, nint wParam, nint lParam, ref bool handled)
     {
-        // Message 33421 is consumed here, and RestoreFromTray is scheduled on the dispatcher
+        // GuiInstance.ActivateMessage is consumed here; RestoreFromTray is scheduled on the dispatcher
         // instead of running inside the hook.
-        if (message == 33421)
+        if (message == GuiInstance.ActivateMessage)
         {
             Dispatcher.InvokeAsync(RestoreFromTray);
             handled = true;
