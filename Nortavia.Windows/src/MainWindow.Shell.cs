@@ -43,14 +43,14 @@ public partial class MainWindow : Window
                 }
                 // The merge key is account, stamp, bucket and owner; Name is not part of it, so a
                 // merged row keeps the name of the first delta.
-                var index = processUsagePending.FindIndex(p => p.Account == account && p.Stamp == 2.2m && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
-                if (index < 0) processUsagePending.Add((value, 2.2m, account!));
+                var index = processUsagePending.FindIndex(p => p.Account == account && p.Stamp == ProcessUsage.ProcessTrafficCharge.Factor && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
+                if (index < 0) processUsagePending.Add((value, ProcessUsage.ProcessTrafficCharge.Factor, account!));
                 else
                 {
                     var current = processUsagePending[index].Delta;
                     // The sums are checked, so an overflow throws OverflowException out of this
                     // method; deltas merged earlier in the same call stay queued.
-                    processUsagePending[index] = (current with { Upload = checked(current.Upload + value.Upload), Download = checked(current.Download + value.Download) }, 2.2m, account!);
+                    processUsagePending[index] = (current with { Upload = checked(current.Upload + value.Upload), Download = checked(current.Download + value.Download) }, ProcessUsage.ProcessTrafficCharge.Factor, account!);
                 }
             }
         }
