@@ -41,9 +41,9 @@ public partial class MainWindow : Window
                     // Preserve capacity for all accounts. The overflow row is private and idempotent.
                     value = delta with { Owner = "overflow", Name = "其他进程（本机存储待恢复）" };
                 }
-                // The merge key is account, stamp, bucket and owner; Name is not part of it, so a
+                // The merge key is account, multiplier, bucket and owner; Name is not part of it, so a
                 // merged row keeps the name of the first delta.
-                var index = processUsagePending.FindIndex(p => p.Account == account && p.Stamp == ProcessUsage.ProcessTrafficCharge.Factor && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
+                var index = processUsagePending.FindIndex(p => p.Account == account && p.Multiplier == ProcessUsage.ProcessTrafficCharge.Factor && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
                 if (index < 0) processUsagePending.Add((value, ProcessUsage.ProcessTrafficCharge.Factor, account!));
                 else
                 {
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
     Task FlushProcessTraffic()
     {
-        (ProcessUsage.ProcessTrafficDelta Delta, decimal Stamp, string Account)[] batch;
+        (ProcessUsage.ProcessTrafficDelta Delta, decimal Multiplier, string Account)[] batch;
         lock (processUsageGate)
         {
             // A flush is single-flight. While one runs, callers get the running task, and rows
@@ -82,8 +82,8 @@ public partial class MainWindow : Window
                     try
                     {
                         using var usage = ProcessDatabase(group.Key);
-                        // The stamp is widened to decimal? because AddMany takes a nullable stamp.
-                        usage.AddMany(group.Select(p => (p.Delta, Stamp: (decimal?)p.Stamp)));
+                        // The multiplier is widened to decimal? because AddMany takes a nullable multiplier.
+                        usage.AddMany(group.Select(p => (p.Delta, Multiplier: (decimal?)p.Multiplier)));
                     }
                     catch (Exception exception) when (
                         exception is IOException or UnauthorizedAccessException or InvalidOperationException or DllNotFoundException or EntryPointNotFoundException)

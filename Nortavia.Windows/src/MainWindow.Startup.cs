@@ -41,7 +41,7 @@ public partial class MainWindow : Window
     private readonly TunnelBroker broker = new();
     private string search = ""; private string connectionTraceId = ""; private int notificationPage = 1;
     private int temporaryQuantity = 1; private string temporaryRegion = "ANY";
-    private readonly SemaphoreSlim temporarySwitch = new(1); private readonly object processUsageGate = new(); private readonly List<(ProcessUsage.ProcessTrafficDelta Delta, decimal Stamp, string Account)> processUsagePending = []; private string processUsageError = "";
+    private readonly SemaphoreSlim temporarySwitch = new(1); private readonly object processUsageGate = new(); private readonly List<(ProcessUsage.ProcessTrafficDelta Delta, decimal Multiplier, string Account)> processUsagePending = []; private string processUsageError = "";
     private Task processUsageFlush = Task.CompletedTask;
     private Nortavia.Core.StartupConnection startupConnection = new(false);
     private readonly Dictionary<ConnectionPhase, System.Drawing.Icon> stateIcons = [];
