@@ -324,9 +324,9 @@ public partial class MainWindow : Window
         if (catalog.ValueKind == JsonValueKind.Object && catalog.TryGetProperty("operations", out var rows) && rows.GetArrayLength() > 0)
             foreach (var row in rows.EnumerateArray())
             {
-                var item = row.GetProperty("state").GetString();
+                var state = row.GetProperty("state").GetString();
                 // Any state that is not listed here gets the last label.
-                var name = item == "DELIVERED" ? "已交付" : item == "REFUNDED" ? "已退款" : item == "REVIEW" ? "已退款 · 交付待核查" : item == "RESERVED" ? "已受理" : item == "SUBMITTED" ? "交付中" : "待确认";
+                var name = state == "DELIVERED" ? "已交付" : state == "REFUNDED" ? "已退款" : state == "REVIEW" ? "已退款 · 交付待核查" : state == "RESERVED" ? "已受理" : state == "SUBMITTED" ? "交付中" : "待确认";
                 var quantity = row.GetProperty("quantity").GetInt32();
                 var date = row.GetProperty("createdAt").GetDateTimeOffset().ToLocalTime();
                 var detail = date.ToString("MM-dd HH:mm");
