@@ -76,7 +76,7 @@ public partial class MainWindow : Window
     {
         return proxy.Run(
             status,
-            async (current, c, activity, token) =>
+            async (current, epoch, activity, token) =>
             {
                 // The previous choice is disposed and dropped before a new one is requested, so at
                 // most one choice is held at a time.
