@@ -84,12 +84,11 @@ public partial class MainWindow : Window
                 ready = null;
                 // The predicate stays true only while ProxyActivity still equals the activity
                 // value this call was given.
-                var selected = await window.SelectVerified(
+                ready = await window.SelectVerified(
                     current,
                     () => proxy.ProxyActivity == activity,
                     token);
                 // The stored result may be null, and then the selector returns no node.
-                ready = selected;
                 return ready?.Node;
             },
             ct, trace, false, () => ready?.Take());

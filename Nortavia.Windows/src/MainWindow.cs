@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         }
         var previous=Button("上一页",()=>NotificationsPage(number-1),false);previous.IsEnabled=number>1;
         var next=Button("下一页",()=>NotificationsPage(number+1),false);next.IsEnabled=pageAware?result.GetProperty("hasMore").GetBoolean():number*10<items.Length;
-        var navigation=Row(previous,next,12);Page.Children.Add(navigation);
+        Page.Children.Add(Row(previous,next,12));
         Page.Children.Add(Caption($"第 {number} 页"));
     }
     async Task NotificationDetail(JsonElement item)
