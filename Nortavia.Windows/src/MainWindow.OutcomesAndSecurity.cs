@@ -139,7 +139,6 @@ public partial class MainWindow : Window
         // from their events and redraw the page through its Changed.
         var v = new Verification { window = this, email = email };
         bool complete = false;
-        Action? resetCode = null;
         // Empties both password boxes and the captured code, address and sent address. leavePage
         // runs this.
         void clear()
@@ -262,8 +261,6 @@ public partial class MainWindow : Window
                 codeField.input = codeInput;
                 codeField.send = send;
                 codeInput.TextChanged += codeField.InputChanged;
-                // Stores a way to empty the code box from outside this Render.
-                resetCode = codeField.Clear;
                 if (!email)
                 {
                     card.Children.Add(Caption("收到邮件后填写 6 位数字验证码。"));
