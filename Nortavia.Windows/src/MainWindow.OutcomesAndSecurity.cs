@@ -166,7 +166,7 @@ public partial class MainWindow : Window
 
         void Render()
         {
-            // Does nothing until SecurityPage sets active, and again after leavePage clears it.
+            // Does nothing until SecurityForm sets active, and again after leavePage clears it.
             if (!v.active) return;
             leavePage = null;
             Back(email ? "更换登录邮箱" : "修改密码", SecurityPage);

@@ -2,7 +2,7 @@
  * Small helper objects nested in the main window hold references to controls and to shared window
  * state, and their methods serve as event handlers. The verification helpers all read and write
  * one Verification object (code, step, target, expiry) and recompute which buttons are enabled
- * after every change. ConnectionProgress rebuilds its texts from the window's phase and rule
+ * after every change. ConnectionProgressView rebuilds its texts from the window's phase and rule
  * progress on each timer tick. The diagnostic helpers run sends and receipt checks through
  * window.Work, and re-render only if the window's page epoch still equals the one captured when
  * the page was built. ResponsiveLayout and RegionPicker handle width-driven layout and a filtered
@@ -286,7 +286,7 @@ public partial class MainWindow
                 window.Diagnostics();
                 return;
             }
-            // Sends only outside preview, only a receipt still in Draft state, and only after the
+            // Sends only outside preview, only a receipt still in Local state, and only after the
             // user confirms.
             if (window.preview || window.diagnosticReceipt?.State != DiagnosticState.Local || !window.Confirm("连接诊断", "发送当前预览的诊断结果？")) return;
             // Send gets the POST, the history saver, the lifetime token, a callback that shows

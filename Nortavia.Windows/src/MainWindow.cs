@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         if(preview){Page.Children.Add(Caption("暂无公告与通知"));return;}
         var epoch=pageEpoch;
         var result=await api.Request("/api/user/notifications?page="+number,"GET",null,lifetime.Token);
-        // Drops the reply if the user left the news tab (tab 3) or the page was replaced while the
+        // Drops the reply if the user left the account tab (tab 3) or the page was replaced while the
         // request ran.
         if(tab!=3||pageEpoch!=epoch)return;
         // The server either pages itself, returning page and hasMore, or sends the full list,
