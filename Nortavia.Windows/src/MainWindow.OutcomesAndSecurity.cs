@@ -76,7 +76,7 @@ public partial class MainWindow : Window
     {
         return proxy.Run(
             status,
-            async (current, c, activity, token) =>
+            async (current, epoch, activity, token) =>
             {
                 // The previous choice is disposed and dropped before a new one is requested, so at
                 // most one choice is held at a time.
@@ -84,12 +84,11 @@ public partial class MainWindow : Window
                 ready = null;
                 // The predicate stays true only while ProxyActivity still equals the activity
                 // value this call was given.
-                var selected = await window.SelectVerified(
+                ready = await window.SelectVerified(
                     current,
                     () => proxy.ProxyActivity == activity,
                     token);
                 // The stored result may be null, and then the selector returns no node.
-                ready = selected;
                 return ready?.Node;
             },
             ct, trace, false, () => ready?.Take());
@@ -140,7 +139,6 @@ public partial class MainWindow : Window
         // from their events and redraw the page through its Changed.
         var v = new Verification { window = this, email = email };
         bool complete = false;
-        Action? resetCode = null;
         // Empties both password boxes and the captured code, address and sent address. leavePage
         // runs this.
         void clear()
@@ -168,7 +166,7 @@ public partial class MainWindow : Window
 
         void Render()
         {
-            // Does nothing until SecurityPage sets active, and again after leavePage clears it.
+            // Does nothing until SecurityForm sets active, and again after leavePage clears it.
             if (!v.active) return;
             leavePage = null;
             Back(email ? "更换登录邮箱" : "修改密码", SecurityPage);
@@ -263,8 +261,6 @@ public partial class MainWindow : Window
                 codeField.input = codeInput;
                 codeField.send = send;
                 codeInput.TextChanged += codeField.InputChanged;
-                // Stores a way to empty the code box from outside this Render.
-                resetCode = codeField.Clear;
                 if (!email)
                 {
                     card.Children.Add(Caption("收到邮件后填写 6 位数字验证码。"));

@@ -41,16 +41,16 @@ public partial class MainWindow : Window
                     // Preserve capacity for all accounts. The overflow row is private and idempotent.
                     value = delta with { Owner = "overflow", Name = "其他进程（本机存储待恢复）" };
                 }
-                // The merge key is account, stamp, bucket and owner; Name is not part of it, so a
+                // The merge key is account, multiplier, bucket and owner; Name is not part of it, so a
                 // merged row keeps the name of the first delta.
-                var index = processUsagePending.FindIndex(p => p.Account == account && p.Stamp == 2.2m && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
-                if (index < 0) processUsagePending.Add((value, 2.2m, account!));
+                var index = processUsagePending.FindIndex(p => p.Account == account && p.Multiplier == ProcessUsage.ProcessTrafficCharge.Factor && p.Delta.Bucket == value.Bucket && p.Delta.Owner == value.Owner);
+                if (index < 0) processUsagePending.Add((value, ProcessUsage.ProcessTrafficCharge.Factor, account!));
                 else
                 {
                     var current = processUsagePending[index].Delta;
                     // The sums are checked, so an overflow throws OverflowException out of this
                     // method; deltas merged earlier in the same call stay queued.
-                    processUsagePending[index] = (current with { Upload = checked(current.Upload + value.Upload), Download = checked(current.Download + value.Download) }, 2.2m, account!);
+                    processUsagePending[index] = (current with { Upload = checked(current.Upload + value.Upload), Download = checked(current.Download + value.Download) }, ProcessUsage.ProcessTrafficCharge.Factor, account!);
                 }
             }
         }
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
 
     Task FlushProcessTraffic()
     {
-        (ProcessUsage.ProcessTrafficDelta Delta, decimal Stamp, string Account)[] batch;
+        (ProcessUsage.ProcessTrafficDelta Delta, decimal Multiplier, string Account)[] batch;
         lock (processUsageGate)
         {
             // A flush is single-flight. While one runs, callers get the running task, and rows
@@ -82,8 +82,8 @@ public partial class MainWindow : Window
                     try
                     {
                         using var usage = ProcessDatabase(group.Key);
-                        // The stamp is widened to decimal? because AddMany takes a nullable stamp.
-                        usage.AddMany(group.Select(p => (p.Delta, Stamp: (decimal?)p.Stamp)));
+                        // The multiplier is widened to decimal? because AddMany takes a nullable multiplier.
+                        usage.AddMany(group.Select(p => (p.Delta, Multiplier: (decimal?)p.Multiplier)));
                     }
                     catch (Exception exception) when (
                         exception is IOException or UnauthorizedAccessException or InvalidOperationException or DllNotFoundException or EntryPointNotFoundException)
@@ -324,9 +324,9 @@ public partial class MainWindow : Window
         if (catalog.ValueKind == JsonValueKind.Object && catalog.TryGetProperty("operations", out var rows) && rows.GetArrayLength() > 0)
             foreach (var row in rows.EnumerateArray())
             {
-                var item = row.GetProperty("state").GetString();
+                var state = row.GetProperty("state").GetString();
                 // Any state that is not listed here gets the last label.
-                var name = item == "DELIVERED" ? "已交付" : item == "REFUNDED" ? "已退款" : item == "REVIEW" ? "已退款 · 交付待核查" : item == "RESERVED" ? "已受理" : item == "SUBMITTED" ? "交付中" : "待确认";
+                var name = state == "DELIVERED" ? "已交付" : state == "REFUNDED" ? "已退款" : state == "REVIEW" ? "已退款 · 交付待核查" : state == "RESERVED" ? "已受理" : state == "SUBMITTED" ? "交付中" : "待确认";
                 var quantity = row.GetProperty("quantity").GetInt32();
                 var date = row.GetProperty("createdAt").GetDateTimeOffset().ToLocalTime();
                 var detail = date.ToString("MM-dd HH:mm");

@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         if(preview){Page.Children.Add(Caption("暂无公告与通知"));return;}
         var epoch=pageEpoch;
         var result=await api.Request("/api/user/notifications?page="+number,"GET",null,lifetime.Token);
-        // Drops the reply if the user left the news tab (tab 3) or the page was replaced while the
+        // Drops the reply if the user left the account tab (tab 3) or the page was replaced while the
         // request ran.
         if(tab!=3||pageEpoch!=epoch)return;
         // The server either pages itself, returning page and hasMore, or sends the full list,
@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         }
         var previous=Button("上一页",()=>NotificationsPage(number-1),false);previous.IsEnabled=number>1;
         var next=Button("下一页",()=>NotificationsPage(number+1),false);next.IsEnabled=pageAware?result.GetProperty("hasMore").GetBoolean():number*10<items.Length;
-        var navigation=Row(previous,next,12);Page.Children.Add(navigation);
+        Page.Children.Add(Row(previous,next,12));
         Page.Children.Add(Caption($"第 {number} 页"));
     }
     async Task NotificationDetail(JsonElement item)
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
     /// Each license file is read from the native folder under the application base directory; a
     /// missing file shows just its name.
     /// </summary>
-    void About(){Back("关于青松",null);Page.Children.Add(DogMark(78));Heading("NORTAVIA","安心相随。","版本 1.1.40");Page.Children.Add(Text("由青松 自主开发界面、账户业务、连接引擎与 Windows 平台接入层。"));Page.Children.Add(Text("软件与数据来源",22,true));Page.Children.Add(Text("本版本使用微软 .NET / WPF、MsQuic 平台运行库（含 OpenSSL）及 Wintun 虚拟网卡驱动，未集成第三方 VPN 内核。国内分流使用的第三方规则数据保留其来源与许可说明。"));Page.Children.Add(Button("查看软件与数据说明",()=>{Back("软件与数据来源",About);foreach(var filter in new[]{"LICENSE.txt","MSQUIC-LICENSE.txt","MSQUIC-OPENSSL-LICENSE.txt","MSQUIC-OPENSSL-NOTICES.txt"}){var path=System.IO.Path.Combine(AppContext.BaseDirectory,"native",filter);Page.Children.Add(new TextBox{Text=File.Exists(path)?File.ReadAllText(path):filter,IsReadOnly=true,TextWrapping=TextWrapping.Wrap,FontSize=12,FontFamily=new("Consolas"),BorderThickness=new(0)});}return Task.CompletedTask;},false));}
+    void About(){Back("关于青松",null);Page.Children.Add(DogMark(78));Heading("NORTAVIA","安心相随。","版本 1.1.40");Page.Children.Add(Text("由青松 自主开发界面、账户业务、连接引擎与 Windows 平台接入层。"));Page.Children.Add(Text("软件与数据来源",22,true));Page.Children.Add(Text("本版本使用微软 .NET / WPF、MsQuic 平台运行库（含 OpenSSL）及 Wintun 虚拟网卡驱动，未集成第三方 VPN 内核。国内分流使用的第三方规则数据保留其来源与许可说明。"));Page.Children.Add(Button("查看软件与数据说明",()=>{Back("软件与数据来源",About);foreach(var name in new[]{"LICENSE.txt","MSQUIC-LICENSE.txt","MSQUIC-OPENSSL-LICENSE.txt","MSQUIC-OPENSSL-NOTICES.txt"}){var path=System.IO.Path.Combine(AppContext.BaseDirectory,"native",name);Page.Children.Add(new TextBox{Text=File.Exists(path)?File.ReadAllText(path):name,IsReadOnly=true,TextWrapping=TextWrapping.Wrap,FontSize=12,FontFamily=new("Consolas"),BorderThickness=new(0)});}return Task.CompletedTask;},false));}
     /// <summary>
     /// Looks up an application resource by key; the cast throws if that resource is not a Brush.
     /// </summary>
