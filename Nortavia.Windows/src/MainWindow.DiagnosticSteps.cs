@@ -151,10 +151,10 @@ public partial class MainWindow : Window
             var list = await host.api.LoadCatalogue(budget.Token);
             if (!host.api.OwnsCatalogue(list)
                 || !list.Bootstrap.TryGetProperty("account", out var account)
-                || string.IsNullOrWhiteSpace(S(account, "email"))
-                || !string.Equals(S(account, "email"), host.Bootstrap("account", "email"), StringComparison.OrdinalIgnoreCase)
+                || string.IsNullOrWhiteSpace(PropertyText(account, "email"))
+                || !string.Equals(PropertyText(account, "email"), host.Bootstrap("account", "email"), StringComparison.OrdinalIgnoreCase)
                 || !list.Bootstrap.TryGetProperty("subscription", out var subscription)
-                || S(subscription, "id") != host.Bootstrap("subscription", "id")
+                || PropertyText(subscription, "id") != host.Bootstrap("subscription", "id")
                 || !ListsNode(list))
                 throw new PathCheckException("当前订阅与所选线路不匹配。请刷新线路并重新选择。");
             return list;

@@ -13,7 +13,7 @@ public partial class MainWindow
     /// <summary>
     /// Returns an empty string when no catalogue is loaded or the section is missing.
     /// </summary>
-    private string Bootstrap(string section, string key) => catalogue is not null && catalogue.Bootstrap.TryGetProperty(section, out var value) ? S(value, key) : "";
+    private string Bootstrap(string section, string key) => catalogue is not null && catalogue.Bootstrap.TryGetProperty(section, out var value) ? PropertyText(value, key) : "";
 
     private async Task LogoutCurrentAccount()
     {

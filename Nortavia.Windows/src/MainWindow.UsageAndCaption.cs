@@ -88,22 +88,22 @@ public partial class MainWindow
         // true. Economy items format their name and amounts through PackageAllowance instead of
         // Bytes.
         bool economy = package && item.TryGetProperty("standard", out var standard) && standard.ValueKind == JsonValueKind.True;
-        string Amount(string field) => economy ? PackageAllowance.Amount(S(item, field)) : Bytes(S(item, field));
-        var name = Text(economy ? PackageAllowance.Name(S(item, "name"), S(item, "totalBytes")) : S(item, "name"), 15, true);
+        string Amount(string field) => economy ? PackageAllowance.Amount(PropertyText(item, field)) : Bytes(PropertyText(item, field));
+        var name = Text(economy ? PackageAllowance.Name(PropertyText(item, "name"), PropertyText(item, "totalBytes")) : PropertyText(item, "name"), 15, true);
         name.FontWeight = FontWeights.Bold;
         name.Margin = new(0);
         name.TextWrapping = TextWrapping.Wrap;
         panel.Children.Add(name);
         // The category line appears for every economy item; for other items it appears only when
         // the category text is non-empty.
-        if (economy || S(item, "category").Length > 0)
+        if (economy || PropertyText(item, "category").Length > 0)
         {
-            var category = Caption(economy ? "套餐额度 · 以经济线路等值为准" : S(item, "category"));
+            var category = Caption(economy ? "套餐额度 · 以经济线路等值为准" : PropertyText(item, "category"));
             category.FontSize = 12;
             category.TextWrapping = TextWrapping.Wrap;
             Spaced(panel, category, 8);
         }
-        panel.Children.Add(Progress(S(item, "usedBytes"), S(item, "totalBytes")));
+        panel.Children.Add(Progress(PropertyText(item, "usedBytes"), PropertyText(item, "totalBytes")));
         Spaced(panel, Row(new TextBlock { Text = economy ? "已扣套餐额度" : "已使用", FontSize = 13 }, new TextBlock { Text = Amount("usedBytes"), FontSize = 13 }, 12), 8);
         Spaced(panel, Row(new TextBlock { Text = "剩余 / 总额度", FontSize = 13 }, new TextBlock { Text = Amount("remainingBytes") + " / " + Amount("totalBytes"), FontSize = 13 }, 12), 8);
         // This check ignores the package flag, so a non-package item whose "standard" is true also
@@ -115,7 +115,7 @@ public partial class MainWindow
             rule.TextWrapping = TextWrapping.Wrap;
             Spaced(panel, rule, 8);
         }
-        var expires = S(item, "expiresAt");
+        var expires = PropertyText(item, "expiresAt");
         if (expires.Length > 0)
         {
             // A "9999" prefix shows only the long-term label, with no date. Any other value shows
@@ -208,9 +208,9 @@ public partial class MainWindow
                     // The gift time is shown in local time in the short general format when it
                     // parses, and otherwise as the date part before 'T'. Entries without createdAt
                     // show no time line. Every entry, the last included, is followed by a divider.
-                    if (S(item, "createdAt").Length > 0)
-                        c.Children.Add(Caption("赠送时间 " + (DateTimeOffset.TryParse(S(item, "createdAt"), out var parsed)
-                            ? parsed.ToLocalTime().ToString("g") : S(item, "createdAt").Split('T')[0])));
+                    if (PropertyText(item, "createdAt").Length > 0)
+                        c.Children.Add(Caption("赠送时间 " + (DateTimeOffset.TryParse(PropertyText(item, "createdAt"), out var parsed)
+                            ? parsed.ToLocalTime().ToString("g") : PropertyText(item, "createdAt").Split('T')[0])));
                     // Recent gifts use the non-package layout, so economy formatting never applies
                     // to them.
                     UsageItem(c, item);

@@ -124,10 +124,10 @@ public partial class MainWindow : Window
         foreach(var item in visible)
         {
             var captured=item.Clone();var card=Card(null);
-            var body=new StackPanel();body.Children.Add(Text(S(item,"title"),17,true));body.Children.Add(Caption(S(item,"createdAt").Split('T')[0]));
+            var body=new StackPanel();body.Children.Add(Text(PropertyText(item,"title"),17,true));body.Children.Add(Caption(PropertyText(item,"createdAt").Split('T')[0]));
             // An empty readAt means unread and gets an amber dot; the transparent fill keeps
             // unread and read rows aligned.
-            var dot=new Ellipse{Width=7,Height=7,Fill=S(item,"readAt").Length==0?Brush("Amber"):Brushes.Transparent,VerticalAlignment=VerticalAlignment.Top};
+            var dot=new Ellipse{Width=7,Height=7,Fill=PropertyText(item,"readAt").Length==0?Brush("Amber"):Brushes.Transparent,VerticalAlignment=VerticalAlignment.Top};
             var display=Row(dot,body,12);display.ColumnDefinitions[0].Width=GridLength.Auto;display.ColumnDefinitions[1].Width=new(1,GridUnitType.Star);
             card.Children.Add(Plain(Row(display,Icon("chevron",12,"Muted"),12),()=>NotificationDetail(captured)));
         }
@@ -140,8 +140,8 @@ public partial class MainWindow : Window
     {
         // Only letters, digits, underscore and hyphen are allowed before the id goes into the
         // request path; anything else throws.
-        var id=S(item,"id");if(!Regex.IsMatch(id,"^[A-Za-z0-9_-]+$"))throw new InvalidDataException("NOTIFICATION_ID");
-        Back("消息详情",()=>Notifications());Page.Children.Add(Text(S(item,"title"),22,true));Page.Children.Add(Caption(S(item,"createdAt").Split('T')[0]));
+        var id=PropertyText(item,"id");if(!Regex.IsMatch(id,"^[A-Za-z0-9_-]+$"))throw new InvalidDataException("NOTIFICATION_ID");
+        Back("消息详情",()=>Notifications());Page.Children.Add(Text(PropertyText(item,"title"),22,true));Page.Children.Add(Caption(PropertyText(item,"createdAt").Split('T')[0]));
         if(preview)return;
         // Items that already carry content are used as they are; otherwise the detail is fetched
         // by id.
@@ -149,9 +149,9 @@ public partial class MainWindow : Window
         if(pageEpoch!=epoch)return;
         // PATCH marks the item read only when readAt is empty, and the epoch is checked again
         // afterwards.
-        if(S(detail,"readAt").Length==0)await api.Request("/api/user/notifications","PATCH",new{id},lifetime.Token);
+        if(PropertyText(detail,"readAt").Length==0)await api.Request("/api/user/notifications","PATCH",new{id},lifetime.Token);
         if(pageEpoch!=epoch)return;
-        Page.Children.Add(new TextBox{Text=S(detail,"content"),IsReadOnly=true,TextWrapping=TextWrapping.Wrap,BorderThickness=new(0),Background=Brushes.Transparent,FontSize=17});
+        Page.Children.Add(new TextBox{Text=PropertyText(detail,"content"),IsReadOnly=true,TextWrapping=TextWrapping.Wrap,BorderThickness=new(0),Background=Brushes.Transparent,FontSize=17});
     }
     /// <summary>
     /// Builds key=value header lines in which a missing runtime yields NONE and zero counters, then
