@@ -31,19 +31,19 @@ Body.Children.Add(choices);
 foreach (var mode in new[] { ReconnectMode.Off, ReconnectMode.SameGroup, ReconnectMode.LowestLatency }) {
 var title = RecoveryPolicy.Title(mode);
 var detail = RecoveryPolicy.Detail(mode);
-var textBlock = new StackPanel();
-textBlock.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold });
+var texts = new StackPanel();
+texts.Children.Add(new TextBlock { Text = title, FontSize = 16, FontWeight = FontWeights.SemiBold });
 var detailText = new TextBlock {
 Text = detail, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 5, 0, 0), FontSize = 12, FontWeight = FontWeights.Normal
 };
 // Resource references instead of fixed brushes let colours follow resource changes while the
 // dialog is open.
 detailText.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
-textBlock.Children.Add(detailText);
-var state = new Grid {
+texts.Children.Add(detailText);
+var layout = new Grid {
 ColumnDefinitions = { new ColumnDefinition(), new ColumnDefinition { Width = GridLength.Auto } }
 };
-state.Children.Add(textBlock);
+layout.Children.Add(texts);
 var marker = new Border {
 Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
 BorderThickness = new Thickness(mode == selected ? 0 : 1), Margin = new Thickness(14, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center
@@ -57,12 +57,12 @@ Stretch = Stretch.Uniform, Margin = new Thickness(5)
 };
 }
 Grid.SetColumn(marker, 1);
-state.Children.Add(marker);
+layout.Children.Add(marker);
 var option = Action(title, false, () => {
 Selected = mode;
 DialogResult = true;
 });
-option.Content = state;
+option.Content = layout;
 option.HorizontalContentAlignment = HorizontalAlignment.Stretch;
 option.Padding = new Thickness(14);
 option.Margin = new Thickness(0, 0, 0, 10);
