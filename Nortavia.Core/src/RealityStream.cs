@@ -249,11 +249,11 @@ public sealed class RealityStream : Stream, IHalfClose
             var initialFlight = Join([20, 3, 3, 0, 1, 1], output.Seal([.. clientOutsideTranscript, .. new Message(20, Finished(schedule.Client, transcript, suite)).Encode()], 22));
             if (coalesceInitialRequest) initialFlightPrefix = initialFlight;
             else await wire.WriteAsync(initialFlight, ct);
-            reading = new Records(app.Item2, suite);
-            sending = new Records(app.Item1, suite);
+            reading = new Records(app.Server, suite);
+            sending = new Records(app.Client, suite);
             // Secrets are cleared once both application Records are built.
-            CryptographicOperations.ZeroMemory(app.Item2);
-            CryptographicOperations.ZeroMemory(app.Item1);
+            CryptographicOperations.ZeroMemory(app.Server);
+            CryptographicOperations.ZeroMemory(app.Client);
             NegotiatedCipherSuite = suite;
             HandshakeProfile = ClientHelloProfile.Name(fingerprint);
         }
