@@ -182,12 +182,12 @@ public sealed class VlessTransport : IProxyTransport
             // The initial upload is requested only for TCP and is capped at 65536 bytes.
             var upload = udp ? null : initialUpload?.Invoke();
             if (upload is not null && upload.Length > 65536) throw new InvalidDataException("VLESS_INITIAL_SIZE");
-            var pipelined = vision ? new VisionCodec.Encoder(n.Credential) : null;
+            var encoder = vision ? new VisionCodec.Encoder(n.Credential) : null;
             if (upload is { Length: > 0 })
             {
                 // Without Vision the upload is appended raw, so header and first data leave in one
                 // write.
-                if (pipelined is null) request = [.. request, .. upload];
+                if (encoder is null) request = [.. request, .. upload];
                 else
                 {
                     using var payload = new MemoryStream();
@@ -197,7 +197,7 @@ public sealed class VlessTransport : IProxyTransport
                     // encoder state. A direct switch this early is treated as an error.
                     for (int offset = 0; offset < upload.Length; offset += 16384)
                     {
-                        foreach (var output in pipelined.Append(upload.AsSpan(offset, Math.Min(16384, upload.Length - offset)).ToArray(), false))
+                        foreach (var output in encoder.Append(upload.AsSpan(offset, Math.Min(16384, upload.Length - offset)).ToArray(), false))
                         {
                             if (output.Direct) throw new InvalidDataException("VISION_INITIAL_DIRECT");
                             payload.Write(output.Data);
@@ -208,7 +208,7 @@ public sealed class VlessTransport : IProxyTransport
             }
             await stream.WriteAsync(request, ct);
             trace?.Invoke(stage, "OK", null, (int)watch.ElapsedMilliseconds);
-            return new VlessStream(s, stream, udp, vision ? n.Credential : null, trace, pipelined);
+            return new VlessStream(s, stream, udp, vision ? n.Credential : null, trace, encoder);
         }
         catch (Exception ex) { trace?.Invoke(stage, "FAIL", ex, (int)watch.ElapsedMilliseconds); await stream.DisposeAsync(); throw; }
     }
