@@ -101,7 +101,7 @@ internal static class PhysicalRoutes
         {
             var defaults = new Dictionary<uint, uint>();
             var row = (RouteRow*)(table + 8);
-            for (int i = Marshal.ReadInt32(table), index = 0; index < i; index++)
+            for (int count = Marshal.ReadInt32(table), index = 0; index < count; index++)
                 if (row[index].PrefixLength == 0 &&
                     (!defaults.TryGetValue(row[index].Index, out uint metric) ||
                     row[index].Metric < metric))
