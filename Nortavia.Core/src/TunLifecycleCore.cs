@@ -86,7 +86,7 @@ public static class TunWriteBackpressure
     /// Checks run in this order: cancellation, then the send, then the timeout. A timeout of 0
     /// therefore still makes one attempt before throwing TUN_WRITE_STALLED.
     /// </summary>
-    public static void Send(System.Func<bool> trySend, CancellationToken ct, int timeoutMilliseconds = 1000)
+    public static void Send(Func<bool> trySend, CancellationToken ct, int timeoutMilliseconds = 1000)
     {
         long started = Environment.TickCount64;
         while (true)

@@ -96,7 +96,7 @@ public sealed class WindowsSystemProxy : IDisposable
         {
             return false;
         }
-        catch (System.ComponentModel.Win32Exception)
+        catch (Win32Exception)
         {
             return false;
         }
