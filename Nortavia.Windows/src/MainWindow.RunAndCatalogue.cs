@@ -200,8 +200,7 @@ public partial class MainWindow
         stoppingConnection = true;
         ClearGuardNotice();
         phase = ConnectionPhase.Disconnecting; Redraw();
-        // A live v2 mux pushes a final cumulative process sample whenever its
-        // session ends. Await it before TERM; the store still replays it on demand.
+        // Asks the worker for its process usage snapshot while the tunnel still runs.
         await broker.FlushProcessUsage();
         // Cancellation comes after the flush; then the broker is disposed and the mode task
         // awaited with its faults suppressed.

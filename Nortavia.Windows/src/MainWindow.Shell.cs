@@ -24,8 +24,8 @@ public partial class MainWindow : Window
     {
         lock (processUsageGate)
         {
-            // An expired GC slice cannot be a data request; keep this worker bounded when
-            // clock or storage faults make retained deltas ineligible forever.
+            // Deltas older than the 31 days the local store keeps are dropped, so rows that clock
+            // or storage faults keep from being saved cannot stay queued forever.
             processUsagePending.RemoveAll(p =>
                 p.Delta.Bucket < DateTimeOffset.UtcNow.AddDays(-31).ToUnixTimeSeconds() / 300);
             // Only the first 32 deltas of a call are taken, and rows with a negative count or an
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
         panel.ToolTip = end.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // The ring redraws the arc and the countdown every second while the panel is loaded, and
-        // once at once so the label has text before the first tick; at expiry it marks the
+        // once right away so the label has text before the first tick; at expiry it marks the
         // lease's state and stops.
         var ring = new ExpiryRing { end = end, start = start, label = label, arc = arc, state = state, timer = timer };
         timer.Tick += ring.Tick;
