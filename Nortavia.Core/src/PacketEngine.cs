@@ -393,7 +393,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
                 }
                 else if (!familyPending && (!routeDirect || directReady))
                     Actions(machine.Receive(p, touched));
-                else if ((p.Payload[13] & 0x4) != 0) Dispose();
+                else if ((p.Payload[13] & TcpMachine.Rst) != 0) Dispose();
                 if (readable.CurrentCount == 0) readable.Release();
             }
             // Run is started outside the lock, only for the first packet and only if the flow has
