@@ -117,7 +117,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
         if (!udpFlow && (directRoute ?? Direct(p))) return new NetworkStream(await path.Connect(host, p.DestinationPort, ct), true);
         // The business open path is used only when a stop predicate is supplied. Otherwise the
         // proxy opens the stream, sending initialUpload with the request when there is one.
-        if (proxy is ProxyReadActivity and { } boundary && stopped is not null)
+        if (proxy is ProxyReadActivity boundary && stopped is not null)
             return await boundary.OpenBusiness(host, p.DestinationPort, udpFlow, ct, stopped, trace, initialUpload);
         return initialUpload is null ? await proxy.OpenDiagnosed(host, p.DestinationPort, udpFlow, ct, trace)
             : await proxy.OpenPipelined(host, p.DestinationPort, udpFlow, ct, trace, initialUpload);
