@@ -323,9 +323,9 @@ public sealed class ConnectionJournal
             }
             if (media >= 0)
             {
-                int sameSequence = Array.FindLastIndex(all, media,
+                int tunLoad = Array.FindLastIndex(all, media,
                     e => e.TunLoad is not null && e.Session == all[media].Session);
-                if (sameSequence >= 0) Add(sameSequence);
+                if (tunLoad >= 0) Add(tunLoad);
                 for (int i = media - 1; i >= 0 && i >= media - 12; i--)
                     if (all[i].Transfer?.HasVideo == true) Add(i);
             }
