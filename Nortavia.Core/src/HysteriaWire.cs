@@ -56,11 +56,11 @@ public static class HysteriaWire {
     uint session=IpPacket.U32(c.Take(4));
     ushort packet=(ushort)IpPacket.U16(c.Take(2));
     int index=c.Octet(),count=c.Octet();
-    ulong al=c.Integer();
-    if (al>2048 || al==0 || count==0 || index>=count) throw new InvalidDataException("HY2_FRAGMENT");
+    ulong addressLength=c.Integer();
+    if (addressLength>2048 || addressLength==0 || count==0 || index>=count) throw new InvalidDataException("HY2_FRAGMENT");
     // The strict decoder throws on invalid UTF-8, and then Address applies the same rules used
     // when sending.
-    string address=new UTF8Encoding(false,true).GetString(c.Take((int)al));Address(address);
+    string address=new UTF8Encoding(false,true).GetString(c.Take((int)addressLength));Address(address);
     if (c.Remaining>65507) throw new InvalidDataException("HY2_UDP_SIZE");
     return new(session,packet,index,count,address,c.Take(c.Remaining));
   }
