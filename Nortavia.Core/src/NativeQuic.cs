@@ -347,7 +347,7 @@ public sealed class NativeQuic : IAsyncDisposable {
 
         /// <summary>
         /// Splits the data into 16 KiB chunks, each copied to its own array; for example, 40,000
-        /// bytes go out as 16,384, 16,384 and 7,232. The gate is held across all chunks, and an
+        /// bytes go out as 16,384, 16,384 and 7,232. writeGate is held across all chunks, and an
         /// empty buffer sends nothing.
         /// </summary>
         public override async ValueTask WriteAsync(ReadOnlyMemory<byte> bytes, CancellationToken ct = default) {
