@@ -84,14 +84,14 @@ public sealed partial class WindowsProcessOwner
                     // offset 4; all other rows start with the address.
                     var row0=table+4+i*row;int local=family==2?(protocol==6?4:0):0;
                     var address=new byte[family==2?4:16];Marshal.Copy(row0+local,address,0,address.Length);
-                    int port=family==2?(protocol==6?8:4):20;
+                    int portOffset=family==2?(protocol==6?8:4):20;
                     // The port is stored in network byte order in the first two bytes of its
                     // DWORD, so bytes 0x01 and 0xBB read as 443.
-                    int lp=(Marshal.ReadByte(row0+port)<<8)|Marshal.ReadByte(row0+port+1);
+                    int lp=(Marshal.ReadByte(row0+portOffset)<<8)|Marshal.ReadByte(row0+portOffset+1);
                     byte[]? remote=null;int rp=0;
                     // Only TCP rows carry a remote endpoint; UDP keys get an empty remote and port
                     // 0.
-                    if(protocol==6){remote=new byte[address.Length];int remoteAddr=family==2?12:24;Marshal.Copy(row0+remoteAddr,remote,0,remote.Length);int remotePort=family==2?16:44;rp=(Marshal.ReadByte(row0+remotePort)<<8)|Marshal.ReadByte(row0+remotePort+1);}
+                    if(protocol==6){remote=new byte[address.Length];int remoteAddr=family==2?12:24;Marshal.Copy(row0+remoteAddr,remote,0,remote.Length);int remotePortOffset=family==2?16:44;rp=(Marshal.ReadByte(row0+remotePortOffset)<<8)|Marshal.ReadByte(row0+remotePortOffset+1);}
                     // The owning-PID offset is the row's trailing DWORD. Same-type duplicates with different
                     // PIDs cannot be disambiguated from the table contract, so drop them instead of crediting
                     // one process with another's traffic.
