@@ -117,7 +117,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
         if (!udpFlow && (directRoute ?? Direct(p))) return new NetworkStream(await path.Connect(host, p.DestinationPort, ct), true);
         // The business open path is used only when a stop predicate is supplied. Otherwise the
         // proxy opens the stream, sending initialUpload with the request when there is one.
-        if (proxy is ProxyReadActivity and { } boundary && stopped is not null)
+        if (proxy is ProxyReadActivity boundary && stopped is not null)
             return await boundary.OpenBusiness(host, p.DestinationPort, udpFlow, ct, stopped, trace, initialUpload);
         return initialUpload is null ? await proxy.OpenDiagnosed(host, p.DestinationPort, udpFlow, ct, trace)
             : await proxy.OpenPipelined(host, p.DestinationPort, udpFlow, ct, trace, initialUpload);
@@ -393,7 +393,7 @@ public sealed partial class PacketEngine : IAsyncDisposable
                 }
                 else if (!familyPending && (!routeDirect || directReady))
                     Actions(machine.Receive(p, touched));
-                else if ((p.Payload[13] & 0x4) != 0) Dispose();
+                else if ((p.Payload[13] & TcpMachine.Rst) != 0) Dispose();
                 if (readable.CurrentCount == 0) readable.Release();
             }
             // Run is started outside the lock, only for the first packet and only if the flow has
