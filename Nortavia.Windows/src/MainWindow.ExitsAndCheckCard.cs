@@ -59,7 +59,7 @@ public partial class MainWindow : Window
     /// Wraps an action as a click handler so that its exceptions reach Error rather than escaping
     /// the async lambda.
     /// </summary>
-    RoutedEventHandler Switch(Func<Task> action) => async (_, _) =>
+    RoutedEventHandler ClickHandler(Func<Task> action) => async (_, _) =>
     {
         try { await action(); } catch (Exception error) { Error(error, null); }
     };

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
                 // Each render of a code step requests a code automatically, and a failure is shown
                 // as the send button shows it. The cooldown makes re-renders within 60 seconds
                 // send nothing.
-                Switch(() => sendCode(email
+                ClickHandler(() => sendCode(email
                     ? (v.step == 1 ? "SEND_CURRENT_EMAIL_CODE" : "SEND_NEW_EMAIL_CODE")
                     : "SEND_PASSWORD_CODE"))(send, new RoutedEventArgs());
                 return;

@@ -541,13 +541,13 @@ public partial class MainWindow : Window
         public TemporaryRender render;
 
         /// <summary>
-        /// Each item's Click runs the given action through the window's Switch, so its exceptions
+        /// Each item's Click runs the given action through the window's ClickHandler, so its exceptions
         /// reach Error.
         /// </summary>
         internal void AddMenuItem(string title, Func<Task> action)
         {
             var item = new MenuItem { Header = title };
-            item.Click += render.view.window.Switch(action);
+            item.Click += render.view.window.ClickHandler(action);
             menu.Items.Add(item);
         }
     }
