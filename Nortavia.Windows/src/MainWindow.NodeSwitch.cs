@@ -51,9 +51,9 @@ public partial class MainWindow : Window
           // Example: a status with Received 100 and a proxy with Received 40 reports 140. A null
           // ProcessTraffic counts as empty, and the proxy's drained deltas follow the tunnel's
           // own.
-          if(this.connection.proxy is{}live&&!value.Code.StartsWith("PROCESS_USAGE",StringComparison.Ordinal)){value=value with{Received=value.Received+live.Received,Sent=value.Sent+live.Sent};var categories=value.ProcessTraffic??Array.Empty<ProcessUsage.ProcessTrafficDelta>();var drained=live.Drain();
-            int count=0;var merged=new ProcessUsage.ProcessTrafficDelta[categories.Length+drained.Length];Span<ProcessUsage.ProcessTrafficDelta> destination=merged;
-            ReadOnlySpan<ProcessUsage.ProcessTrafficDelta>source=categories;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;
+          if(this.connection.proxy is{}live&&!value.Code.StartsWith("PROCESS_USAGE",StringComparison.Ordinal)){value=value with{Received=value.Received+live.Received,Sent=value.Sent+live.Sent};var tunnelDeltas=value.ProcessTraffic??Array.Empty<ProcessUsage.ProcessTrafficDelta>();var drained=live.Drain();
+            int count=0;var merged=new ProcessUsage.ProcessTrafficDelta[tunnelDeltas.Length+drained.Length];Span<ProcessUsage.ProcessTrafficDelta> destination=merged;
+            ReadOnlySpan<ProcessUsage.ProcessTrafficDelta>source=tunnelDeltas;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;
             source=drained;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;value=value with{ProcessTraffic=merged};}
           this.connection.status(value);
         }
