@@ -142,10 +142,10 @@ public partial class MainWindow : Window
                     if (!SameRound() || NetworkGeneration.Changed != network)
                     { Invalidate(); return; }
                     if (window.phase == ConnectionPhase.Disconnecting || window.changingMode || window.stoppingConnection || window.updateBusy || window.temporaryWorking) throw new PathCheckException("客户端正在切换状态。请等待停止、切换或更新完成后复查。");
-                    // hadGuard lets the failure message include a runtime only if one appeared
+                    // runtimeBefore lets the failure message include a runtime only if one appeared
                     // during the wait; reused means an existing tunnel request is verified instead
                     // of a new one started.
-                    var hadGuard = window.runtime; traced = true; var reused = window.TunnelRequested;
+                    var runtimeBefore = window.runtime; traced = true; var reused = window.TunnelRequested;
                     // Only a connection started here is remembered, so cleanup never stops a
                     // connection the user started.
                     if (!reused) { window.ConnectAsync(traceId); connection = window.connection; }
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
                         while (window.phase != ConnectionPhase.Connected)
                         {
                             if (!SameRound()) { Invalidate(); return; }
-                            if (!window.TunnelRequested) throw new PathCheckException(GuardCheckProblem(hadGuard == window.runtime ? null : window.runtime, window.guardNotice));
+                            if (!window.TunnelRequested) throw new PathCheckException(GuardCheckProblem(runtimeBefore == window.runtime ? null : window.runtime, window.guardNotice));
                             await Task.Delay(150, limit.Token);
                         }
                         var attempt = window.activeAttempt;
