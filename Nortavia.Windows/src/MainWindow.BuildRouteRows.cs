@@ -89,8 +89,8 @@ public partial class MainWindow
                 // Both handlers share one body and branch on the routed event. Checking appends
                 // the id and drops duplicates, while unchecking removes every copy; the change is
                 // saved before Sync runs.
-                star.Checked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
-                star.Unchecked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
+                star.Checked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
+                star.Unchecked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
                 actions.Children.Add(star);
                 extra.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
             }
