@@ -69,8 +69,7 @@ public class CardOverlay : Window
 
     protected void Heading(string title, string detail)
     {
-        var heading = new TextBlock { Text = title, FontSize = 22, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
-        Body.Children.Add(heading);
+        Body.Children.Add(new TextBlock { Text = title, FontSize = 22, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         var text = new TextBlock { Text = detail, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 20) };
         text.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
         Body.Children.Add(text);
