@@ -35,11 +35,11 @@ public partial class MainWindow
         foreach (var group in Node.Groups(catalogue.Nodes.Where(Matches)))
         {
             var header = Row(new TextBlock { Text = group.First().GroupName, FontWeight = FontWeights.SemiBold, FontSize = 17 }, new TextBlock { Text = $"{group.Count()} 条", FontSize = 12, Foreground = Brush("Muted") }, 12);
-            var extra = new StackPanel();
+            var rows = new StackPanel();
             var section = new Expander
             {
                 Header = header,
-                Content = extra,
+                Content = rows,
                 Margin = new Thickness(0, 12, 0, 0),
                 IsExpanded = !collapsedRouteGroups.Contains(group.Key)
             };
@@ -92,7 +92,7 @@ public partial class MainWindow
                 star.Checked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
                 star.Unchecked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
                 actions.Children.Add(star);
-                extra.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
+                rows.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
             }
         }
         if (restore is not null) { list.UpdateLayout(); restore.Focus(); }
