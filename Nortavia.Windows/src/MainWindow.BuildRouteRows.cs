@@ -54,7 +54,7 @@ public partial class MainWindow
                 var name = new StackPanel(); name.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "PrimaryText");
                 name.Children.Add(new TextBlock { Text = node.Name, FontSize = 14, FontWeight = FontWeights.SemiBold });
                 // Every protocol other than exactly "vless" is labelled Hysteria 2.
-                var title = new TextBlock { Text = node.Protocol == "vless" ? "VLESS · TCP" : "Hysteria 2 · UDP", FontSize = 11, Foreground = Brush("Muted") };
+                var protocol = new TextBlock { Text = node.Protocol == "vless" ? "VLESS · TCP" : "Hysteria 2 · UDP", FontSize = 11, Foreground = Brush("Muted") };
                 // A Notice node shows the unavailable text even when a latency is stored;
                 // otherwise the value is shown with no decimals, e.g. 123.6 becomes "124 ms".
                 var speed = new TextBlock { Text = node.Notice ? "当前账户暂不可用" : latencies.TryGetValue(node.Id, out var measured) ? $"{measured:F0} ms" : "未测速", FontSize = 11, Foreground = Brush("Muted"), Margin = new Thickness(6, 0, 0, 0) };
@@ -63,7 +63,7 @@ public partial class MainWindow
                 // stays green, while 1000.6 gives 1001 and turns red.
                 if (latencies.TryGetValue(node.Id, out var value)) speed.Foreground = new Media.SolidColorBrush(Math.Round(value) <= 500 ? Media.Color.FromRgb(52, 199, 89) : Math.Round(value) <= 1000 ? Media.Color.FromRgb(173, 115, 5) : Media.Color.FromRgb(255, 59, 48));
                 var detail = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
-                detail.Children.Add(title);
+                detail.Children.Add(protocol);
                 detail.Children.Add(speed);
                 name.Children.Add(detail);
                 var shortcut = Row(Icon(node.Id == selected?.Id ? "selected" : "circle", 20, "PrimaryText"), name, 10);
