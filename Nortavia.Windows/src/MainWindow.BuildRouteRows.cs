@@ -35,11 +35,11 @@ public partial class MainWindow
         foreach (var group in Node.Groups(catalogue.Nodes.Where(Matches)))
         {
             var header = Row(new TextBlock { Text = group.First().GroupName, FontWeight = FontWeights.SemiBold, FontSize = 17 }, new TextBlock { Text = $"{group.Count()} 条", FontSize = 12, Foreground = Brush("Muted") }, 12);
-            var extra = new StackPanel();
+            var rows = new StackPanel();
             var section = new Expander
             {
                 Header = header,
-                Content = extra,
+                Content = rows,
                 Margin = new Thickness(0, 12, 0, 0),
                 IsExpanded = !collapsedRouteGroups.Contains(group.Key)
             };
@@ -54,7 +54,7 @@ public partial class MainWindow
                 var name = new StackPanel(); name.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "PrimaryText");
                 name.Children.Add(new TextBlock { Text = node.Name, FontSize = 14, FontWeight = FontWeights.SemiBold });
                 // Every protocol other than exactly "vless" is labelled Hysteria 2.
-                var title = new TextBlock { Text = node.Protocol == "vless" ? "VLESS · TCP" : "Hysteria 2 · UDP", FontSize = 11, Foreground = Brush("Muted") };
+                var protocol = new TextBlock { Text = node.Protocol == "vless" ? "VLESS · TCP" : "Hysteria 2 · UDP", FontSize = 11, Foreground = Brush("Muted") };
                 // A Notice node shows the unavailable text even when a latency is stored;
                 // otherwise the value is shown with no decimals, e.g. 123.6 becomes "124 ms".
                 var speed = new TextBlock { Text = node.Notice ? "当前账户暂不可用" : latencies.TryGetValue(node.Id, out var measured) ? $"{measured:F0} ms" : "未测速", FontSize = 11, Foreground = Brush("Muted"), Margin = new Thickness(6, 0, 0, 0) };
@@ -63,7 +63,7 @@ public partial class MainWindow
                 // stays green, while 1000.6 gives 1001 and turns red.
                 if (latencies.TryGetValue(node.Id, out var value)) speed.Foreground = new Media.SolidColorBrush(Math.Round(value) <= 500 ? Media.Color.FromRgb(52, 199, 89) : Math.Round(value) <= 1000 ? Media.Color.FromRgb(173, 115, 5) : Media.Color.FromRgb(255, 59, 48));
                 var detail = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
-                detail.Children.Add(title);
+                detail.Children.Add(protocol);
                 detail.Children.Add(speed);
                 name.Children.Add(detail);
                 var shortcut = Row(Icon(node.Id == selected?.Id ? "selected" : "circle", 20, "PrimaryText"), name, 10);
@@ -89,10 +89,10 @@ public partial class MainWindow
                 // Both handlers share one body and branch on the routed event. Checking appends
                 // the id and drops duplicates, while unchecking removes every copy; the change is
                 // saved before Sync runs.
-                star.Checked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
-                star.Unchecked += async (_, value) => { preferences.Favorites = value.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
+                star.Checked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
+                star.Unchecked += async (_, args) => { preferences.Favorites = args.RoutedEvent == ToggleButton.CheckedEvent ? preferences.Favorites.Append(node.Id).ToHashSet() : preferences.Favorites.Where(id => id != node.Id).ToHashSet(); Save(); await Sync(); };
                 actions.Children.Add(star);
-                extra.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
+                rows.Children.Add(new Border { Child = Row(row, actions, 6), Background = Brush("Surface"), CornerRadius = new CornerRadius(18), Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 12) });
             }
         }
         if (restore is not null) { list.UpdateLayout(); restore.Focus(); }

@@ -46,14 +46,14 @@ public partial class MainWindow : Window
             // While a manual request is outstanding, CONNECTED leaves the pending switch alone.
             // The manual task completes true only if the switched-to id equals the pending node's
             // id. The transport is taken under the lock but released after it.
-            if(value.Code is "NODE_SWITCHED"or"SWITCH_REJECTED"or"CONNECTED"){(Node Node,PhysicalPath Path,IProxyTransport? Transport)? owned=null;lock(this.gate){var done=this.manualResult is not null&&value.Code=="CONNECTED"?null:this.pending;if(done is not null){this.pending=null;this.manualResult?.TrySetResult(value.Code=="NODE_SWITCHED"&&done.Value.Node.Id==value.ActiveNodeId);this.manualResult=null;}if(value.Code=="NODE_SWITCHED"&&done is{}finished&&finished.Node.Id==value.ActiveNodeId)this.active=finished.Node;owned=done;}if(owned?.Transport is{}aborted){var disposal=value.Code=="NODE_SWITCHED"&&value.ActiveNodeId==owned.Value.Node.Id?this.connection.proxy.Replace(owned.Value.Node,owned.Value.Path,aborted):aborted.DisposeAsync().AsTask();
+            if(value.Code is "NODE_SWITCHED"or"SWITCH_REJECTED"or"CONNECTED"){(Node Node,PhysicalPath Path,IProxyTransport? Transport)? owned=null;lock(this.gate){var done=this.manualResult is not null&&value.Code=="CONNECTED"?null:this.pending;if(done is not null){this.pending=null;this.manualResult?.TrySetResult(value.Code=="NODE_SWITCHED"&&done.Value.Node.Id==value.ActiveNodeId);this.manualResult=null;}if(value.Code=="NODE_SWITCHED"&&done is{}finished&&finished.Node.Id==value.ActiveNodeId)this.active=finished.Node;owned=done;}if(owned?.Transport is{}transport){var disposal=value.Code=="NODE_SWITCHED"&&value.ActiveNodeId==owned.Value.Node.Id?this.connection.proxy.Replace(owned.Value.Node,owned.Value.Path,transport):transport.DisposeAsync().AsTask();
                 disposal.ContinueWith(task=>this.connection.trace.Record("RECOVERY_TRANSPORT_DISPOSE","FAIL",task.Exception),CancellationToken.None,TaskContinuationOptions.OnlyOnFaulted,TaskScheduler.Default);}}}
           // Example: a status with Received 100 and a proxy with Received 40 reports 140. A null
           // ProcessTraffic counts as empty, and the proxy's drained deltas follow the tunnel's
           // own.
-          if(this.connection.proxy is{}live&&!value.Code.StartsWith("PROCESS_USAGE",StringComparison.Ordinal)){value=value with{Received=value.Received+live.Received,Sent=value.Sent+live.Sent};var categories=value.ProcessTraffic??Array.Empty<ProcessUsage.ProcessTrafficDelta>();var drained=live.Drain();
-            int count=0;var merged=new ProcessUsage.ProcessTrafficDelta[categories.Length+drained.Length];Span<ProcessUsage.ProcessTrafficDelta> destination=merged;
-            ReadOnlySpan<ProcessUsage.ProcessTrafficDelta>source=categories;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;
+          if(this.connection.proxy is{}live&&!value.Code.StartsWith("PROCESS_USAGE",StringComparison.Ordinal)){value=value with{Received=value.Received+live.Received,Sent=value.Sent+live.Sent};var tunnelDeltas=value.ProcessTraffic??Array.Empty<ProcessUsage.ProcessTrafficDelta>();var drained=live.Drain();
+            int count=0;var merged=new ProcessUsage.ProcessTrafficDelta[tunnelDeltas.Length+drained.Length];Span<ProcessUsage.ProcessTrafficDelta> destination=merged;
+            ReadOnlySpan<ProcessUsage.ProcessTrafficDelta>source=tunnelDeltas;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;
             source=drained;source.CopyTo(destination[count..(count+source.Length)]);count+=source.Length;value=value with{ProcessTraffic=merged};}
           this.connection.status(value);
         }
