@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     sealed class UpdateInstall
     {
         public CancellationTokenSource cancellation = null!;
-        public UpdateProgressDialog panel = null!;
+        public UpdateProgressDialog dialog = null!;
         public ClientUpdate release = null!;
         public MainWindow window = null!;
 
@@ -325,7 +325,7 @@ public partial class MainWindow : Window
             await Task.Yield();
             try
             {
-                var progress = new Progress<UpdateDownloadProgress>(panel.Report);
+                var progress = new Progress<UpdateDownloadProgress>(dialog.Report);
                 // The package goes into the storage directory's updates folder; Progress posts
                 // each report to the context it was created on.
                 string installer = await release.Download(Path.Combine(window.storage.DirectoryPath, "updates"), window.storage.Secret("session"), null, cancellation.Token, progress);
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
                 // installation.
                 if (!installer.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                 {
-                    panel.InstalledPackageReady();
+                    dialog.InstalledPackageReady();
                     window.Notice.Text = "更新包已下载并校验，需要手动完成安装。";
                     return null;
                 }
@@ -344,17 +344,17 @@ public partial class MainWindow : Window
                 if (FileVersionInfo.GetVersionInfo(installer).ProductName != "NortaVia Native Installer")
                     throw new InvalidDataException("UPDATE_CLIENT_FAMILY");
                 cancellation.Token.ThrowIfCancellationRequested();
-                panel.PreparingInstall();
+                dialog.PreparingInstall();
                 // Awaiting an empty Render-priority dispatch lets the dialog draw its preparing
                 // state before the connection is stopped.
                 await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render);
                 await window.StopAsync();
-                panel.CloseForInstall();
+                dialog.CloseForInstall();
                 return installer;
             }
             catch (OperationCanceledException)
             {
-                panel.Finish("更新已取消", "未安装新版本。");
+                dialog.Finish("更新已取消", "未安装新版本。");
                 window.Notice.Text = "更新已取消。";
                 return null;
             }
@@ -364,7 +364,7 @@ public partial class MainWindow : Window
                 // InvalidDataException gets the check-failed text and the rest get the network
                 // text.
                 bool timedOut = exception is IOException && exception.Message == "UPDATE_TIMEOUT";
-                panel.Finish(
+                dialog.Finish(
                     timedOut ? "更新超时" : "更新未完成",
                     timedOut ? "下载等待超时，请重新检测更新。" : exception is InvalidDataException ? "更新包校验未通过，请重新检测更新。" : "下载未完成，请检查网络后重试。");
                 window.Notice.Text = timedOut ? "更新下载超时，当前版本仍可使用。" : "更新未完成，当前版本仍可使用。";

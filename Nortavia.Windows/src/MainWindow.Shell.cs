@@ -446,17 +446,17 @@ public partial class MainWindow : Window
         using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         // The dialog already owns session and network-failure copy; this window
         // deliberately contains no detail list or extra failure decision paths.
-        var panel = new UpdateProgressDialog(release.Version,
+        var dialog = new UpdateProgressDialog(release.Version,
             release.FileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { Owner = this };
         // The install helper downloads and checks the package, stops the connection and closes
         // the dialog; its token is cancelled when the window lifetime ends or the dialog asks to
         // cancel.
-        var install = new UpdateInstall { cancellation = cancellation, panel = panel, release = release, window = this };
-        panel.CancelRequested += install.Cancel;
+        var install = new UpdateInstall { cancellation = cancellation, dialog = dialog, release = release, window = this };
+        dialog.CancelRequested += install.Cancel;
         // The download starts before the modal dialog opens, so it runs while ShowDialog pumps
         // messages; progress reaches the dialog on this thread.
         var transfer = install.Install();
-        panel.ShowDialog();
+        dialog.ShowDialog();
         // The installer path comes only after the dialog has closed; a cancelled or failed
         // download has already been shown in the dialog and gives null.
         return await transfer;
