@@ -20,8 +20,9 @@ using System.Text.RegularExpressions;
 namespace Nortavia.Core;
 
 /// <summary>
-/// Owns three HttpClients over one transport; only http is built to dispose that transport, so
-/// Dispose releases everything once.
+/// Owns three HttpClients: http and assets share one transport that only http is built to
+/// dispose, and bootstrap has a handler of its own unless one is injected, so Dispose releases
+/// everything once.
 /// </summary>
 public sealed class ControlApi : IDisposable
 {
